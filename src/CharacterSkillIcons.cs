@@ -1,0 +1,42 @@
+using System;
+using System.Linq;
+using UnityEngine;
+
+namespace LabScavs
+{
+    /// <summary>
+    /// Screen layout for the skill panel and action bar, plus the tooltip text for one skill.
+    /// </summary>
+    public static class CharacterSkillIcons
+    {
+        public static readonly Rect Viewport = new Rect(42f, 548f, 450f, 149f);
+        public static readonly Rect ReserveViewport = new Rect(518f, 548f, 434f, 149f);
+        public static Rect ReserveIconRect(int index)
+        { return StaggeredIconLayout.At(new Rect(0f, 0f, 411f, 149f), index, 68f, 4f, true); }
+        public static Rect IconRect(int index) { return StaggeredIconLayout.At(new Rect(0f, 0f, 427f, 149f), index, 72f, 4f, false); }
+        public static string SkillHelp(RoomMember owner, SkillDefinition skill)
+        {
+            int rank = owner.SkillLevel(skill.id); var netSkills = owner.GetComponent<NetworkSkills>(); int slot = Array.IndexOf(netSkills.ActiveSkills, skill.id);
+            // Only skills of the active type get a slot suffix: the bound key when equipped, or
+            // the reserve label when IndexOf returns -1.
+            var slotText = skill.type == "主动" ? slot < 0 ? " · 备用" : " · " + SkillInput.Label(ActionBarBindings.KeyFor(slot)) : "";
+            var text = skill.name + " · " + skill.type + " · " + rank + " 级" + slotText + "\n" + SkillUi.Description(skill, rank, false, owner);
+            // A spent skill shows only that line; the cooldown line appears only while time
+            // remains.
+            if (netSkills.Spent(skill.id)) text += "\n本局已使用"; else if (netSkills.Remaining(skill.id) > 0f) text += "\n冷却剩余 " + netSkills.Remaining(skill.id).ToString("0.0") + " 秒";
+            if (skill.id == "warrior.attack-surge") text += "\n攻击计数 " + netSkills.SurgeCount + " / " + skill.Number("attacksRequired", rank).ToString("0");
+            return text;
+        }
+        public static Rect ActionRect(int position)
+        {
+            Rect rect = CombatHud.ActionRect(position, 1280f, 800f), first = CombatHud.ActionRect(1, 1280f, 800f);
+            // Each button's offset from position 1 in the 1280x800 HUD is scaled by 68/84 and
+            // anchored at (1020, 540). A button 84 px right of position 1 lands 68 px right.
+            return new Rect(new Vector2(1020f, 540f) + (rect.position - first.position) * (68f / 84f), Vector2.one * 68f);
+        }
+        /// <summary>
+        /// The first matching position wins; -1 means no button.
+        /// </summary>
+        public static int HitAction(Vector2 point) { for (int index = 0; index < 4; index++) if (StaggeredIconLayout.Contains(ActionRect(index), point)) return index; return -1; }
+    }
+}
