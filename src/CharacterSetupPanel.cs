@@ -642,6 +642,55 @@ namespace LabScavs
             ActionPointer(point, pointer.leftButton.wasPressedThisFrame,
                 pointer.leftButton.wasReleasedThisFrame);
         }
+        /// <summary>
+        /// Skill drags on the read-only sheet, in design coordinates. A press picks an action slot
+        /// or, while the loadout can be arranged, a reserve skill. On release an action slot
+        /// dropped on another swaps their key bindings, and a skill slot dropped over the reserve
+        /// area unequips its skill; a reserve skill dropped on a skill slot is equipped there. Dash
+        /// never leaves its slot. The epoch, revisions and bindings seen at the press travel with
+        /// the drop, so a loadout that changed meanwhile is refused by the server and a layout that
+        /// changed meanwhile cancels the drop.
+        /// </summary>
+        public void ActionPointer(Vector2 pointer, bool pressed, bool released)
+        {
+            if (pressed)
+            {
+                ClearSkillDrag();
+                actionDragStart = pointer;
+                dragEpoch = inspected.Epoch; dragRevision = inspected.LoadoutRevision; dragChoice = inspected.ChoiceRevision;
+                dragBindings = ActionBarBindings.Current.actions.ToArray();
+                actionDrag = CharacterSkillIcons.HitAction(pointer);
+                if (actionDrag < 0 && inspected.CanArrangeSkills
+                    && CharacterSkillIcons.ReserveViewport.Contains(pointer))
+                {
+                    // Reserve icons are laid out in the scrolled content of their viewport.
+                    var local = pointer - CharacterSkillIcons.ReserveViewport.position + reserveScroll;
+                    var reserve = inspected.ReserveSkills;
+                    for (int index = 0; index < reserve.Length; index++)
+                        if (StaggeredIconLayout.Contains(CharacterSkillIcons.ReserveIconRect(index), local))
+                        { reserveDrag = reserve[index]; break; }
+                }
+            }
+            if (!released || actionDrag < 0 && reserveDrag == "") return;
+            int source = actionDrag; string reserveId = reserveDrag;
+            // Cleared before the drop is judged, so a refused drop also ends the drag.
+            ClearSkillDrag();
+            // As with equipment, a release within 6 design units of the press is a click.
+            if (Vector2.Distance(pointer, actionDragStart) <= 6
+                || !dragBindings.SequenceEqual(ActionBarBindings.Current.actions)) return;
+            int target = CharacterSkillIcons.HitAction(pointer);
+            if (source >= 0)
+            {
+                if (target >= 0) { ActionBarBindings.Swap(source, target); return; }
+                string equipped = dragBindings[source] == 3 ? "" : inspected.EquippedSkills[dragBindings[source]];
+                if (CharacterSkillIcons.ReserveViewport.Contains(pointer) && inspected.CanArrangeSkills
+                    && !string.IsNullOrEmpty(equipped))
+                    inspected.ArrangeSkill(equipped, -1, dragEpoch, dragRevision, dragChoice);
+                return;
+            }
+            if (target >= 0 && dragBindings[target] != 3)
+                inspected.ArrangeSkill(reserveId, dragBindings[target], dragEpoch, dragRevision, dragChoice);
+        }
         public void PreviewPointer(Vector2 pointer, bool pressed, bool released)
         {
             if (!IsOpen) { PreviewDragging = false; return; }

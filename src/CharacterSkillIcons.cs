@@ -14,6 +14,50 @@ namespace LabScavs
         public static Rect ReserveIconRect(int index)
         { return StaggeredIconLayout.At(new Rect(0f, 0f, 411f, 149f), index, 68f, 4f, true); }
         public static Rect IconRect(int index) { return StaggeredIconLayout.At(new Rect(0f, 0f, 427f, 149f), index, 72f, 4f, false); }
+        /// <summary>
+        /// Draws the read-only sheet's passive skills, reserve active skills and action bar in the
+        /// panel's design space, and returns the help of the icon under the pointer, or "". The
+        /// two icon lists scroll inside their viewports; the action bar does not scroll.
+        /// </summary>
+        public static string Draw(RoomMember owner, DerivedStats stats, CharacterBalanceData data, Vector2 pointer,
+            ref Vector2 skillScroll, ref Vector2 reserveScroll)
+        {
+            var passive = owner.OwnedSkills.Where(id => SkillCatalog.Current.Find(id).type == "被动").ToArray();
+            string hover = Icons(owner, passive, Viewport, 427f, 72f, IconRect, pointer, ref skillScroll, "");
+            hover = Icons(owner, owner.ReserveSkills, ReserveViewport, 411f, 68f, ReserveIconRect, pointer, ref reserveScroll, hover);
+            var skills = owner.GetComponent<NetworkSkills>(); var player = owner.GetComponent<NetworkPlayer>();
+            for (int position = 0; position < 4; position++)
+            {
+                var rect = ActionRect(position);
+                string help = CombatHud.DrawActionSlot(owner, skills, player, rect, position);
+                if (StaggeredIconLayout.Contains(rect, pointer)) hover = help;
+            }
+            return hover;
+        }
+        /// <summary>
+        /// The content is as wide as the layout area and at least as tall as the viewport. Icons
+        /// scrolled out of the viewport do not react to the pointer.
+        /// </summary>
+        static string Icons(RoomMember owner, string[] ids, Rect viewport, float width, float size,
+            Func<int, Rect> layout, Vector2 pointer, ref Vector2 scroll, string hover)
+        {
+            scroll = GUI.BeginScrollView(viewport, scroll, new Rect(0f, 0f, width,
+                Mathf.Max(viewport.height, StaggeredIconLayout.Height(ids.Length, width, size, 4f))));
+            var local = pointer - viewport.position + scroll;
+            try
+            {
+                for (int index = 0; index < ids.Length; index++)
+                {
+                    var definition = SkillCatalog.Current.Find(ids[index]);
+                    var rect = layout(index);
+                    SkillUi.DrawIcon(rect, definition, false, owner.SkillLevel(definition.id));
+                    if (viewport.Contains(pointer) && StaggeredIconLayout.Contains(rect, local))
+                        hover = SkillHelp(owner, definition);
+                }
+            }
+            finally { GUI.EndScrollView(); }
+            return hover;
+        }
         public static string SkillHelp(RoomMember owner, SkillDefinition skill)
         {
             int rank = owner.SkillLevel(skill.id); var netSkills = owner.GetComponent<NetworkSkills>(); int slot = Array.IndexOf(netSkills.ActiveSkills, skill.id);

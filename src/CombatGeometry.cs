@@ -105,7 +105,7 @@ namespace LabScavs
         }
         public static bool InSector(Vector3 origin, Vector3 facing, Collider body, float range, float angle) =>
             TrySectorContact(origin, facing, body, range, angle, out _);
-        public static bool ClearPath(Vector3 origin, Vector3 contact, Collider intended, CombatTuning tuning, RoomMember source, bool wallsOnly)
+        public static bool ClearPath(Vector3 origin, Vector3 contact, Collider intended, CombatTuning tuning, RoomMember source = null, bool wallsOnly = true)
         {
             // Enlarged targets pull contact back onto the physical collider so the ray can reach
             // it.

@@ -418,9 +418,9 @@ namespace LabScavs
             UiTheme.DrawText(new Rect(x, y, 172, 24), "房间 " + room.Code, small);
             UiTheme.DrawText(new Rect(x + 176, y, 92, 24), "Ping " + self.PingLabel, small);
             UiTheme.DrawText(new Rect(x, y + 27, 268, 22), "队伍 " + self.Team + " · " + room.Members.Length + " 人" + (room.Mode == GameMode.Arena ? "" : " · 第 " + room.Round + " 轮"), text);
-            UiTheme.DrawText(new Rect(x, y + 51, 268, 24), self.PracticeRequested ? "已申请学习 " + room.LearningRequests + " / " + room.Members.Length + " · 等待全员" : room.Mode == GameMode.Training ? "F 服务 · B 背包 · C 属性 · X 统计" : SkillCatalog.Current.Data.rules.trainingLearnKey + " 学习 · C 属性 · X 统计", small);
-            // Only the leader can return the room to the lobby, and never in training mode.
-            if (room.Mode != GameMode.Training && self.IsLeader && UiTheme.DrawButton(new Rect(x, y + 82, 128, 28), "返回房间", button)) self.ReturnToLobby();
+            UiTheme.DrawText(new Rect(x, y + 51, 268, 24), self.PracticeRequested ? "已申请学习 " + room.LearningRequests + " / " + room.Members.Length + " · 等待全员" : room.Mode == GameMode.Dungeon ? "F 服务 · B 背包 · C 属性 · X 统计" : SkillCatalog.Current.Data.rules.trainingLearnKey + " 学习 · C 属性 · X 统计", small);
+            // Only the leader can return the room to the lobby, and never in a dungeon.
+            if (room.Mode != GameMode.Dungeon && self.IsLeader && UiTheme.DrawButton(new Rect(x, y + 82, 128, 28), "返回房间", button)) self.ReturnToLobby();
             if (UiTheme.DrawButton(new Rect(x + 140, y + 82, 128, 28), "离开游戏", UiTheme.PlainButton(UiTuning.Current.hudText))) leave();
         }
     }

@@ -107,7 +107,7 @@ namespace LabScavs
             // The panel is a fixed 1080 by 690 size, centred in the scaled space.
             var panel = new Rect((width - 1080) / 2, (height - 690) / 2, 1080, 690);
             UiTheme.Backdrop(new Rect(0, 0, width, height));
-            UiTheme.Panel(panel, border: UiTheme.Teal);
+            UiTheme.Panel(panel, accent: UiTheme.Teal);
             var title = UiTheme.Label(UiTuning.Current.characterSection, true, UiTheme.Teal);
             var body = UiTheme.Label(UiTuning.Current.menuSmall, false, UiTheme.Text);
             var muted = UiTheme.Label(UiTuning.Current.menuSmall, false, UiTheme.Muted);
@@ -160,14 +160,14 @@ namespace LabScavs
             }
             if (final)
             {
-                string rewards = current.ArenaRewardsState == ArenaRewardState.Settled ? "奖励已到账" : current.ArenaRewardsState == ArenaRewardState.Local ? "本地练习 · 无账号奖励" : "奖励确认中 · 保留比赛结果自动重试";
+                string rewards = current.ArenaRewardsState == ArenaRewardState.Settled ? "奖励已到账" : current.ArenaRewardsState == ArenaRewardState.Practice ? "本地练习 · 无账号奖励" : "奖励确认中 · 保留比赛结果自动重试";
                 // self must not be null when final is set.
                 var own = current.ArenaRewards?.players?.FirstOrDefault(p => p.playerId == self.Character.playerId);
                 if (own != null) rewards += " · " + own.gold + " 金币 / " + own.equipmentCount + " 件装备";
                 UiTheme.DrawText(new Rect(panel.x + 24, panel.y + 643, 620, 28), rewards, muted);
                 // Return is enabled only for the leader, and only once rewards are settled or
                 // local. GUI.enabled is reset afterwards so the leave button stays usable.
-                GUI.enabled = self.IsLeader && (current.ArenaRewardsState == ArenaRewardState.Local || current.ArenaRewardsState == ArenaRewardState.Settled);
+                GUI.enabled = self.IsLeader && (current.ArenaRewardsState == ArenaRewardState.Practice || current.ArenaRewardsState == ArenaRewardState.Settled);
                 if (UiTheme.DrawButton(new Rect(panel.x + 672, panel.y + 632, 176, 38), "返回房间", button)) self.ReturnToLobby();
                 GUI.enabled = true;
                 if (UiTheme.DrawButton(new Rect(panel.x + 864, panel.y + 632, 184, 38), "离开游戏", UiTheme.PlainButton(UiTuning.Current.characterButton))) leave();

@@ -199,13 +199,13 @@ namespace LabScavs
         }
 
         /// <summary>
-        /// The room dummy records every heal. Goblins record only in solo rooms.
+        /// The room dummy records every heal. Goblins record only in dungeon rooms.
         /// </summary>
         public static void RecordNpcHealing(RoomMember healer, Component recipient, float intent)
         {
             NetworkRoom room = Room(recipient);
             room?.Dummy?.RecordServerHealing(healer, recipient, intent);
-            if (room != null && room.Mode == RoomMode.Solo)
+            if (room != null && room.Mode == GameMode.Dungeon)
             {
                 foreach (NetworkGoblin goblin in Object.FindObjectsByType<NetworkGoblin>(FindObjectsSortMode.None))
                 {

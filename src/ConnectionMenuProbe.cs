@@ -14,6 +14,15 @@ namespace LabScavs
 		/// the screenshots and result files.
 		/// </summary>
 		public static bool Enabled => Debug.isDebugBuild && !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LABSCAVS_CONNECTION_CHECK"));
+		/// <summary>
+		/// Joins the menu's own object, beside RoomScreen and RoomDirectory, only when enabled.
+		/// </summary>
+		[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+		static void Create()
+		{
+			var screen = FindFirstObjectByType<RoomScreen>();
+			if (Enabled && screen != null) screen.gameObject.AddComponent<ConnectionMenuProbe>();
+		}
 		IEnumerator Start()
 		{
 			// Waits one frame so the other components' Start has already run.

@@ -7,7 +7,6 @@ using UnityEngine.Rendering;
 
 namespace LabScavs
 {
-	public enum DamageKind { Physical, Magic }
 	public readonly struct DamageResult
 	{
 		public readonly int Amount; public readonly float RawAmount; public readonly DamageKind Kind; public readonly bool Critical; public readonly DamageSource Source; public readonly bool IsSkill; public readonly float CriticalMultiplier; public readonly string StatisticsId;

@@ -413,9 +413,9 @@ namespace LabScavs
                 held = held.Select(i => i.Instance).ToArray(), weaponInstance = held.FirstOrDefault(i => i.slot == "weapon")?.instanceId,
                 armorInstance = held.FirstOrDefault(i => i.slot == "armor")?.instanceId,
                 accessoryInstance = held.FirstOrDefault(i => i.slot == "accessory")?.instanceId };
-            // Kept items wait in TransferPending and all others are destroyed, so nothing stays in
+            // Kept items are marked Exported and all others are destroyed, so nothing stays in
             // the bag or equipped slots after exit.
-            foreach (var i in Held(player).ToArray()) i.location = held.Contains(i) ? DungeonItemLocation.TransferPending : DungeonItemLocation.Destroyed;
+            foreach (var i in Held(player).ToArray()) i.location = held.Contains(i) ? DungeonItemLocation.Exported : DungeonItemLocation.Destroyed;
             account.outcome = outcome; account.exited = true; Data.receipts.Add(receipt); Changed(player); return receipt;
         }
         public void AssertInvariant()

@@ -34,7 +34,7 @@ namespace LabScavs
         /// </summary>
         public Bounds PlayableBounds { get { var b = new Bounds(contour[0], Vector3.zero); foreach (var p in contour) b.Encapsulate(p); return b; } }
 
-        public bool Clear(Vector3 p, float radius)
+        public bool Clear(Vector3 p, float radius = 0)
         {
             var a = Cell(p - new Vector3(radius, 0, radius));
             var b = Cell(p + new Vector3(radius, 0, radius));

@@ -32,7 +32,7 @@ namespace LabScavs
             bool kit=SystemInfo.graphicsDeviceType!=UnityEngine.Rendering.GraphicsDeviceType.Null && DungeonKitArt.Available;var rules=DungeonRules.Current;Material floor=Mat(ColorOf(rules.presentation.floorColor)), wall=Mat(ColorOf(rules.presentation.wallColor)), water=Mat(new Color(.12f,.30f,.35f));
             // Merge runs of identical cells in a row into a single box.
             for (int row = 0; row < layout.rows; row++)
-            { for (int start = 0; start < layout.columns;) {char type=layout.cells[row*layout.columns+start];int end=start+1;while(end<layout.columns&&layout.cells[row*layout.columns+end]==type)end++;int width=end-start;Vector3 center=(layout.Position(start,row)+layout.Position(end-1,row))*.5f,size=layout.cellSize;
+            { for (int start = 0; start < layout.columns;) {char type=layout.cells[row*layout.columns+start];int end=start+1;while(end<layout.columns&&layout.cells[row*layout.columns+end]==type)end++;int width=end-start;Vector3 center=(layout.Position(start,row)+layout.Position(end-1,row))*.5f;float size=layout.cellSize;
                 // Floor boxes are lowered by half their thickness so their top sits at y 0. For
                 // example, a run of 3 cells of size 2 becomes one 6-wide box centred between the
                 // first and last cell.

@@ -86,7 +86,7 @@ namespace LabScavs
             var room = Room;
             // Outside a running dungeon, bag, drag and modal state are reset so a stale modalRect
             // or held flag cannot keep BlocksCombat true.
-            if (room == null || room.Mode != RoomMode.Dungeon || room.Phase == RoomPhase.Lobby) { held = false; ClearDrag(); modalRect = default; return; }
+            if (room == null || room.Mode != GameMode.Dungeon || room.Phase == RoomPhase.Lobby) { held = false; ClearDrag(); modalRect = default; return; }
             var keyboard = Keyboard.current;
             var self = Self;
             bool scripted = DungeonProbe.Enabled && verificationHeld.HasValue;
@@ -114,7 +114,7 @@ namespace LabScavs
         }
         public void Draw(NetworkRoom room, RoomMember self)
         {
-            if (room.Mode != RoomMode.Dungeon) return;
+            if (room.Mode != GameMode.Dungeon) return;
             // All layout below uses width and height in scaled units, not pixels.
             scale = CombatHud.Scale(Screen.width, Screen.height); float width = Screen.width / scale, height = Screen.height / scale;
             // The caller's matrix is restored at the end. The early return above happens before

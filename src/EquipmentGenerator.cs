@@ -62,6 +62,10 @@ namespace LabScavs
     }
     public static EquipmentInstance NormalizeLegacy(EquipmentInstance original) => NormalizeLegacy(EquipmentGeneration.Current, original);
     /// <summary>
+    /// A fresh unenchanted level-0 instance of a base item, with a new 32-hex instance id.
+    /// </summary>
+    public static EquipmentInstance NewInstance(EquipmentDefinition definition) => NormalizeLegacy(new EquipmentInstance { instanceId = Guid.NewGuid().ToString("N"), definitionId = definition.id });
+    /// <summary>
     /// Only version 0 is upgraded. It must be unenchanted at level 0, and it gets grade 0's price
     /// basis. Other versions pass through unchanged.
     /// </summary>

@@ -236,6 +236,42 @@ namespace LabScavs
             else result.passed &= drag.Instance == null && drag.ItemId == "";
             Pointer(pointer);
         }
+        /// <summary>
+        /// Draws the shop panel's content twice at the step's point: first with the real pointer
+        /// shifted there through a parent clip (the native hover), then with the event pointer set
+        /// there (the fixture rule). Only an icon inside the visible list may show details, and
+        /// they must be that item's details.
+        /// </summary>
+        void DrawAccount(float width, float height, Observation result)
+        {
+            UiTheme.Backdrop(new Rect(0, 0, width, height));
+            var list = AccountShopPanel.ListRect(width, height);
+            // Both lists hold the fixture gear in the same order: the offers and the warehouse.
+            var item = gear[current.index];
+            var offset = list.position - new Vector2(0, current.scroll);
+            var icon = AccountShopPanel.IconRect(current.index); icon.position += offset;
+            var name = AccountShopPanel.NameRect(current.index, list.width - 20); name.position += offset;
+            var point = current.point == "name" ? name.center
+                : current.point == "corner" ? new Vector2(icon.x + 3, icon.y + 3)
+                : current.point == "blank" ? new Vector2(list.center.x, list.yMax + 8)
+                : icon.center;
+            var visible = current.point == "icon" && panel.IsOpen && list.Contains(icon.center);
+            result.pointer = point; result.requestedScroll = current.scroll;
+            result.expectedItem = visible ? item.instanceId : "";
+            result.fixtureDetails = visible ? EquipmentGenerator.Details(item) : "";
+            WithProgramPointer(point, () => WithFixture(() => DrawContent.Invoke(panel, new object[] { width, height })));
+            result.actualDetails = (string)Details.GetValue(panel);
+            result.nativePositiveHoverVerified = visible && result.actualDetails == result.fixtureDetails;
+            SetEventPointer(point); result.eventPointer = Event.current.mousePosition;
+            WithFixture(() => DrawContent.Invoke(panel, new object[] { width, height }));
+            result.actualScroll = ((Vector2)Scroll.GetValue(panel)).y;
+            result.fixtureRulePassed = (string)Details.GetValue(panel) == result.fixtureDetails;
+            // Close must have closed the panel and reopen must have opened it again.
+            var state = current.operation == "close" ? !panel.IsOpen : panel.IsOpen;
+            result.passed = result.fixtureRulePassed && result.actualDetails == result.fixtureDetails &&
+                Mathf.Abs(result.actualScroll - current.scroll) < .01f && state;
+            Pointer(point);
+        }
         static void Pointer(Vector2 point)
         {
             UiTheme.Fill(new Rect(point.x - 5, point.y, 11, 1), Color.white);

@@ -267,6 +267,32 @@ namespace LabScavs
             GUI.color = oldColor;
         }
 
+        /// <summary>
+        /// Answers one layout request once the HUD and panels have drawn a frame: what the HUD,
+        /// the character panel and the status icons show as help goes to
+        /// role-layout-action.json in the lobby probe's folder, with a capture beside it outside
+        /// batch mode. Requests are numbered in the order sent.
+        /// </summary>
+        System.Collections.IEnumerator Send(Request request)
+        {
+            output ??= System.IO.Path.GetFullPath(TrainingSession.Argument("-labscavs-lobby-smoke"));
+            role ??= "ui";
+            request.id = ++last;
+            yield return new WaitForEndOfFrame();
+            RoomScreen screen = FindFirstObjectByType<RoomScreen>();
+            var reply = new Reply
+            {
+                command = request.id,
+                passiveHelp = CombatHud.VisibleHelp,
+                panelHelp = screen != null ? screen.CharacterPanel.VisibleSkillHelp : "",
+                statusHelp = TimedStatusHud.VisibleHelp,
+                fixture = fixture
+            };
+            string path = System.IO.Path.Combine(output, role + "-layout-" + request.action);
+            System.IO.File.WriteAllText(path + ".json", JsonUtility.ToJson(reply, true));
+            if (!Application.isBatchMode) ScreenCapture.CaptureScreenshot(path + ".png");
+        }
+
         [Serializable]
         sealed class Request
         {

@@ -730,6 +730,272 @@ namespace LabScavs
             }
         }
 
+        /// <summary>
+        /// Runs one command from the role's command file; the response snapshot follows once it
+        /// returns. Points are world points on the ground (x, z) or, when target names a spawned
+        /// object, where that object stands. Every action then waits settle seconds so the server's
+        /// answer has reached the snapshot. An unknown action writes role-failed.json.
+        /// </summary>
+        private IEnumerator Execute(Command command)
+        {
+            NetworkSkills skills = member.GetComponent<NetworkSkills>();
+            RoomScreen screen = GetComponent<RoomScreen>();
+            CharacterSetupPanel panel = screen.CharacterPanel;
+            Vector3 point = Point(command);
+            EnsureHudDevices();
+            switch (command.action)
+            {
+                case "choose": member.Choose(command.team, command.color); break;
+                case "ready": member.SetReady(command.ready); break;
+                // The mode's name travels in the skill field, as GameMode spells it.
+                case "mode":
+                    if (!Enum.TryParse(command.skill, out GameMode mode)) { Write("failed", command.id, "Unknown mode " + command.skill); yield break; }
+                    member.ChooseMode(mode); break;
+                case "lobby": member.ReturnToLobby(); break;
+                case "weapon":
+                    if (!Enum.TryParse(command.weapon, out WeaponKind weapon)) { Write("failed", command.id, "Unknown weapon " + command.weapon); yield break; }
+                    player.SelectWeapon(weapon); break;
+                case "move": yield return Move(command, skills); break;
+                case "dash":
+                {
+                    Vector3 start = player.transform.position;
+                    lastDashSequence = player.Dash(new Vector2(command.x, command.z));
+                    yield return SampleCharacter(command, command.settle);
+                    dashDistance = Vector3.Distance(start, player.transform.position);
+                    yield break;
+                }
+                case "replay-dash": player.ReplayDashForVerification(lastDashSequence, new Vector2(command.x, command.z), command.epoch); break;
+                case "attack":
+                {
+                    // Repeated attacks wait out the weapon's interval between shots.
+                    for (int i = 0; i < Mathf.Max(1, command.count); i++)
+                    {
+                        if (i > 0) yield return new WaitForSeconds(member.Stats?.attackInterval ?? 0f);
+                        if (command.target != 0) player.FireDirected(point, command.invalidTarget ? ulong.MaxValue - 1 : command.target);
+                        else player.FireAt(point);
+                    }
+                    yield return SampleCharacter(command, command.settle);
+                    yield break;
+                }
+                // The same packet twice, with its own epoch: the server must reject the copy.
+                case "replay": player.ReplayPointForVerification(player.FireAt(point), point, member.Epoch); break;
+                // A packet from another epoch, numbered by the revision field.
+                case "stale": player.StaleAttackForVerification((uint)command.revision, new Vector2(command.x, command.z), command.epoch); break;
+                case "attack-press":
+                case "attack-cancel":
+                case "attack-release": player.DirectedInputForVerification(command.action, point); break;
+                case "cast":
+                {
+                    SkillDefinition skill = SkillCatalog.Current.Find(command.skill);
+                    if (skill == null) { Write("failed", command.id, "Unknown skill " + command.skill); yield break; }
+                    // An invalid aim is the caster's own feet, which gives no direction.
+                    Vector3 mouse = command.invalidAim ? player.transform.position : point;
+                    for (int i = 0; i < Mathf.Max(1, command.count); i++)
+                        lastCastSequence = skills.Cast(skill.id, CastTarget(command, skills, skill, mouse), mouse);
+                    break;
+                }
+                case "replay-cast":
+                {
+                    SkillDefinition skill = SkillCatalog.Current.Find(command.skill);
+                    if (skill == null) { Write("failed", command.id, "Unknown skill " + command.skill); yield break; }
+                    Vector3 mouse = command.invalidAim ? player.transform.position : point;
+                    skills.ReplayForVerification(RoomMember.SkillIndex(skill.id), lastCastSequence, CastTarget(command, skills, skill, mouse), mouse, command.epoch);
+                    break;
+                }
+                // The action bar's press and release, for the equipped skill named by skill.
+                case "skill-press":
+                case "skill-cancel":
+                case "skill-release": skills.InputForVerification(command.action, Array.IndexOf(skills.ActiveSkills, command.skill), point); break;
+                // A key on the probe's own keyboard: down while ready is set, up otherwise. The
+                // HUD's polls then see it in the same frame.
+                case "key":
+                {
+                    if (!Enum.TryParse(command.skill, true, out Key key)) { Write("failed", command.id, "Unknown key " + command.skill); yield break; }
+                    if (command.ready) hudKeys.Add(key); else hudKeys.Remove(key);
+                    InputSystem.QueueStateEvent(hudKeyboard, new KeyboardState(hudKeys.ToArray()));
+                    InputSystem.Update();
+                    skills.PollForVerification(point);
+                    screen.PollStatisticsForVerification();
+                    break;
+                }
+                // Focus for the statistics panel; with ready the panel's toggle key is pressed once.
+                case "statistics":
+                {
+                    screen.StatisticsFocusForVerification(command.ready);
+                    if (command.ready)
+                    {
+                        Key toggle = JsonUtility.FromJson<CombatStatisticsUiData>(TuningJson.Read("combat-statistics-ui.json")).Key;
+                        hudKeys.Add(toggle);
+                        InputSystem.QueueStateEvent(hudKeyboard, new KeyboardState(hudKeys.ToArray()));
+                        InputSystem.Update();
+                        screen.PollStatisticsForVerification();
+                        yield return null;
+                        hudKeys.Remove(toggle);
+                        InputSystem.QueueStateEvent(hudKeyboard, new KeyboardState(hudKeys.ToArray()));
+                        InputSystem.Update();
+                    }
+                    else screen.PollStatisticsForVerification();
+                    break;
+                }
+                // The read-only character sheet held (ready) or released; while it is open no edit
+                // may pass.
+                case "sheet":
+                    screen.SetCharacterViewInputForVerification(command.ready, true);
+                    yield return new WaitForSeconds(command.settle);
+                    if (panel.IsReadOnly)
+                        readOnlyEditsDenied = !panel.Adjust(0, 1) && !panel.Unequip("weapon") && !panel.Equip(panel.Draft.weaponId);
+                    yield break;
+                case "open": panel.Open(); break;
+                case "back": screen.TryClosePanel(); break;
+                case "save": panel.Save(); break;
+                // Drags run from slot count to slot replace; -1 drops outside the bar or into the
+                // inventory.
+                case "drag-bar": yield return DragActionBar(command.count, command.replace); break;
+                case "drag-sheet": yield return DragActionBar(command.count, command.replace, true); break;
+                case "drag-equipped": yield return DragEquipment(command.count, command.replace, true); break;
+                case "drag-inventory": yield return DragEquipment(command.count, command.replace, false); break;
+                case "rotate": yield return DragPreview(new Vector2(command.x, command.z)); break;
+                // Hover points: the character panel's and the selection panel's in their 1200x800
+                // layout, the HUD's in screen pixels. "pointer-clear" releases all three.
+                case "pointer": panel.VerificationPointer = new Vector2(command.x, command.z); break;
+                case "selection-pointer": screen.SelectionPanel.VerificationPointer = new Vector2(command.x, command.z); break;
+                case "hud-pointer": IconHover.VerificationPointer = new Vector2(command.x, command.z); break;
+                case "pointer-clear": panel.VerificationPointer = null; screen.SelectionPanel.VerificationPointer = null; IconHover.VerificationPointer = null; break;
+                case "focus": screen.SelectionPanel.FocusForVerification(command.skill); break;
+                // Skill selection: the profession by name, offered cards by skill id.
+                case "profession": member.SelectProfession(Array.IndexOf(SkillSelection.Professions(SkillCatalog.Current), command.skill)); break;
+                case "select": selectionClickAccepted = screen.SelectionPanel.SelectSkill(member, command.skill); break;
+                case "learn": member.LearnSkill(Array.IndexOf(member.OfferedSkills, command.skill), command.replace); break;
+                case "reroll": member.RerollSkills(Array.IndexOf(member.OfferedSkills, command.skill)); break;
+                case "skip": member.SkipSkills(); break;
+                case "learning": member.RequestSkillLearning(); break;
+                case "arrange": member.ArrangeSkill(command.skill, command.replace, command.epoch, command.revision, member.ChoiceRevision); break;
+                case "replay-learning": member.ReplayLearningForVerification(command.epoch); break;
+                case "replay-skip": member.ReplaySkipForVerification(command.epoch); break;
+                case "replay-choice": member.ReplayChoiceForVerification(command.epoch, command.revision, false); break;
+                case "replay-reroll": member.ReplayChoiceForVerification(command.epoch, command.revision, true, Math.Max(0, Array.IndexOf(member.OfferedSkills, command.skill))); break;
+                case "wait": break;
+                case "quit": Application.Quit(); yield break;
+                default: Write("failed", command.id, "Unknown action " + command.action); yield break;
+            }
+            yield return new WaitForSeconds(command.settle);
+        }
+
+        /// <summary>
+        /// Where a command aims: a spawned object's position when target names one, else the
+        /// ground point (x, 0, z).
+        /// </summary>
+        private Vector3 Point(Command command)
+        {
+            if (command.target != 0 && manager.SpawnManager.SpawnedObjects.TryGetValue(command.target, out NetworkObject target) && target != null)
+                return target.transform.position;
+            return new Vector3(command.x, 0f, command.z);
+        }
+
+        /// <summary>
+        /// The target id a cast carries: the named one, or for a directed skill the nearest body
+        /// that the action bar would highlight around the aim point; none for free and ground
+        /// skills. invalidTarget sends an id that no object holds.
+        /// </summary>
+        private ulong CastTarget(Command command, NetworkSkills skills, SkillDefinition skill, Vector3 mouse)
+        {
+            if (command.invalidTarget) return ulong.MaxValue - 1;
+            if (command.target != 0) return command.target;
+            if (skills.TargetMode(skill) != "指向性") return ulong.MaxValue;
+            float range = skills.Range(skill, member.SkillLevel(skill.id));
+            NetworkObject nearest = PriestSkills.Friendly(skill.id)
+                ? SkillTargets.NearestAlly(member, mouse, range, PriestSkills.ThroughWalls(skill.id))
+                : SkillTargets.Nearest(member, mouse, range, false);
+            return nearest != null ? nearest.NetworkObjectId : ulong.MaxValue;
+        }
+
+        /// <summary>
+        /// The probe's own keyboard and mouse, added once; the input settings are swapped for the
+        /// probe's copy and put back in OnDestroy.
+        /// </summary>
+        private void EnsureHudDevices()
+        {
+            if (hudKeyboard != null) return;
+            hudOriginalSettings = InputSystem.settings;
+            hudSettings = ScriptableObject.CreateInstance<InputSettings>();
+            InputSystem.settings = hudSettings;
+            hudKeyboard = InputSystem.AddDevice<Keyboard>();
+            hudMouse = InputSystem.AddDevice<Mouse>();
+            hudMouseState = new MouseState();
+        }
+
+        /// <summary>
+        /// Sends the move (x, z) every input interval for duration seconds, then a stop, sampling
+        /// each frame; with LABSCAVS_CAMERA_MOTION=1 the camera is sampled too.
+        /// </summary>
+        private IEnumerator Move(Command command, NetworkSkills skills)
+        {
+            Vector3 start = player.transform.position;
+            bool camera = System.Environment.GetEnvironmentVariable("LABSCAVS_CAMERA_MOTION") == "1";
+            var samples = new List<MotionSample>(); var cameraSamples = new List<CameraMotionSample>();
+            float began = Time.time, nextSend = 0f;
+            while (Time.time - began < command.duration)
+            {
+                if (Time.time >= nextSend)
+                {
+                    player.SubmitMovement(new Vector2(command.x, command.z), new Vector2(command.x, command.z));
+                    nextSend = Time.time + player.Tuning.inputSendInterval;
+                }
+                samples.Add(new MotionSample { elapsed = Time.time - began, cooldown = string.IsNullOrEmpty(command.skill) ? 0f : skills.Remaining(command.skill),
+                    mana = skills.Mana, prayer = skills.PrayerActive, position = player.transform.position });
+                if (camera) cameraSamples.Add(CameraSample(Time.time - began));
+                yield return null;
+            }
+            player.SubmitMovement(Vector2.zero, new Vector2(command.x, command.z));
+            yield return new WaitForSeconds(command.settle);
+            strideDistance = Vector3.Distance(start, player.transform.position);
+            motionSamples = samples.ToArray();
+            if (camera) cameraMotionSamples = cameraSamples.ToArray();
+        }
+
+        private CameraMotionSample CameraSample(float elapsed)
+        {
+            Transform visual = player.transform.Find("Visual");
+            Vector3 render = visual != null ? visual.position : player.transform.position;
+            return new CameraMotionSample { elapsed = elapsed, frameMs = Time.deltaTime * 1000f, body = player.transform.position, render = render,
+                camera = Camera.main != null ? Camera.main.transform.position : Vector3.zero,
+                screen = Camera.main != null ? Camera.main.WorldToScreenPoint(render) : Vector3.zero,
+                visualForward = visual != null ? visual.forward : player.transform.forward,
+                rtt = manager.NetworkConfig.NetworkTransport.GetCurrentRtt(NetworkManager.ServerClientId),
+                artClip = player.GetComponentInChildren<StylizedCharacter>()?.PlayingClip ?? "" };
+        }
+
+        /// <summary>
+        /// Samples the local character's animation each frame for the given seconds after an
+        /// attack or dash; the target is the command's target object or the room's dummy.
+        /// </summary>
+        private IEnumerator SampleCharacter(Command command, float seconds)
+        {
+            var samples = new List<CharacterMotionSample>();
+            float began = Time.time;
+            NetworkObject target = null;
+            if (command.target != 0) manager.SpawnManager.SpawnedObjects.TryGetValue(command.target, out target);
+            do
+            {
+                StylizedCharacter actor = player.GetComponentInChildren<StylizedCharacter>();
+                Animation animation = actor != null ? actor.GetComponentInChildren<Animation>() : null;
+                AnimationState state = animation != null && actor.PlayingClip != "" ? animation[actor.PlayingClip] : null;
+                RoomMember targetMember = target != null ? target.GetComponent<RoomMember>() : null;
+                TrainingDummy dummy = target != null ? target.GetComponent<TrainingDummy>() : member.Room?.Dummy;
+                Transform visual = player.transform.Find("Visual");
+                samples.Add(new CharacterMotionSample { elapsed = Time.time - began, clipTime = state?.time ?? 0f, playbackSpeed = state?.speed ?? 0f,
+                    supportGap = actor?.SwordSupportGap ?? 0f, clip = actor?.PlayingClip ?? "",
+                    targetClip = targetMember?.GetComponentInChildren<StylizedCharacter>()?.PlayingClip ?? "",
+                    visualForward = visual != null ? visual.forward : player.transform.forward, bladeDirection = actor?.BladeDirection ?? Vector3.zero,
+                    attacks = player.AcceptedAttacks, dashes = player.AcceptedDashes,
+                    targetDamage = targetMember != null ? targetMember.DamageEventCount : dummy != null ? dummy.DamageEventCount : 0,
+                    sweep = actor?.SweepActive ?? false, anchored = actor?.WeaponAnchored ?? false, dashActive = player.DashActive });
+                yield return null;
+            }
+            while (Time.time - began < seconds);
+            characterMotionSamples = samples.ToArray();
+        }
+
         private void Write(string suffix, int command, string error = "")
         {
             // Before the player and room spawn, member is null. Room-dependent fields then fall

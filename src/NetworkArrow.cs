@@ -161,7 +161,7 @@ namespace LabScavs
             float step=lifetime>0f?FlightSpeed*Time.fixedDeltaTime:Mathf.Min(FlightSpeed*Time.fixedDeltaTime,maximumRange-travelled);
             // Nearest contacts first; at equal distance non-target bodies sort before units, so a
             // wall at the same distance stops the shot first.
-            foreach((Collider body,float distance)in CombatGeometry.ProjectileContacts(transform.position,collisionRadius,direction,step,tuning,source,Room!=null?CombatUnits.All(Room).Select(network=>network.GetComponent<Collider>()):null,!longshotLaunch).OrderBy(hit=>hit.distance).ThenBy(hit=>CombatTargets.IsTarget(hit.body)?1:0))
+            foreach((Collider body,float distance)in CombatGeometry.ProjectileContacts(transform.position,collisionRadius,direction,step,tuning,source,Room!=null?CombatUnits.All(Room).Select(network=>network.GetComponent<Collider>()):null,!longshotLaunch).OrderBy(hit=>hit.distance).ThenBy(hit=>CombatTargets.IsTarget(hit.collider)?1:0))
             {
                 if(Contact(body,distance)){NetworkObject.Despawn(true);return;}
             }

@@ -182,7 +182,7 @@ namespace LabScavs
             Vector3 source,
             float distance,
             float speed,
-            float stun
+            float stun = 0
         )
         {
             // Service-practice dummies ignore knockback entirely. This check runs before the
@@ -254,6 +254,37 @@ namespace LabScavs
             // The client RPC fires only when health actually dropped.
             if (lost > 0)
                 ConfirmLifeLossRpc(lost, kind, transform.position, room.Epoch);
+        }
+
+        /// <summary>
+        /// Poison and bleed losses are counted where they are shown; burn is counted on the server
+        /// by BurnLoss.
+        /// </summary>
+        [Rpc(SendTo.ClientsAndHost, InvokePermission = RpcInvokePermission.Server)]
+        private void ConfirmLifeLossRpc(
+            int amount,
+            LifeLossKind kind,
+            Vector3 position,
+            int epoch
+        )
+        {
+            if (kind == LifeLossKind.Poison)
+            {
+                PoisonLossEvents++;
+                PoisonLifeLost += amount;
+            }
+            else if (kind == LifeLossKind.Bleed)
+            {
+                BleedLossEvents++;
+                BleedLifeLost += amount;
+            }
+            DamageNumbers.ShowLifeLoss(
+                CombatUnits.Room(this),
+                epoch,
+                position,
+                amount,
+                kind
+            );
         }
 
         private void PoisonLoss(int stacks)

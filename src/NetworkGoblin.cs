@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using System.Collections.Generic;
 using System.Linq;
-using LabScavs.Content;
 
 namespace LabScavs
 {
@@ -1733,7 +1732,7 @@ namespace LabScavs
                     ? HumanBodyBones.LeftHand : HumanBodyBones.RightHand);
                 if (hand != null) {
                     WeaponKind kind = Definition.role == "Archer" ? WeaponKind.Bow
-                        : Definition.role == "Shaman" || Definition.role == "Doctor" ? WeaponKind.Wand
+                        : Definition.role == "Shaman" || Definition.role == "Doctor" ? WeaponKind.Staff
                         : Definition.id == "goblin_scout" ? WeaponKind.Dagger : WeaponKind.Sword;
                     GameObject weapon = kind == WeaponKind.Sword || kind == WeaponKind.Dagger
                         ? WorldArt.Model("Sword", hand, Vector3.zero,
@@ -2187,6 +2186,13 @@ namespace LabScavs
         {
             // Same retained-epoch guard as combat and server presentation RPCs.
             DamageNumbers.ShowHealing(Room, epoch, transform.position, amount);
+        }
+
+        [Rpc(SendTo.ClientsAndHost, RequireOwnership = false)]
+        void HitRpc(int amount, DamageKind kind, bool critical, int epoch)
+        {
+            // Shows a confirmed hit; DamageNumbers drops it under a stale epoch.
+            DamageNumbers.Show(Room, epoch, transform.position, new DamageResult(amount, kind, critical));
         }
 
         public bool Visible(NetworkObject target, float range = float.MaxValue)

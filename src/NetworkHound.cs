@@ -157,6 +157,13 @@ namespace LabScavs
             DamageNumbers.ShowHealing(Room, epoch, transform.position, amount);
         }
 
+        // Shows a confirmed hit on every peer; the shared health itself is already replicated.
+        [Rpc(SendTo.Everyone)]
+        private void HitRpc(int amount, DamageKind kind, bool critical, int epoch)
+        {
+            DamageNumbers.Show(Room, epoch, transform.position, new DamageResult(amount, kind, critical));
+        }
+
         // Despawns the hound on the host once its health is gone.
         private void LateUpdate()
         {

@@ -92,7 +92,7 @@ namespace LabScavs
                         var victim = enemies
                             .OrderBy(t => CombatGeometry.DistanceToBody(transform.position, t.GetComponent<Collider>()))
                             .ThenBy(t => t.NetworkObjectId).First();
-                        SkillTargets.Damage(owner, victim, new(Skill.Number("damage", rank.Value), DamageKind.Physical, false, DamageSource.Skill, false, damageRule: Skill.id), room.Epoch);
+                        SkillTargets.Damage(owner, victim, new(Skill.Number("damage", rank.Value), DamageKind.Physical, false, DamageSource.Skill, false, statisticsId: Skill.id), room.Epoch);
                         if (CombatUnits.Health(victim) > 0)
                             victim.GetComponent<NetworkControl>()?.RootServer(Skill.Number("root", rank.Value));
                         NetworkObject.Despawn();
@@ -108,7 +108,7 @@ namespace LabScavs
                     // Catches up every tick due by now, so a long frame can deal several hits. The
                     // epsilon keeps a tick that lands exactly on expiry. E.g. duration 3,
                     // tickSeconds 1 gives hits at 1, 2 and 3.
-                    while (nextTick <= now + 1e-8 && nextTick <= expires.Value + 1e-8) { nextTick += Skill.Number("tickSeconds", rank.Value); foreach (var t in enemies) SkillTargets.Damage(owner, t, new(rainDamage, DamageKind.Physical, false, DamageSource.Skill, false, damageRule: Skill.id), room.Epoch); }
+                    while (nextTick <= now + 1e-8 && nextTick <= expires.Value + 1e-8) { nextTick += Skill.Number("tickSeconds", rank.Value); foreach (var t in enemies) SkillTargets.Damage(owner, t, new(rainDamage, DamageKind.Physical, false, DamageSource.Skill, false, statisticsId: Skill.id), room.Epoch); }
                 }
             } else if (!IsTrap) { while (nextTick <= now) nextTick += Skill.Number("tickSeconds", rank.Value); foreach(var c in slowed) if (c != null) c.SetSlowServer(NetworkObjectId, 0); slowed.Clear(); }
             if (now >= expires.Value) NetworkObject.Despawn();

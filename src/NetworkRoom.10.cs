@@ -433,7 +433,7 @@ namespace LabScavs
             SyncDungeonInventory();
             dungeonEnded.Value = base.NetworkManager.ServerTime.Time;
             SetDungeonStage(outcome == DungeonOutcome.Defeat
-                    ? DungeonStage.Defeat : DungeonStage.Ended,
+                    ? DungeonStage.Failed : DungeonStage.Complete,
                 RoomPhase.DungeonService);
             foreach (var timing in dungeonTimings)
                 Debug.Log($"DUNGEON_TIMING run={DungeonRun} stage={timing.Key} seconds={timing.Value:F3}");

@@ -13,7 +13,7 @@ namespace LabScavs
         {
             // While a save is pending or the run has an outcome, every command is ignored,
             // including those from exited players.
-            if (!IsServer || peer.Room != this || dungeonInventory == null || dungeonSavePending || dungeonPendingEnd != DungeonOutcome.Pending) return;
+            if (!IsServer || peer.Room != this || dungeonInventory == null || dungeonSavePending || dungeonPendingEnd != DungeonOutcome.None) return;
             var account = dungeonInventory.Account(peer.Character.playerId);
             if (account == null) return;
             // An exited account can only re-request its receipt through Ready. Every other command
@@ -121,7 +121,7 @@ namespace LabScavs
                     case LabScavs.DungeonCommand.Ready:
                         if (DungeonStage == DungeonStage.Loot || DungeonStage == DungeonStage.Service || DungeonStage == DungeonStage.FinalLoot)
                         {
-                            changed = true; effect = () => peer.DungeonReady();
+                            changed = true; effect = () => peer.DungeonSetReady(true);
                         }
                         break;
                     case LabScavs.DungeonCommand.Vote:
@@ -205,7 +205,7 @@ namespace LabScavs
 
         public bool TryDungeonDifficulty(RoomMember peer, int index, int requestEpoch)
         {
-            if (!IsServer || peer == null || peer.Room != this || peer.OwnerClientId != Leader || Mode != GameMode.DungeonExpedition || Phase != RoomPhase.Lobby || Epoch != requestEpoch || index < 0 || index >= DungeonRules.Current.difficulties.Length) return false;
+            if (!IsServer || peer == null || peer.Room != this || peer.OwnerClientId != Leader || Mode != GameMode.Dungeon || Phase != RoomPhase.Lobby || Epoch != requestEpoch || index < 0 || index >= DungeonRules.Current.difficulties.Length) return false;
             // Picking the current difficulty succeeds without bumping the epoch or clearing
             // readiness.
             if (index == DungeonDifficultyIndex) return true;
@@ -234,7 +234,7 @@ namespace LabScavs
 
         public bool BuildDungeonEnvironmentServer()
         {
-            if (!IsServer || Mode != GameMode.DungeonExpedition || DungeonLayout == null) return false;
+            if (!IsServer || Mode != GameMode.Dungeon || DungeonLayout == null) return false;
             ClearDungeonEnvironment();
             var cfg = DungeonRules.Current.environment;
             // Nodes outside the configured list get no props, and that still counts as success.
@@ -320,8 +320,8 @@ namespace LabScavs
 
         public bool HitDungeonBarrelServer(RoomMember source, int index, DamageSource kind, int requestEpoch)
         {
-            if (!IsServer || Mode != GameMode.DungeonExpedition || Phase != RoomPhase.Combat ||
-                source?.Room != this || !source.CanAct(requestEpoch) || kind != DamageSource.BasicAttack) return false;
+            if (!IsServer || Mode != GameMode.Dungeon || Phase != RoomPhase.Combat ||
+                source?.Room != this || !source.CanAct(requestEpoch) || kind != DamageSource.Attack) return false;
             var prop = dungeonEnvironmentProps.FirstOrDefault(p => p.index == index && p.kind == 0 &&
                 !p.closed && p.epoch == Epoch);
             if (prop == null || prop.hits <= 0) return false;

@@ -139,7 +139,7 @@ public GameMode Mode => mode.Value;
         {
             if (Mode == GameMode.Dungeon) return HitDungeonBarrelServer(source, index, kind, requestEpoch);
             // A crate already at 0 is rejected, so the byte count never drops below zero.
-            if (!IsServer || Mode != GameMode.Arena || source == null || source.Room != this || !source.CanAct(requestEpoch) || kind != DamageSource.Primary || index < 0 || index >= crateHits.Count || crateHits[index] == 0) return false;
+            if (!IsServer || Mode != GameMode.Arena || source == null || source.Room != this || !source.CanAct(requestEpoch) || kind != DamageSource.Attack || index < 0 || index >= crateHits.Count || crateHits[index] == 0) return false;
             crateHits[index]--;
             arenaScene?.Refresh();
             return true;

@@ -940,8 +940,8 @@ namespace LabScavs
         }
         void ClearMage()
         {
-            // Mana carries over only in West mode while alive. Otherwise it is zeroed.
-            if (member.Room?.Mode != DungeonMode.West || member.Health <= 0)
+            // Mana carries over only in a dungeon while alive. Otherwise it is zeroed.
+            if (member.Room?.Mode != GameMode.Dungeon || member.Health <= 0)
                 mana.Value = 0;
             manaShieldEnd.Value = 0d;
             manaShieldDebuffs.Value = false;
@@ -2195,7 +2195,7 @@ namespace LabScavs
                         || PriestSkills.Ground(skill.id))
                         ? GroundPosition(skill, member.SkillLevel(skill.id), mouseWorld, out _)
                         : SkillAim.TryDirection(transform.position, directionalWorld, out _)))
-                    Cast(skill.id,
+                    Cast(skill.id, ulong.MaxValue,
                         (HunterSkills.Ground(skill.id) || MageSkills.Ground(skill.id)
                             || PriestSkills.Ground(skill.id))
                         ? mouseWorld : directionalWorld);

@@ -30,7 +30,7 @@ namespace LabScavs
             {
                 // Since && binds tighter than ||, each handBone and bindingMode pair forms one
                 // condition. Sword has no art entry and is rejected here.
-                if (entry == null || !Enum.TryParse(entry.kind, out WeaponKind kind) || kind == WeaponKind.None || kind == WeaponKind.Sword
+                if (entry == null || !Enum.TryParse(entry.kind, out WeaponKind kind) || kind == WeaponKind.Unarmed || kind == WeaponKind.Sword
                     || string.IsNullOrEmpty(entry.id) || string.IsNullOrEmpty(entry.prefab)
                     || !entry.prefab.StartsWith("OrdinaryWeaponsV2/Prefabs/")
                     || entry.handBone != "Right_Hand" && entry.handBone != "Left_Hand"
@@ -43,12 +43,12 @@ namespace LabScavs
         public OrdinaryWeaponEntry Find(WeaponKind kind) => Array.Find(entries, e => e.kind == kind.ToString());
 
         /// <summary>
-        /// Returns null for None, Sword or a kind without an entry. It throws if the prefab is
+        /// Returns null for Unarmed, Sword or a kind without an entry. It throws if the prefab is
         /// missing from Resources. The layer is applied to the root and to every descendant.
         /// </summary>
         public static GameObject Create(Transform parent, WeaponKind kind, int layer)
         {
-            if (kind == WeaponKind.None || kind == WeaponKind.Sword) return null;
+            if (kind == WeaponKind.Unarmed || kind == WeaponKind.Sword) return null;
             OrdinaryWeaponEntry entry = Current.Find(kind);
             if (entry == null) return null;
             GameObject asset = Resources.Load<GameObject>(entry.prefab);

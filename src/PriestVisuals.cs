@@ -1,6 +1,5 @@
-using LabScavs.Combat;
 using UnityEngine; using Rendering = UnityEngine.Rendering;
-namespace LabScavs{public static class PriestVisuals{static LabScavs.Combat.PriestSettings Config=>SkillCatalog.Current.Data.priest;public static Color Color(bool dark=false)=>HunterVisualsHelper.Color(dark?SkillCatalog.Current.Data.priest.darkColor:SkillCatalog.Current.Data.priest.lightColor);
+namespace LabScavs{public static class PriestVisuals{static PriestSettings Config=>SkillCatalog.Current.Data.priest;public static Color Color(bool dark=false)=>HunterVisualsHelper.Color(dark?SkillCatalog.Current.Data.priest.darkColor:SkillCatalog.Current.Data.priest.lightColor);
 public static GameObject Ring(string name,float radius)=>HunterVisualsHelper.Ring(name,radius,Color());
 public static GameObject AttachedRing(Transform target,string name){var go=Ring(name,SkillCatalog.Current.Data.priest.stationaryRadius);go.transform.SetParent(target,false);go.transform.localPosition=Vector3.up*SkillCatalog.Current.Data.presentation.lineWidth;return go;}
 /// <summary>

@@ -402,7 +402,7 @@ public sealed class RoomDirectory : MonoBehaviour
         {
             if (!rooms.TryGetValue(code, out Entry entry)) { error = "Room not found. Check the room code."; return false; }
             // Joining is only open in the lobby.
-            if (entry.Room.Phase != MatchPhase.Lobby) { error = "Room is playing. Ask the host to return to lobby."; return false; }
+            if (entry.Room.Phase != RoomPhase.Lobby) { error = "Room is playing. Ask the host to return to lobby."; return false; }
             if (entry.Reservations.Count >= tuning.maxPlayers) { error = $"Room is full (8 players)."; return false; }
             membership[client] = code;
             entry.Reservations.Add(client, Time.realtimeSinceStartupAsDouble);
@@ -554,7 +554,7 @@ public sealed class RoomDirectory : MonoBehaviour
             ?? localObject?.transform.position ?? room.Origin;
         // Wheel zoom is off in the lobby, while combat input or dungeon UI blocks it, and over
         // on-screen controls.
-        bool blockScroll = room.Phase == MatchPhase.Lobby || RoomScreen.CombatInputBlocked
+        bool blockScroll = room.Phase == RoomPhase.Lobby || RoomScreen.CombatInputBlocked
             || DungeonUi.BlocksCombat
             || (Mouse.current != null && RoomScreen.PointerOverControls(Mouse.current.position.ReadValue()));
         roomCamera?.Apply(camera, room, target, movement, blockScroll);

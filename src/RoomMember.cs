@@ -65,6 +65,14 @@ namespace LabScavs
         {
             ModeRpc(mode, Epoch);
         }
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        private void ModeRpc(GameMode mode, int epoch, RpcParams rpc = default)
+        {
+            var room = Room;
+            if (room == null || !IsServer || rpc.Receive.SenderClientId != OwnerClientId ||
+                !room.TryMode(this, mode, epoch))
+                rejected.Value++;
+        }
 
         private readonly NetworkVariable<Vector3> spawnPosition = new(
             Vector3.zero, NetworkVariableReadPermission.Everyone,
@@ -301,6 +309,24 @@ namespace LabScavs
             if (IsOwner && IsSpawned)
                 DungeonCommandRpc(command, item, index, shopRevision,
                     ++dungeonSequence, DungeonPack.revision, Epoch);
+        }
+        /// <summary>
+        /// Only the owner's commands under the room's current epoch reach the room; a command sent
+        /// before a stage change is refused like any stale request. The room checks the sequence
+        /// and pack revision itself.
+        /// </summary>
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        private void DungeonCommandRpc(DungeonCommand command, string item, int index,
+            int shopRevision, uint sequence, int revision, int epoch, RpcParams rpc = default)
+        {
+            var room = Room;
+            if (room == null || !IsServer || rpc.Receive.SenderClientId != OwnerClientId ||
+                epoch != room.Epoch)
+            {
+                rejected.Value++;
+                return;
+            }
+            room.DungeonCommand(this, command, item, index, shopRevision, sequence, revision);
         }
         public void DungeonOpenShop()
         {
@@ -962,6 +988,14 @@ namespace LabScavs
             HealingEventCount++;
             LastHealing = amount;
             DamageNumbers.ShowHealing(Room, epoch, position, amount);
+        }
+        [Rpc(SendTo.ClientsAndHost, InvokePermission = RpcInvokePermission.Server)]
+        private void ConfirmDamageRpc(int amount, DamageKind kind, bool critical,
+            Vector3 position, int epoch)
+        {
+            DamageEventCount++;
+            LastDamage = new DamageResult(amount, kind, critical);
+            DamageNumbers.Show(Room, epoch, position, LastDamage);
         }
         /// <summary>
         /// Self damage, another room, allied teams, or zero intent are refused. With ownerTriggers

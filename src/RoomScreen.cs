@@ -46,6 +46,17 @@ public sealed class RoomScreen : MonoBehaviour
             StatisticsPanel.Update(manager.LocalClient?.PlayerObject?.GetComponent<RoomMember>(),
                 StatisticsFocused);
     }
+    /// <summary>
+    /// True when this peer leads its room; before its room exists, whether it asked to create one.
+    /// </summary>
+    public bool IsRoomHost
+    {
+        get
+        {
+            RoomMember self=manager!=null?manager.LocalClient?.PlayerObject?.GetComponent<RoomMember>():null;
+            return self!=null&&self.Room!=null?self.IsLeader:session!=null&&session.RoomCreate;
+        }
+    }
     private string address="";
     private string invite="";
     private string code="TEST";
@@ -317,7 +328,7 @@ public sealed class RoomScreen : MonoBehaviour
         }
         string state=room.ArenaRewardsState==ArenaRewardState.Settled
             ?"奖励已到账；回到主菜单刷新仓库。"
-            :room.ArenaRewardsState==ArenaRewardState.NotApplicable
+            :room.ArenaRewardsState==ArenaRewardState.Practice
                 ?"本地练习结果；没有正式账号奖励。"
                 :"奖励确认中；服务器保留同一比赛结果自动重试。";
         UiTheme.DrawText(new Rect(panel.x+24,panel.y+354,592,54),state,small);

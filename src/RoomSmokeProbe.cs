@@ -90,9 +90,9 @@ namespace LabScavs
             }
             own.SubmitMovement(Vector2.zero, Vector2.down);
 
-            // peer-b fires the shotgun and the others the blaster, so both weapon kinds get
+            // peer-b attacks with the sword and the others with the bow, so both weapon kinds get
             // exercised.
-            own.SelectWeapon(role == "peer-b" ? WeaponKind.Shotgun : WeaponKind.Blaster);
+            own.SelectWeapon(role == "peer-b" ? WeaponKind.Sword : WeaponKind.Bow);
             yield return new WaitForSeconds(0.5f);
             own.Fire(Vector2.down);
             // peer-c is the only role excused from seeing remote movement.

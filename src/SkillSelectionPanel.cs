@@ -38,10 +38,10 @@ namespace LabScavs
         public static string RerollLabel(RoomMember self)=>self.Room?.Mode==GameMode.Dungeon?"刷新 · "+self.DungeonSkillRerollCost+" 金币":"刷新x"+self.Rerolls;
         public static string RerollBalanceLabel(RoomMember self)=>"金币余额 "+self.DungeonPack.gold+"  ·  本次刷新 "+self.DungeonSkillRerollCost+" 金币";
         /// <summary>
-        /// Practice pays in gold and Arena spends reroll charges. A profession must be chosen,
+        /// A dungeon pays in gold and Arena spends reroll charges. A profession must be chosen,
         /// unseen candidates must remain, and the slot must hold a skill.
         /// </summary>
-        public static bool CanRerollSlot(RoomMember self,int slot)=>self.Room!=null&&(self.Room.Mode==GameMode.Arena||self.Room.Mode==GameMode.Practice)&&self.Room.Phase==RoomPhase.SkillSelection&&!self.Room.PracticeLearning&&!self.SelectionComplete&&self.SelectedProfession>=0&&self.UnseenRerollCount>0&&((self.Room.Mode==GameMode.Practice?self.DungeonPack.gold>=self.DungeonSkillRerollCost:self.Rerolls>0))&&slot>=0&&slot<self.OfferedSkills.Length&&!String.IsNullOrEmpty(self.OfferedSkills[slot]);
+        public static bool CanRerollSlot(RoomMember self,int slot)=>self.Room!=null&&(self.Room.Mode==GameMode.Arena||self.Room.Mode==GameMode.Dungeon)&&self.Room.Phase==RoomPhase.SkillSelection&&!self.Room.PracticeLearning&&!self.SelectionComplete&&self.SelectedProfession>=0&&self.UnseenRerollCount>0&&((self.Room.Mode==GameMode.Dungeon?self.DungeonPack.gold>=self.DungeonSkillRerollCost:self.Rerolls>0))&&slot>=0&&slot<self.OfferedSkills.Length&&!String.IsNullOrEmpty(self.OfferedSkills[slot]);
         public bool RerollSkill(RoomMember self,int slot){if(!CanRerollSlot(self,slot))return false;self.RerollSkills(slot);return true;}
         void Styles()
         {
@@ -68,12 +68,12 @@ namespace LabScavs
             GUI.matrix=Matrix4x4.TRS(new Vector3((Screen.width-1200*scale)/2,(Screen.height-800*scale)/2,0),Quaternion.identity,Vector3.one*scale);
             // Edit mode adds a reroll row, which makes cards and the panel taller and moves the
             // status text down.
-            var practice=room.PracticeLearning; var edit=(room.Mode==GameMode.Arena||room.Mode==GameMode.Practice)&&!practice; float leaveY=edit?650:596;
+            var practice=room.PracticeLearning; var edit=(room.Mode==GameMode.Arena||room.Mode==GameMode.Dungeon)&&!practice; float leaveY=edit?650:596;
             // The shown step is 1-based while choosing. For example, total 3 with 2 remaining
             // shows "2 / 3"; once complete, the +1 is dropped.
-            UiTheme.DrawText(new Rect(34,22,1100,45),GameModes.Name(room.Mode)+(practice?"  /  自由学习技能":room.OpeningLearning?"  /  开局学习 "+(self.TotalChoices-self.RemainingChoices+(self.SelectionComplete?0:1))+" / "+self.TotalChoices:room.Mode==GameMode.Practice?"  /  第 "+room.Round+" 层 · 学习 "+(self.TotalChoices-self.RemainingChoices+(self.SelectionComplete?0:1))+" / "+self.TotalChoices:"  /  第 "+room.Round+" 轮结算 · 学习技能"),UiTheme.ModeStartStyle(title,!practice&&room.OpeningLearning));
+            UiTheme.DrawText(new Rect(34,22,1100,45),GameModes.Name(room.Mode)+(practice?"  /  自由学习技能":room.OpeningLearning?"  /  开局学习 "+(self.TotalChoices-self.RemainingChoices+(self.SelectionComplete?0:1))+" / "+self.TotalChoices:room.Mode==GameMode.Dungeon?"  /  第 "+room.Round+" 层 · 学习 "+(self.TotalChoices-self.RemainingChoices+(self.SelectionComplete?0:1))+" / "+self.TotalChoices:"  /  第 "+room.Round+" 轮结算 · 学习技能"),UiTheme.ModeStartStyle(title,!practice&&room.OpeningLearning));
             UiTheme.DrawText(new Rect(34,77,1100,35),practice?"自选一个技能或升级，也可跳过；全员完成后继续当前轮。":"先选择职业，再从候选中学习一个技能。也可以跳过本次学习。",text);
-            if(room.Mode==GameMode.Practice&&!practice)UiTheme.DrawText(new Rect(282,120,890,30),RerollBalanceLabel(self),muted);
+            if(room.Mode==GameMode.Dungeon&&!practice)UiTheme.DrawText(new Rect(282,120,890,30),RerollBalanceLabel(self),muted);
             if(!practice)
             {
                 string[] professions=SkillSelection.Professions(SkillCatalog.Current);
@@ -151,7 +151,7 @@ namespace LabScavs
                 if(edit){GUI.enabled=CanRerollSlot(self,index);if(UiTheme.DrawButton(new Rect(x+16,y+375,242,38),RerollLabel(self),button))RerollSkill(self,index);} GUI.enabled=true;GUI.color=oldColor;}
                 GUI.EndScrollView();
                 UiTheme.DrawText(new Rect(34,leaveY,1130,32),room.NextRoundPending?"全员已确认，下一轮将在 "+Mathf.CeilToInt(room.ResultsRemaining)+" 秒后开始":self.SelectionComplete?"已完成，等待其他玩家……":practice?"显示全部技能；灰色技能尚未解锁，悬停查看前置。未满级技能可以升级。":edit?(self.SelectedProfession>=0&&self.UnseenRerollCount==0?"本次学习的该职业候选已全部出现，无法刷新。":"刷新只更换对应一格，排除本次学习已出现的所有技能。"):"职业确定后本轮候选固定。候选不足的位置留空。",UiTheme.ModeStartStyle(text,room.NextRoundPending));
-                UiTheme.DrawText(new Rect(34,leaveY+36,1130,28),"已完成 "+room.Members.Count(m=>m.SelectionComplete)+" / "+room.Members.Length+(practice?"  ·  完成后继续当前轮，保留位置和生命。":room.Mode==GameMode.Arena?"  ·  全员完成后准备 "+ArenaRules.Current.preparationSeconds+" 秒，再开始战斗。":room.Mode==GameMode.Practice?"  ·  全员完成后继续地下城探索。":"  ·  全员完成后假人生命上限 +"+room.Tuning.trainingDummyHealthPerRound+"，复活进入下一轮。"),muted);
+                UiTheme.DrawText(new Rect(34,leaveY+36,1130,28),"已完成 "+room.Members.Count(m=>m.SelectionComplete)+" / "+room.Members.Length+(practice?"  ·  完成后继续当前轮，保留位置和生命。":room.Mode==GameMode.Arena?"  ·  全员完成后准备 "+ArenaRules.Current.preparationSeconds+" 秒，再开始战斗。":room.Mode==GameMode.Dungeon?"  ·  全员完成后继续地下城探索。":"  ·  全员完成后假人生命上限 +"+room.Tuning.trainingDummyHealthPerRound+"，复活进入下一轮。"),muted);
                 UiTheme.DrawText(new Rect(434,727,540,43),"按住 C 调配主动技能 / 拖拽键位；已学技能会保留。",muted);
                 if(UiTheme.DrawButton(new Rect(34,727,150,43),"离开房间",button))leave();
                 if(self.IsLeader&&UiTheme.DrawButton(new Rect(202,727,210,43),"返回房间 · 重置本局",button))self.ReturnToLobby();
@@ -198,7 +198,7 @@ namespace LabScavs
             // A target whose footprint centre sits horizontally on the origin counts as visible.
             // Otherwise a full 360° contact point is found and the path to it must be clear, with
             // players blocking.
-            direction=point-origin;direction.y=0;return direction.sqrMagnitude<=1e-10f||CombatGeometry.TrySectorContact(origin,direction,collider,float.MaxValue,360,out destination)&&CombatGeometry.ClearPath(origin,destination,collider,t,source,includePlayers:true);}
+            direction=point-origin;direction.y=0;return direction.sqrMagnitude<=1e-10f||CombatGeometry.TrySectorContact(origin,direction,collider,float.MaxValue,360,out destination)&&CombatGeometry.ClearPath(origin,destination,collider,t,source,wallsOnly:false);}
         public static float WallDistance(RoomMember source,Vector3 direction,float maximum)
         { var t=source.GetComponent<NetworkPlayer>().Tuning;return WallDistance(source.transform.position+Vector3.up*t.attackHeight,direction,maximum,t);}        
         public static float WallDistance(Vector3 origin,Vector3 direction,float maximum,CombatTuning tuning)
@@ -220,9 +220,9 @@ namespace LabScavs
         /// false.
         /// </summary>
         public static bool Damage(RoomMember source,Unity.Netcode.NetworkObject target,DamageResult damage,int epoch)
-        => target.TryGetComponent(out RoomMember member)?member.ApplyServerDamage(source,damage,epoch,allowDuplicate:true):
-           target.TryGetComponent(out NetworkHound hound)?hound.ApplyServerDamage(source,damage,epoch,allowDuplicate:true):
-           target.TryGetComponent(out NetworkGoblin goblin)?goblin.ApplyServerDamage(source,damage,epoch,allowDuplicate:true):
-           target.TryGetComponent(out TrainingDummy dummy)&&dummy.ApplyServerDamage(damage,source,allowDuplicate:true);
+        => target.TryGetComponent(out RoomMember member)?member.ApplyServerDamage(source,damage,epoch,ownerTriggers:true):
+           target.TryGetComponent(out NetworkHound hound)?hound.ApplyServerDamage(source,damage,epoch,ownerTriggers:true):
+           target.TryGetComponent(out NetworkGoblin goblin)?goblin.ApplyServerDamage(source,damage,epoch,ownerTriggers:true):
+           target.TryGetComponent(out TrainingDummy dummy)&&dummy.ApplyServerDamage(damage,source,ownerTriggers:true);
     }
 }

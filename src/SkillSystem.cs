@@ -250,7 +250,7 @@ namespace LabScavs
             if (!SkillAcquisition.ValidateOwned(this, owned, out string error)) throw new ArgumentException(error);
             var ids = new HashSet<string>(owned, StringComparer.Ordinal);
             // Results keep the skills in file order.
-            return Data.skills.Where(s => SkillAcquisition.Contains(s, profession, ids)).ToArray();
+            return Data.skills.Where(s => s.IsFamilyAvailable(profession) && SkillAcquisition.TryPlan(this, ids, s.id, null, out _, out _)).ToArray();
         }
         /// <summary>
         /// Rejects zero, negatives, NaN and both infinities.
@@ -315,6 +315,10 @@ namespace LabScavs
             => SkillPrerequisites.Parse(prerequisite).Ids.ToArray();
         public bool HasPrerequisite(Func<string, bool> owns)
             => SkillPrerequisites.Parse(prerequisite).Satisfied(owns);
+        /// <summary>
+        /// True when the skill belongs to the given profession (ordinal compare).
+        /// </summary>
+        public bool IsFamilyAvailable(string family) => profession == family;
         public float Number(string key, int level = 1)
         {
             // Levels are 1-based and capped at MaxLevel.

@@ -94,7 +94,7 @@ namespace LabScavs
         public void Weapon(WeaponKind kind)
         {
             if (weapon == kind) return; weapon = kind; if (weaponModel != null) Destroy(weaponModel);
-            ordinaryWeapon = kind != WeaponKind.None && kind != WeaponKind.Sword ? OrdinaryWeaponArt.Current.Find(kind) : null;
+            ordinaryWeapon = kind != WeaponKind.Unarmed && kind != WeaponKind.Sword ? OrdinaryWeaponArt.Current.Find(kind) : null;
             ordinaryHand = ordinaryWeapon != null ? GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == ordinaryWeapon.handBone) : null;
             // Finger bones are found by swapping "_Hand" in the hand bone's name.
             ordinaryIndex = ordinaryHand != null ? GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == ordinaryHand.name.Replace("_Hand", "_IndexProximal")) : null;
@@ -110,7 +110,7 @@ namespace LabScavs
                 // 1 and fraction 0.2 put the hand 0.2 world units up the handle.
                 if (weaponModel != null) { weaponModel.transform.localRotation = Quaternion.Euler(tuning.swordGripRotation); weaponModel.transform.localPosition = Vector3.Scale(weaponModel.transform.localRotation * (Vector3.down * tuning.swordLength * tuning.swordGripFraction), InverseScale(attachment.lossyScale)); weaponModel.transform.localScale = Vector3.Scale(weaponModel.transform.localScale, InverseScale(attachment.lossyScale)); } UpdateSwordBinding(); return;
             }
-            if (kind != WeaponKind.None) { weaponModel = WeaponVisuals.Create(attachment, kind, gameObject.layer); weaponModel.transform.localPosition = Vector3.zero; weaponModel.transform.localScale = InverseScale(attachment.lossyScale); weaponModel.transform.localRotation = Quaternion.Euler(ArtTuning.Current.swordGripRotation); UpdateSwordBinding(); }
+            if (kind != WeaponKind.Unarmed) { weaponModel = WeaponVisuals.Create(attachment, kind, gameObject.layer); weaponModel.transform.localPosition = Vector3.zero; weaponModel.transform.localScale = InverseScale(attachment.lossyScale); weaponModel.transform.localRotation = Quaternion.Euler(ArtTuning.Current.swordGripRotation); UpdateSwordBinding(); }
         }
         /// <summary>
         /// Each axis is clamped to 0.0001 to avoid dividing by zero, and the sign is dropped, so a
@@ -146,7 +146,7 @@ namespace LabScavs
             // The model root is scaled by height, so widths and points are divided by it to keep
             // world sizes. For example, height 2 and radius 1 give a local radius of 0.5.
             ring.startColor = ring.endColor = identity; ring.startWidth = ring.endWidth = ArtTuning.Current.teamRingWidth / transform.localScale.x;
-            for (int i = 0; i < ring.positionCount; i++) { float angle = i * Mathf.PI * 2 / ring.positionCount; ring.SetPosition(i, new(Mathf.Cos(angle) * radius, 0.025f, Mathf.Sin(angle) * radius) / transform.localScale.x); }
+            for (int i = 0; i < ring.positionCount; i++) { float angle = i * Mathf.PI * 2 / ring.positionCount; ring.SetPosition(i, new Vector3(Mathf.Cos(angle) * radius, 0.025f, Mathf.Sin(angle) * radius) / transform.localScale.x); }
             var motion = ArtTuning.Current.motion;
             bool dashStarted = dash && !dashWasActive;
             // The roll pose lasts for the dash plus its recovery, and is timed from the first

@@ -173,6 +173,15 @@ namespace LabScavs
             return true;
         }
 
+        [Rpc(SendTo.ClientsAndHost, InvokePermission = RpcInvokePermission.Server)]
+        private void ConfirmDamageRpc(int amount, DamageKind kind, bool critical,
+            Vector3 position, int epoch)
+        {
+            DamageEventCount++;
+            LastDamage = new DamageResult(amount, kind, critical);
+            DamageNumbers.Show(Room, epoch, position, LastDamage);
+        }
+
         public int ApplyServerLifeLoss(float amount)
         {
             if (!IsServer || !IsSpawned || Room == null || !DamageAllowed ||
