@@ -12,19 +12,7 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        string program = Environment.GetCommandLineArgs().FirstOrDefault() ?? "Player";
-        EngineLoop.CommandLine = new[] { program }.Concat(args).ToArray();
-        var game = GameAssembly();
-        if (game != null)
-        {
-            EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.SubsystemRegistration);
-            EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.AfterAssembliesLoaded);
-            EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.BeforeSplashScreen);
-            EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.BeforeSceneLoad);
-        }
-        Scene.Build();
-        if (game != null) EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.AfterSceneLoad);
-
+        Start(args);
         var lines = new BlockingCollection<string>();
         var reader = new Thread(() =>
         {
@@ -54,6 +42,24 @@ public static class Program
         }
         Console.Out.Flush();
         return EngineLoop.ExitCode;
+    }
+
+    // Sets the command line, then runs the [RuntimeInitializeOnLoadMethod] methods around the scene build. The tests
+    // start the game through it too.
+    public static void Start(params string[] args)
+    {
+        string program = Environment.GetCommandLineArgs().FirstOrDefault() ?? "Player";
+        EngineLoop.CommandLine = new[] { program }.Concat(args).ToArray();
+        var game = GameAssembly();
+        if (game != null)
+        {
+            EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.SubsystemRegistration);
+            EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.AfterAssembliesLoaded);
+            EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.BeforeSplashScreen);
+            EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.BeforeSceneLoad);
+        }
+        Scene.Build();
+        if (game != null) EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.AfterSceneLoad);
     }
 
     // The game's scripts: the loaded or referenced assembly named "Game".

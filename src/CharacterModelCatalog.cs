@@ -19,8 +19,8 @@ namespace LabScavs
             // A missing appearance is accepted.
             if (appearance == null) return true;
             CharacterModelDefinition model = Find(appearance.model);
-            // Exactly one non-empty color is needed per model part.
-            return model != null && model.available && appearance.colors != null && appearance.colors.Length == model.partIds.Length && appearance.colors.All(color => !string.IsNullOrEmpty(color));
+            // Exactly one color entry is needed per model part; an empty entry keeps the palette's swatch.
+            return model != null && model.available && appearance.colors != null && appearance.colors.Length == model.partIds.Length;
         }
     }
 

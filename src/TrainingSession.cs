@@ -45,11 +45,11 @@ namespace LabScavs
 
         /// <summary>
         /// The token after the flag; "" when the flag ends the command line, null when it is
-        /// absent. The command line is read once.
+        /// absent.
         /// </summary>
         public static string Argument(string flag)
         {
-            arguments ??= Environment.GetCommandLineArgs();
+            string[] arguments = EngineLoop.CommandLine;
             int index = Array.IndexOf(arguments, flag);
             if (index < 0) return null;
             return index + 1 < arguments.Length ? arguments[index + 1] : "";
@@ -86,7 +86,8 @@ namespace LabScavs
                 catch (Exception failure)
                 {
                     authorityFailed = true;
-                    Status = "Account authority failed: " + failure.Message;
+                    // A data failure keeps showing its own reason.
+                    if (CharacterDataReady) Status = "Account authority failed: " + failure.Message;
                     Destroy(authority);
                 }
                 return;
@@ -104,7 +105,7 @@ namespace LabScavs
             {
                 // A client left half initialised would still count as online.
                 if (client != null) Destroy(client);
-                Status = "Account settings are invalid: " + failure.Message;
+                if (CharacterDataReady) Status = "Account settings are invalid: " + failure.Message;
             }
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the account service: the HTTP side. One HttpListener on 127.0.0.1; requests are answered
 // one at a time, so the store needs no other locking. Every answer is JSON: the route's reply, or
-// {message, error} with a 4xx status.
+// {message, error} with a 4xx status. Each request is logged to standard output as "METHOD path status".
 using System;
 using System.IO;
 using System.Net;
@@ -73,6 +73,7 @@ namespace AccountService
                 status = 500;
                 reply = JsonUtility.ToJson(new AccountFailure { message = "账号服务内部错误。", error = "internal" });
             }
+            Console.WriteLine(request.HttpMethod + " " + request.Url.AbsolutePath + " " + status);
             byte[] bytes = Encoding.UTF8.GetBytes(reply);
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json; charset=utf-8";
