@@ -4,6 +4,7 @@
 //   click X Y        press the left button at X Y, release it a frame later (2 frames)
 //   rclick X Y       the same with the right button (2 frames)
 //   move X Y         move the mouse to X Y (1 frame)
+//   mdown X Y / mup X Y  move the mouse to X Y and press / release the left button there, for drags (1 frame)
 //   scroll DY        turn the wheel by DY (Input System units, 120 a notch, positive away from the user) (1 frame)
 //   press KEY        key down for one frame, then up (2 frames)
 //   hold KEY N       key down for N frames, then up (N+1 frames)
@@ -13,6 +14,9 @@
 //   screen [KIND..]  prints the controls of the last drawn frame, one a line: Kind x y w h [flags] "text"
 //   wait N           runs N frames
 //   quit             ends the program
+//   peer ...         on a host or server, an in-process peer joins a room and makes its lobby choices
+//                    (player/PeerLines.cs: peer create|join NAME CODE [INVITE], team|color NAME N, ready NAME [on|off],
+//                    mode NAME MODE, difficulty NAME N, leave NAME)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -52,7 +56,8 @@ public static class InputLines
             case "clipboard":
                 GUIUtility.systemCopyBuffer = Rest(line);
                 return 0;
-            // The netcode/rooms work adds the "peer" lines here (forwarding to PeerLines.Handle(words)).
+            case "peer":
+                return PeerLines.Handle(parts);
         }
         if (!WindowInput.EnsureDevices())
         {
@@ -72,6 +77,12 @@ public static class InputLines
             case "move":
                 if (!Point(parts, out float mx, out float my)) return Usage("move X Y");
                 WindowInput.MoveMouse(mx, my);
+                return 1;
+            case "mdown":
+            case "mup":
+                if (!Point(parts, out float hx, out float hy)) return Usage(command + " X Y");
+                WindowInput.MoveMouse(hx, hy);
+                WindowInput.SetButton(MouseButton.Left, command == "mdown");
                 return 1;
             case "scroll":
                 if (parts.Length < 2 || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float dy)) return Usage("scroll DY");

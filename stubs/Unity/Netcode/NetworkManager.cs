@@ -52,6 +52,7 @@ namespace Unity.Netcode
         bool shuttingDown;
         bool localConnected;
         bool clientFailurePending;
+        double clientFailureAt;
         ulong nextPeerId = 1;
         NetworkClient localClient = new NetworkClient(ServerClientId);
         readonly Dictionary<ulong, NetworkClient> connectedClients = new Dictionary<ulong, NetworkClient>();
@@ -116,12 +117,14 @@ namespace Unity.Netcode
             return true;
         }
 
-        // No wire here: the client waits one frame and then ends disconnected with a reason.
+        // No wire here: the client tries for a second of the loop's clock (so a player can still cancel) and then
+        // ends disconnected with a reason.
         public bool StartClient()
         {
             if (!BeginStart()) return false;
             client = true;
             clientFailurePending = true;
+            clientFailureAt = Time.timeAsDouble + 1;
             return true;
         }
 
@@ -282,7 +285,7 @@ namespace Unity.Netcode
 
         void BeforeFrame()
         {
-            if (clientFailurePending)
+            if (clientFailurePending && Time.timeAsDouble >= clientFailureAt)
             {
                 clientFailurePending = false;
                 UnityTransport transport = NetworkConfig.NetworkTransport as UnityTransport;
