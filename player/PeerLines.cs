@@ -8,8 +8,6 @@
 //   peer team NAME N                chooses team N (1 up to the number of members), as the lobby's team grid
 //   peer color NAME N               chooses colour N (0-based, in the lobby's order), as the colour buttons
 //   peer ready NAME [on|off]        gets ready (default on) or not, as 准备出发 / 取消准备
-//   peer mode NAME MODE             the leader chooses TrainingGround, Arena or Dungeon, as the mode buttons
-//   peer difficulty NAME N          the leader chooses dungeon difficulty N (0-based), as the difficulty grid
 //   peer leave NAME                 the peer leaves (its connection ends, as 离开房间 does on its machine)
 // Each prints one line: "peer NAME: ..." with the client id or the refusal reason, or the member's state after the call
 // ("refused by the room" when the room rejected it).
@@ -50,20 +48,15 @@ public static class PeerLines
         if (!Peer(manager, name, out ulong id, out RoomMember member)) return 0;
         int number = 0;
         bool on = true;
-        GameMode mode = GameMode.TrainingGround;
         switch (command)
         {
             case "team":
             case "color":
-            case "difficulty":
                 if (words.Length < 4 || !int.TryParse(words[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out number)) return Usage();
                 break;
             case "ready":
                 if (words.Length > 3 && words[3] != "on" && words[3] != "off") return Usage();
                 on = words.Length < 4 || words[3] == "on";
-                break;
-            case "mode":
-                if (words.Length < 4 || int.TryParse(words[3], out _) || !Enum.TryParse(words[3], true, out mode)) return Usage();
                 break;
             default:
                 return Usage();
@@ -76,8 +69,6 @@ public static class PeerLines
                 case "team": member.Choose(number, member.ColorIndex); break;
                 case "color": member.Choose(member.Team, number); break;
                 case "ready": member.SetReady(on); break;
-                case "mode": member.ChooseMode(mode); break;
-                case "difficulty": member.ChooseDungeonDifficulty(number); break;
             }
         });
         return Say(name, (member.RejectedRequests != rejected ? "refused by the room; " : "") + State(member));
@@ -165,7 +156,7 @@ public static class PeerLines
 
     private static int Usage()
     {
-        Console.Error.WriteLine("usage: peer create|join NAME CODE [INVITE] | peer team|color|difficulty NAME N | peer ready NAME [on|off] | peer mode NAME MODE | peer leave NAME");
+        Console.Error.WriteLine("usage: peer create|join NAME CODE [INVITE] | peer team|color NAME N | peer ready NAME [on|off] | peer leave NAME");
         return 0;
     }
 }
