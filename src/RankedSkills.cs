@@ -6,10 +6,10 @@ namespace LabScavs{public struct OwnedSkillState:Unity.Netcode.INetworkSerializa
 /// </summary>
 public static class RankedSkills{public static bool Validate(SkillCatalog catalog,IReadOnlyCollection<SkillRank> owned,out string error){if(owned==null){error="等级状态缺失。";return false;}if(!SkillAcquisition.ValidateOwned(catalog,owned.Select(s=>s.id).ToArray(),out error))return false;if(owned.Any(s=>s.level<1||s.level>catalog.Find(s.id).MaxLevel)){error="技能等级越界。";return false;}return true;}
 /// <summary>
-/// Only owned skills below MaxLevel qualify, so this lists upgrades. Validate runs first because
+/// Skills not yet owned, or owned below MaxLevel, qualify, so this lists new skills and upgrades. Validate runs first because
 /// duplicate ids would make ToDictionary throw.
 /// </summary>
-public static SkillDefinition[] Eligible(SkillCatalog catalog,string profession,IReadOnlyCollection<SkillRank> owned){string error;if(!Validate(catalog,owned,out error))throw new ArgumentException(error);var levels=owned.ToDictionary(s=>s.id,s=>s.level);return catalog.Data.skills.Where(skill=>skill.IsFamilyAvailable(profession)&&catalog.IsImplemented(skill.id)&&levels.TryGetValue(skill.id,out var level)&&level<skill.MaxLevel&&skill.HasPrerequisite(key=>levels.ContainsKey(key))).ToArray();}
+public static SkillDefinition[] Eligible(SkillCatalog catalog,string profession,IReadOnlyCollection<SkillRank> owned){string error;if(!Validate(catalog,owned,out error))throw new ArgumentException(error);var levels=owned.ToDictionary(s=>s.id,s=>s.level);return catalog.Data.skills.Where(skill=>skill.IsFamilyAvailable(profession)&&catalog.IsImplemented(skill.id)&&(!levels.TryGetValue(skill.id,out var level)||level<skill.MaxLevel)&&skill.HasPrerequisite(key=>levels.ContainsKey(key))).ToArray();}
 /// <summary>
 /// Level 0 means not owned, since Validate rejects lower ranks. New skills enter at level 1, other
 /// levels kept; upgrades add exactly one and refuse a replace id.

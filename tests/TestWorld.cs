@@ -15,6 +15,8 @@ public static class TestWorld
     public static TrainingSession Start(params string[] args)
     {
         EngineLoop.Reset();
+        // The game caches the local profile once loaded; each test starts from its own profile file.
+        typeof(CharacterStore).GetField("current", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         Folder = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Folder);
         Program.Start(args.Concat(new[] { "-labscavs-character-profile", Path.Combine(Folder, "character.json") }).ToArray());
