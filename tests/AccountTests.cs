@@ -373,11 +373,6 @@ public class AccountTests : IClassFixture<AccountStandIn>
     private static void Press(GuiControl control)
     {
         Assert.NotNull(control);
-        WindowInput.EnsureDevices();
-        WindowInput.MoveMouse(control.Center.x, control.Center.y);
-        WindowInput.SetButton(MouseButton.Left, true);
-        TestWorld.Frames(1);
-        WindowInput.SetButton(MouseButton.Left, false);
-        TestWorld.Frames(1);
+        TestWorld.ClickAt(control.Center);
     }
 }

@@ -31,15 +31,7 @@ public sealed class CharacterTests : IDisposable
         return panel;
     }
 
-    static void ClickAt(Vector2 point)
-    {
-        WindowInput.EnsureDevices();
-        WindowInput.MoveMouse(point.x, point.y);
-        WindowInput.SetButton(MouseButton.Left, true);
-        TestWorld.Frames(1);
-        WindowInput.SetButton(MouseButton.Left, false);
-        TestWorld.Frames(1);
-    }
+    static void ClickAt(Vector2 point) => TestWorld.ClickAt(point);
 
     static GuiControl Control(string kind, string text, int nth = 0) =>
         GuiScreen.Controls.Where(c => c.Kind == kind && c.Text == text).ElementAtOrDefault(nth)

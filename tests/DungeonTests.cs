@@ -4,24 +4,25 @@ using System.Linq;
 using LabScavs;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
-using Xunit.Abstractions;
 
-// The solo dungeon "黑锅寨": entered from the menu as the player does, then driven through the game's own dungeon
-// commands (RoomMember.DungeonInteract, the calls DungeonUi's buttons and keys make) and the game's damage calls.
+// The solo dungeon "黑锅寨": entered from the menu as the player does, then driven through the calls that DungeonUi's
+// keys and buttons make (RoomMember.DungeonInteract with a DungeonCommand, the learning calls) and the game's damage
+// call for the goblins.
 public class DungeonTests
 {
-    readonly ITestOutputHelper output;
-    public DungeonTests(ITestOutputHelper output) { this.output = output; }
-
     static RoomMember Self => NetworkManager.Singleton.LocalClient?.PlayerObject?.GetComponent<RoomMember>();
     static NetworkRoom Room => Self?.Room;
 
-    // The menu's path: 黑锅寨 单人探索, the first difficulty (selected by default), 进入地下城; then the entry
-    // record is saved and the opening skill selection begins.
+    // The menu's path: 黑锅寨 单人探索, the first difficulty (selected by default), 进入地下城; the entry is
+    // recorded and the opening skill selection begins.
     static NetworkRoom Enter(params string[] args)
     {
+        ResetProfileCache();
         TestWorld.Start(args);
+        // The run's seed comes from the engine's Random: fixed here so each test meets the same route and drops.
+        UnityEngine.Random.InitState(7);
         TestWorld.Click("黑锅寨");
         TestWorld.Click("进入地下城");
         Assert.True(TestWorld.Until(() => Room?.DungeonStage == DungeonStage.Opening, 300), Room?.DungeonNotice);
@@ -42,15 +43,18 @@ public class DungeonTests
         .Where(g => g.IsSpawned && g.Room == room && g.Health > 0).ToArray();
 
     // Waits for the node's combat, then kills every goblin through the game's damage call.
-    static void ClearCombat(NetworkRoom room)
+    static void ClearCombat(NetworkRoom room, int lifeLoss = 0)
     {
         Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.Combat, 600), room.DungeonStage + " " + room.DungeonNotice);
+        Assert.NotEmpty(Goblins(room));
+        if (lifeLoss > 0) Self.ApplyServerLifeLoss(lifeLoss);
         for (int round = 0; round < 20 && Goblins(room).Length > 0; round++)
         {
             foreach (NetworkGoblin goblin in Goblins(room))
                 CombatTargets.Damage(Self, goblin.GetComponent<Collider>(), new DamageResult(100000f, DamageKind.Physical, false, DamageSource.Attack), room.Epoch);
             TestWorld.Frames(1);
         }
+        Assert.True(TestWorld.Until(() => room.DungeonStage != DungeonStage.Combat, 60), room.DungeonNotice);
     }
 
     static void Command(DungeonCommand command, string item = "", int index = 0, int shopRevision = 0)
@@ -59,44 +63,315 @@ public class DungeonTests
         TestWorld.Frames(1);
     }
 
-    // From a loot or service node: ready, learn (skipped), then vote the given next node.
+    static void Teleport(Vector3 position)
+    {
+        Self.GetComponent<NetworkPlayer>().ServerReset(position);
+        TestWorld.Frames(1);
+    }
+
+    // From a loot or service node: ready, skip the learning, then vote the given next node.
     static void LeaveFor(NetworkRoom room, string next)
     {
         Command(DungeonCommand.Ready);
         Assert.True(TestWorld.Until(() => room.Phase == RoomPhase.SkillSelection || room.DungeonStage == DungeonStage.RouteVote, 120), room.DungeonStage + " " + Self.DungeonMessage);
         SkipLearning();
         Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.RouteVote, 120), room.DungeonStage.ToString());
+        Assert.Contains(next, room.DungeonRouteOptions);
         Command(DungeonCommand.Vote, next);
-        Assert.True(TestWorld.Until(() => room.DungeonNode?.id == next, 120), room.DungeonStage + " " + room.DungeonNotice);
+        Assert.True(TestWorld.Until(() => room.DungeonNode?.id == next && room.DungeonStage != DungeonStage.RouteVote, 120), room.DungeonStage + " " + room.DungeonNotice + " " + Self.DungeonMessage + " " + Self.DungeonVote);
     }
 
-    [Fact]
-    public void Probe()
+    // Opening skipped, the first two combat nodes cleared, standing at the chosen layer-3 service node.
+    static NetworkRoom ToServiceNode(string service, int lifeLoss = 0)
     {
         NetworkRoom room = Enter();
         SkipLearning();
         ClearCombat(room);
-        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.Loot, 60));
+        PickUpAll(room);
         LeaveFor(room, room.DungeonRouteOptions[0]);
-        ClearCombat(room);
-        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.Loot, 60));
-        LeaveFor(room, "camp3");
-        TestWorld.Frames(200);
-        output.WriteLine(room.DungeonStage + " " + room.DungeonNotice);
-        var layout = room.DungeonLayout;
-        output.WriteLine("layout " + (layout == null ? "null" : layout.rows + "x" + layout.columns));
-        var tuning = UnityEngine.Object.FindFirstObjectByType<TrainingSession>() != null ? ((CombatTuning)null) : null;
-        int dry = 0, placed = 0, blocked = 0;
-        for (int r = 0; r < layout.rows; r++) for (int c = 0; c < layout.columns; c++) if (layout.Dry(c, r))
+        ClearCombat(room, lifeLoss);
+        PickUpAll(room);
+        LeaveFor(room, service);
+        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.Service, 300), room.DungeonStage + " " + room.DungeonNotice);
+        return room;
+    }
+
+    // Walks onto each ground drop and sends the pick-up command, as F does.
+    static void PickUpAll(NetworkRoom room)
+    {
+        foreach (DungeonGroundState drop in room.DungeonGround.ToArray())
         {
-            dry++;
-            var cand = room.Origin + layout.Position(c, r);
-            if (Vector3.Distance(cand, room.Origin + layout.service) < DungeonRules.Current.map.spawnSpacing * 2f) continue;
-            if (!room.FindDungeonPlacement(cand, 0.5f, 0, out var point, 0f)) continue;
-            placed++;
-            var hits = Physics.OverlapCapsule(point + Vector3.up * 0.5f, point + Vector3.up * (2f - 0.5f), 0.5f, 1, QueryTriggerInteraction.Ignore);
-            if (hits.Length > 0) { blocked++; if (blocked < 4) output.WriteLine("hit " + point + " " + string.Join(",", hits.Select(h => h.name + " " + h.bounds))); }
+            Teleport(drop.position);
+            Command(DungeonCommand.Pickup);
         }
-        output.WriteLine($"dry {dry} placed {placed} blocked {blocked}");
+    }
+
+    static CharacterProfile SavedProfile(string path = null) => JsonUtility.FromJson<CharacterProfile>(File.ReadAllText(path ?? Path.Combine(TestWorld.Folder, "character.json")));
+
+    // CharacterStore keeps the loaded profile in a static for the process; each test loads its own file.
+    static void ResetProfileCache() => typeof(CharacterStore).GetField("current", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+
+    [Fact]
+    public void EnteringFromTheMenuRecordsTheCarriedEquipmentAndGeneratesTheRoute()
+    {
+        NetworkRoom room = Enter();
+        CharacterProfile saved = SavedProfile();
+        Assert.Equal(room.DungeonRun, saved.dungeonRunId);
+        Assert.Contains(saved.dungeonEntry, e => e.definitionId == CharacterBalance.Current.initialWeaponId);
+        Assert.DoesNotContain(saved.instances, i => saved.dungeonEntry.Any(e => e.instanceId == i.instanceId));
+        Assert.True(File.Exists(Path.Combine(TestWorld.Folder, "DungeonAuthority", room.DungeonRun + ".json")));
+        Assert.Contains(Self.DungeonPack.items, i => i.ownEntry && i.slot == "weapon");
+
+        SkipLearning();
+        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.Combat, 600), room.DungeonNotice);
+        Assert.Equal("scouts", room.DungeonNode.id);
+        Assert.NotNull(room.DungeonLayout);
+        Assert.NotEmpty(room.DungeonRouteOptions);
+        Assert.NotEmpty(Goblins(room));
+    }
+
+    [Fact]
+    public void ASeededTestRunGivesTheSameRouteTwiceAndWritesNoRewards()
+    {
+        string Route()
+        {
+            NetworkRoom room = Enter("-labscavs-dungeon-smoke", "1", "-labscavs-dungeon-seed", "4242");
+            Assert.Equal(4242, room.DungeonSeed);
+            SkipLearning();
+            Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.Combat, 600), room.DungeonNotice);
+            Assert.False(File.Exists(Path.Combine(TestWorld.Folder, "character.json")));
+            var rules = DungeonRules.Current;
+            return string.Join(";", rules.nodes.Select(n => n.id + ">" + string.Join(",", DungeonRoute.Options(room.DungeonSeed, n, rules))))
+                + "|" + string.Join(",", DungeonRoute.Elites(room.DungeonSeed, rules))
+                + "|" + new string(room.DungeonLayout.cells)
+                + "|" + string.Join(",", Goblins(room).Select(g => g.Definition.id + g.transform.position).OrderBy(s => s));
+        }
+        Assert.Equal(Route(), Route());
+    }
+
+    [Fact]
+    public void AClearedCombatNodeDropsLootThatFAndTheBackpackHandle()
+    {
+        NetworkRoom room = Enter();
+        SkipLearning();
+        ClearCombat(room);
+        Assert.Equal(DungeonStage.Loot, room.DungeonStage);
+        DungeonGroundState[] drops = room.DungeonGround.ToArray();
+        Assert.Contains(drops, d => d.gold > 0);
+        Assert.Contains(drops, d => d.gold == 0);
+
+        // F beside each drop, as the player presses it.
+        WindowInput.EnsureDevices();
+        foreach (DungeonGroundState drop in drops)
+        {
+            Teleport(drop.position);
+            WindowInput.SetKey(Key.F, true);
+            TestWorld.Frames(1);
+            WindowInput.SetKey(Key.F, false);
+            TestWorld.Frames(2);
+        }
+        Assert.Empty(room.DungeonGround);
+        Assert.Equal(drops.Sum(d => d.gold), Self.DungeonPack.gold);
+        DungeonHeldItem loot = Self.DungeonPack.items.Single(i => i.index >= 0);
+
+        // The backpack's drag calls: equip into the item's own slot, unequip into bag slot 5, move to 7, drop.
+        string slot = CharacterBalance.Current.Item(loot.definition).slot;
+        int slotIndex = Array.IndexOf(new[] { "weapon", "armor", "accessory" }, slot);
+        Command(DungeonCommand.Equip, loot.id, slotIndex);
+        Assert.Equal(slot, Self.DungeonPack.items.Single(i => i.id == loot.id).slot);
+        Command(DungeonCommand.Unequip, slot, 5);
+        Assert.Equal(5, Self.DungeonPack.items.Single(i => i.id == loot.id).index);
+        Command(DungeonCommand.Move, loot.id, 7);
+        Assert.Equal(7, Self.DungeonPack.items.Single(i => i.id == loot.id).index);
+        Command(DungeonCommand.Drop, loot.id);
+        Assert.DoesNotContain(Self.DungeonPack.items, i => i.id == loot.id);
+        Assert.Contains(room.DungeonGround, d => d.id.ToString() == loot.id);
+    }
+
+    [Fact]
+    public void TheShopBuysRefreshesAndSellsForGold()
+    {
+        NetworkRoom room = ToServiceNode("shop3");
+        Assert.True(room.DungeonCanPractice);
+        Assert.Contains(UnityEngine.Object.FindObjectsByType<TrainingDummy>(FindObjectsSortMode.None), room.IsDungeonPracticeDummy);
+        Teleport(room.Origin + room.DungeonLayout.service);
+        Command(DungeonCommand.Pickup);
+        Assert.True(Self.DungeonShopOpen, Self.DungeonMessage);
+
+        int gold = Self.DungeonPack.gold;
+        int refresh = EquipmentGeneration.Current.Generation.dungeonShopRefreshCost;
+        int revision = room.DungeonShop.revision;
+        Command(DungeonCommand.Refresh, "", 0, revision);
+        Assert.Equal(gold - refresh, Self.DungeonPack.gold);
+        Assert.NotEqual(revision, room.DungeonShop.revision);
+
+        // Selling the bag's items pays half their value; the gold then buys the cheapest offer, which lands on the ground.
+        foreach (DungeonHeldItem bagItem in Self.DungeonPack.items.Where(i => i.index >= 0).ToArray())
+        {
+            gold = Self.DungeonPack.gold;
+            Command(DungeonCommand.Sell, bagItem.id);
+            Assert.Equal(gold + EquipmentGenerator.SellValue(bagItem.equipment), Self.DungeonPack.gold);
+        }
+        Assert.DoesNotContain(Self.DungeonPack.items, i => i.index >= 0);
+        int offer = Enumerable.Range(0, room.DungeonShop.items.Length).Where(i => room.DungeonShop.AvailableInstance(i) != null)
+            .OrderBy(i => EquipmentGenerator.Value(room.DungeonShop.AvailableInstance(i))).First();
+        int price = EquipmentGenerator.Value(room.DungeonShop.AvailableInstance(offer));
+        gold = Self.DungeonPack.gold;
+        int ground = room.DungeonGround.Count();
+        Command(DungeonCommand.Buy, "", offer, room.DungeonShop.revision);
+        Assert.Equal(gold - price, Self.DungeonPack.gold);
+        Assert.Equal(ground + 1, room.DungeonGround.Count());
+    }
+
+    [Fact]
+    public void TheCampRestoresThenARetreatVoteSettlesIntoTheProfile()
+    {
+        NetworkRoom room = ToServiceNode("camp3", 50);
+        Assert.Contains(UnityEngine.Object.FindObjectsByType<TrainingDummy>(FindObjectsSortMode.None), room.IsDungeonPracticeDummy);
+        int hurt = Self.Health;
+        Assert.True(hurt < Self.MaxHealth);
+        Teleport(room.Origin + room.DungeonLayout.service);
+        Command(DungeonCommand.CampUse);
+        Assert.True(Self.DungeonCampDecided, Self.DungeonMessage);
+        Assert.True(Self.Health > hurt);
+
+        int carriedGold = Self.DungeonPack.gold;
+        Command(DungeonCommand.Ready);
+        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.CampVote, 60), room.DungeonStage.ToString());
+        Command(DungeonCommand.Vote, "retreat");
+        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.FinalLoot, 60), room.DungeonStage.ToString());
+        Command(DungeonCommand.Ready);
+        Assert.True(TestWorld.Until(() => Self.DungeonSettlementSaved, 300), room.DungeonStage + " " + Self.DungeonMessage);
+        Assert.Equal(DungeonOutcome.Retreat, Self.LastDungeonReceipt.outcome);
+        CharacterProfile saved = SavedProfile();
+        Assert.True(string.IsNullOrEmpty(saved.dungeonRunId));
+        Assert.Equal(carriedGold, saved.gold);
+        Assert.Contains(Self.LastDungeonReceipt.settlementId, saved.appliedSettlements);
+        Assert.All(Self.LastDungeonReceipt.held, h => Assert.Contains(saved.instances, i => i.instanceId == h.instanceId));
+    }
+
+    [Fact]
+    public void SkippingTheCampSupplyAndVotingToContinueLeadsToTheNextRoute()
+    {
+        NetworkRoom room = ToServiceNode("camp3");
+        Command(DungeonCommand.Ready);
+        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.CampVote, 60));
+        Command(DungeonCommand.Vote, "continue");
+        // Every member must use or decline the supply first.
+        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.Service, 60), room.DungeonStage.ToString());
+        Command(DungeonCommand.CampSkip);
+        Command(DungeonCommand.Ready);
+        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.CampVote, 60));
+        Command(DungeonCommand.Vote, "continue");
+        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.RouteVote, 60), room.DungeonStage + " " + room.DungeonNotice);
+        Assert.Equal(DungeonRoute.Options(room.DungeonSeed, DungeonRules.Current.Node("camp3"), DungeonRules.Current), room.DungeonRouteOptions);
+    }
+
+    [Fact]
+    public void SkillRerollsAtANodeCostGold()
+    {
+        NetworkRoom room = Enter();
+        SkipLearning();
+        ClearCombat(room);
+        PickUpAll(room);
+        Command(DungeonCommand.Ready);
+        Assert.True(TestWorld.Until(() => room.Phase == RoomPhase.SkillSelection, 60));
+        Self.SelectProfession(0);
+        TestWorld.Frames(1);
+        int gold = Self.DungeonPack.gold;
+        long cost = Self.DungeonSkillRerollCost;
+        Assert.True(gold >= cost);
+        string[] before = Self.OfferedSkills;
+        Self.RerollSkills(0);
+        TestWorld.Frames(2);
+        Assert.Equal(gold - cost, Self.DungeonPack.gold);
+        Assert.NotEqual(before[0], Self.OfferedSkills[0]);
+        Assert.True(Self.DungeonSkillRerollCost > cost);
+    }
+
+    [Fact]
+    public void AFullRunBeatsTheBossAndSettlesVictory()
+    {
+        NetworkRoom room = Enter();
+        SkipLearning();
+        for (int guard = 0; guard < 14 && room.DungeonNode?.kind != "Boss"; guard++)
+        {
+            if (room.DungeonNode.Combat) { ClearCombat(room); PickUpAll(room); }
+            else Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.Service, 300), room.DungeonStage + " " + room.DungeonNotice);
+            if (room.DungeonNode.kind == "Camp")
+            {
+                Command(DungeonCommand.CampSkip);
+                Command(DungeonCommand.Ready);
+                Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.CampVote, 60));
+                Command(DungeonCommand.Vote, "continue");
+                Assert.True(TestWorld.Until(() => room.Phase == RoomPhase.SkillSelection || room.DungeonStage == DungeonStage.RouteVote, 60));
+                SkipLearning();
+                Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.RouteVote, 60));
+                string next = room.DungeonRouteOptions.Last();
+                Command(DungeonCommand.Vote, next);
+                Assert.True(TestWorld.Until(() => room.DungeonNode?.id == next && room.DungeonStage != DungeonStage.RouteVote, 120));
+            }
+            else LeaveFor(room, room.DungeonRouteOptions.Last());
+        }
+        Assert.Equal("Boss", room.DungeonNode.kind);
+        Assert.True(TestWorld.Until(() => room.DungeonStage == DungeonStage.Combat, 600), room.DungeonNotice);
+        Assert.Contains(Goblins(room), g => g.Definition.role == "Chief");
+        ClearCombat(room);
+        Assert.Equal(DungeonStage.FinalLoot, room.DungeonStage);
+        PickUpAll(room);
+        int carriedGold = Self.DungeonPack.gold;
+        Command(DungeonCommand.Ready);
+        Assert.True(TestWorld.Until(() => Self.DungeonSettlementSaved, 300), room.DungeonStage + " " + Self.DungeonMessage);
+        Assert.Equal(DungeonOutcome.Victory, Self.LastDungeonReceipt.outcome);
+        CharacterProfile saved = SavedProfile();
+        Assert.Equal(carriedGold, saved.gold);
+        Assert.True(string.IsNullOrEmpty(saved.dungeonRunId));
+    }
+
+    [Fact]
+    public void AbandoningSettlesAsAFailureThatKeepsOnlyTheEntry()
+    {
+        NetworkRoom room = Enter();
+        SkipLearning();
+        ClearCombat(room);
+        PickUpAll(room);
+        Assert.True(Self.DungeonPack.gold > 0);
+        // 放弃本局 then 确认放弃 send the Abandon command.
+        Command(DungeonCommand.Abandon);
+        Assert.True(TestWorld.Until(() => Self.DungeonSettlementSaved, 120), Self.DungeonMessage);
+        Assert.Equal(DungeonOutcome.Abandoned, Self.LastDungeonReceipt.outcome);
+        CharacterProfile saved = SavedProfile();
+        Assert.Equal(0, saved.gold);
+        Assert.True(string.IsNullOrEmpty(saved.dungeonRunId));
+        Assert.Contains(saved.instances, i => i.definitionId == CharacterBalance.Current.initialWeaponId);
+        Assert.Equal(saved.instances.Length, saved.instances.Select(i => i.instanceId).Distinct().Count());
+    }
+
+    [Fact]
+    public void AnUnsettledEarlierRunIsRecoveredOrBlocksANewOne()
+    {
+        // A run left without settling (the program ended mid-run): the profile still names it.
+        NetworkRoom room = Enter();
+        string first = room.DungeonRun, profile = Path.Combine(TestWorld.Folder, "character.json");
+        string ledger = Path.Combine(TestWorld.Folder, "DungeonAuthority", first + ".json");
+
+        // With its ledger beside the profile, the next entry settles it as abandoned first, then starts anew.
+        room = Enter("-labscavs-character-profile", profile);
+        Assert.NotEqual(first, room.DungeonRun);
+        DungeonReceipt recovered = DungeonStore.Load(first, Path.GetDirectoryName(ledger)).receipts.Single();
+        Assert.Equal(DungeonOutcome.Abandoned, recovered.outcome);
+        Assert.Contains(recovered.settlementId, SavedProfile(profile).appliedSettlements);
+        Assert.Equal(room.DungeonRun, SavedProfile(profile).dungeonRunId);
+
+        // Without a ledger here, the earlier run blocks the new one and the profile keeps its entry.
+        string second = room.DungeonRun;
+        File.Delete(Path.Combine(Path.GetDirectoryName(profile), "DungeonAuthority", second + ".json"));
+        ResetProfileCache();
+        TestWorld.Start("-labscavs-character-profile", profile);
+        TestWorld.Click("黑锅寨");
+        TestWorld.Click("进入地下城");
+        TestWorld.Frames(30);
+        Assert.Null(Room);
+        Assert.Equal(second, SavedProfile(profile).dungeonRunId);
     }
 }

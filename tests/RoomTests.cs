@@ -55,15 +55,7 @@ public class RoomTests
         Click(GuiScreen.Find(kind, text) ?? throw new InvalidOperationException("No " + kind + " " + text + " on:\n" + GuiScreen.Print()));
     }
 
-    private static void Click(GuiControl control)
-    {
-        WindowInput.EnsureDevices();
-        WindowInput.MoveMouse(control.Center.x, control.Center.y);
-        WindowInput.SetButton(MouseButton.Left, true);
-        TestWorld.Frames(1);
-        WindowInput.SetButton(MouseButton.Left, false);
-        TestWorld.Frames(1);
-    }
+    private static void Click(GuiControl control) => TestWorld.ClickAt(control.Center);
 
     [Fact]
     public void TheHostsOwnConnectionIsApprovedAndItsPlayerSpawnsInItsRoom()

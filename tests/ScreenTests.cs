@@ -7,15 +7,7 @@ using Xunit;
 // The IMGUI screen through a game panel: the account login panel, shown when an account service is named.
 public class ScreenTests
 {
-    static void ClickAt(GuiControl control)
-    {
-        WindowInput.EnsureDevices();
-        WindowInput.MoveMouse(control.Center.x, control.Center.y);
-        WindowInput.SetButton(MouseButton.Left, true);
-        TestWorld.Frames(1);
-        WindowInput.SetButton(MouseButton.Left, false);
-        TestWorld.Frames(1);
-    }
+    static void ClickAt(GuiControl control) => TestWorld.ClickAt(control.Center);
 
     [Fact]
     public void AClickOnTheRegisterTabShowsTheRegisterForm()

@@ -44,8 +44,14 @@ public static class TestWorld
     public static void Click(string text)
     {
         GuiControl button = GuiScreen.Find("Button", text) ?? throw new InvalidOperationException("No button " + text + " on:\n" + GuiScreen.Print());
+        ClickAt(button.Center);
+    }
+
+    // A left click at a screen point: press, a frame, release, a frame.
+    public static void ClickAt(Vector2 point)
+    {
         WindowInput.EnsureDevices();
-        WindowInput.MoveMouse(button.Center.x, button.Center.y);
+        WindowInput.MoveMouse(point.x, point.y);
         WindowInput.SetButton(MouseButton.Left, true);
         Frames(1);
         WindowInput.SetButton(MouseButton.Left, false);
