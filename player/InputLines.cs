@@ -16,7 +16,7 @@
 //   quit             ends the program
 //   peer ...         on a host or server, an in-process peer joins a room and makes its lobby choices
 //                    (player/PeerLines.cs: peer create|join NAME CODE [INVITE], team|color NAME N, ready NAME [on|off],
-//                    leave NAME)
+//                    skip NAME, leave NAME)
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -8,6 +8,7 @@
 //   peer team NAME N                chooses team N (1 up to the number of members), as the lobby's team grid
 //   peer color NAME N               chooses colour N (0-based, in the lobby's order), as the colour buttons
 //   peer ready NAME [on|off]        gets ready (default on) or not, as 准备出发 / 取消准备
+//   peer skip NAME                  skips the current skill learning, as 跳过
 //   peer leave NAME                 the peer leaves (its connection ends, as 离开房间 does on its machine)
 // Each prints one line: "peer NAME: ..." with the client id or the refusal reason, or the member's state after the call
 // ("refused by the room" when the room rejected it).
@@ -58,6 +59,8 @@ public static class PeerLines
                 if (words.Length > 3 && words[3] != "on" && words[3] != "off") return Usage();
                 on = words.Length < 4 || words[3] == "on";
                 break;
+            case "skip":
+                break;
             default:
                 return Usage();
         }
@@ -69,6 +72,7 @@ public static class PeerLines
                 case "team": member.Choose(number, member.ColorIndex); break;
                 case "color": member.Choose(member.Team, number); break;
                 case "ready": member.SetReady(on); break;
+                case "skip": member.SkipSkills(); break;
             }
         });
         return Say(name, (member.RejectedRequests != rejected ? "refused by the room; " : "") + State(member));
@@ -156,7 +160,7 @@ public static class PeerLines
 
     private static int Usage()
     {
-        Console.Error.WriteLine("usage: peer create|join NAME CODE [INVITE] | peer team|color NAME N | peer ready NAME [on|off] | peer leave NAME");
+        Console.Error.WriteLine("usage: peer create|join NAME CODE [INVITE] | peer team|color NAME N | peer ready NAME [on|off] | peer skip NAME | peer leave NAME");
         return 0;
     }
 }

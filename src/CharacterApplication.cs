@@ -260,8 +260,8 @@ namespace LabScavs
                 resolvedStats.criticalChance = Mathf.Clamp01(stats.criticalChance + criticalBonus);
             }
             // Magic weapons deal their own baseDamage as magic. Others use the attack stat as
-            // physical. Both are tagged as skill damage.
-            return DamageRules.Resolve(resolvedStats, weapon.IsMagic ? weapon.baseDamage : stats.attack, serverRoll, DamageSource.Skill, weapon.IsMagic ? DamageKind.Magic : DamageKind.Physical);
+            // physical. Both are tagged as attack damage (crits, crates, on-hit passives).
+            return DamageRules.Resolve(resolvedStats, weapon.IsMagic ? weapon.baseDamage : stats.attack, serverRoll, DamageSource.Attack, weapon.IsMagic ? DamageKind.Magic : DamageKind.Physical);
         }
 
         /// <summary>
