@@ -34,3 +34,29 @@ public class SessionTests
         Assert.False(NetworkManager.Singleton.IsListening);
     }
 }
+
+public class SessionDataTests
+{
+    [Fact]
+    public void ADataFileThatFailsItsCheckShowsTheReasonInsteadOfTheMenu()
+    {
+        string path = CharacterBalance.FilePath, good = System.IO.File.ReadAllText(path);
+        var cache = typeof(CharacterBalance).GetField("current", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        object loaded = cache.GetValue(null);
+        try
+        {
+            cache.SetValue(null, null);
+            System.IO.File.WriteAllText(path, good.Replace("\"defenseConversionConstant\"", "\"renamedConstant\""));
+            TrainingSession session = TestWorld.Start();
+            Assert.False(session.CharacterDataReady);
+            Assert.Equal("Game data could not load: Missing or invalid defenseConversionConstant.", session.Status);
+            Assert.NotNull(GuiScreen.Find("Label", session.Status));
+            Assert.Null(GuiScreen.Find("Button", "训练场"));
+        }
+        finally
+        {
+            System.IO.File.WriteAllText(path, good);
+            cache.SetValue(null, loaded);
+        }
+    }
+}
