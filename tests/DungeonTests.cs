@@ -19,7 +19,6 @@ public class DungeonTests
     // recorded and the opening skill selection begins.
     static NetworkRoom Enter(params string[] args)
     {
-        ResetProfileCache();
         TestWorld.Start(args);
         // The run's seed comes from the engine's Random: fixed here so each test meets the same route and drops.
         UnityEngine.Random.InitState(7);
@@ -108,8 +107,6 @@ public class DungeonTests
 
     static CharacterProfile SavedProfile(string path = null) => JsonUtility.FromJson<CharacterProfile>(File.ReadAllText(path ?? Path.Combine(TestWorld.Folder, "character.json")));
 
-    // CharacterStore keeps the loaded profile in a static for the process; each test loads its own file.
-    static void ResetProfileCache() => typeof(CharacterStore).GetField("current", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
 
     [Fact]
     public void EnteringFromTheMenuRecordsTheCarriedEquipmentAndGeneratesTheRoute()
@@ -366,12 +363,12 @@ public class DungeonTests
         // Without a ledger here, the earlier run blocks the new one and the profile keeps its entry.
         string second = room.DungeonRun;
         File.Delete(Path.Combine(Path.GetDirectoryName(profile), "DungeonAuthority", second + ".json"));
-        ResetProfileCache();
-        TestWorld.Start("-labscavs-character-profile", profile);
+        TrainingSession session = TestWorld.Start("-labscavs-character-profile", profile);
         TestWorld.Click("黑锅寨");
         TestWorld.Click("进入地下城");
         TestWorld.Frames(30);
         Assert.Null(Room);
+        Assert.Contains("上一局", session.Status);
         Assert.Equal(second, SavedProfile(profile).dungeonRunId);
     }
 }
