@@ -17,7 +17,6 @@ namespace UnityEngine
 
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
         public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -31,8 +30,6 @@ namespace UnityEngine
     public sealed class CreateAssetMenuAttribute : Attribute
     {
         public string menuName { get; set; }
-        public string fileName { get; set; }
-        public int order { get; set; }
     }
 
     public enum RuntimeInitializeLoadType
@@ -64,12 +61,6 @@ namespace UnityEngine
         DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61,
-    }
-
-    public enum Space
-    {
-        World = 0,
-        Self = 1,
     }
 
     public enum FindObjectsInactive

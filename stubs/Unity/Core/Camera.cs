@@ -30,7 +30,6 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
 
         private float? m_Aspect;
@@ -43,8 +42,6 @@ namespace UnityEngine
             get => m_Aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f);
             set => m_Aspect = value;
         }
-
-        public void ResetAspect() => m_Aspect = null;
 
         // The enabled camera tagged MainCamera, or null.
         public static Camera main
@@ -87,15 +84,6 @@ namespace UnityEngine
             var v = WorldToViewportPoint(position);
             return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            HalfExtents(position.z, out float halfW, out float halfH);
-            var local = new Vector3((position.x - 0.5f) * 2f * halfW, (position.y - 0.5f) * 2f * halfH, position.z);
-            return transform.position + transform.rotation * local;
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
 
         public Ray ViewportPointToRay(Vector3 position)
         {
@@ -231,7 +219,6 @@ namespace UnityEngine
         public TextAsset() : this("") { }
         public TextAsset(string text) { this.text = text; }
         public string text { get; }
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
         public override string ToString() => text;
     }
 
@@ -260,8 +247,6 @@ namespace UnityEngine
         private static readonly System.Collections.Generic.Dictionary<(string, Type), Object> s_Loaded = new System.Collections.Generic.Dictionary<(string, Type), Object>();
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-
-        public static Object Load(string path) => Load(path, typeof(Object));
 
         // The same asset for the same path and type while it lives.
         public static Object Load(string path, Type systemTypeInstance)

@@ -19,10 +19,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -51,20 +47,6 @@ namespace UnityEngine
         }
 
         public override void Reset() { m_WaitUntil = -1; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -104,12 +86,6 @@ namespace UnityEngine
         {
             co.m_Done = true;
             Running.Remove(co);
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in Running.ToArray())
-                if ((object)co.m_Owner == owner && co.m_Routine == routine) Stop(co);
         }
 
         internal static void StopAll(MonoBehaviour owner)

@@ -63,12 +63,8 @@ namespace UnityEngine
         private static string Text(object message) => message == null ? "Null" : message.ToString();
 
         public static void Log(object message) => Write(LogType.Log, Text(message), "");
-        public static void Log(object message, Object context) => Write(LogType.Log, Text(message), "");
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), "");
         public static void LogWarning(object message) => Write(LogType.Warning, Text(message), "");
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, Text(message), "");
         public static void LogError(object message) => Write(LogType.Error, Text(message), "");
-        public static void LogError(object message, Object context) => Write(LogType.Error, Text(message), "");
 
         public static void LogException(Exception exception)
         {
@@ -77,7 +73,5 @@ namespace UnityEngine
             if (s_Logger.logEnabled && exception.StackTrace != null)
                 lock (s_Lock) Console.Error.WriteLine(exception.StackTrace);
         }
-
-        public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 }

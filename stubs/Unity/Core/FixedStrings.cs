@@ -29,9 +29,6 @@ namespace Unity.Collections
 
         public static implicit operator FixedString32Bytes(string b) => new FixedString32Bytes(b);
 
-        public bool IsEmpty => string.IsNullOrEmpty(m_Value);
-        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
-        public int Capacity => UTF8MaxLengthInBytes;
         public string Value => m_Value ?? "";
 
         public bool Equals(FixedString32Bytes other) => string.Equals(Value, other.Value, StringComparison.Ordinal);
@@ -39,8 +36,6 @@ namespace Unity.Collections
         public override bool Equals(object obj) => obj is FixedString32Bytes other && Equals(other);
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value;
-        public static bool operator ==(FixedString32Bytes a, FixedString32Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString32Bytes a, FixedString32Bytes b) => !a.Equals(b);
     }
 
     [Serializable]
@@ -57,8 +52,6 @@ namespace Unity.Collections
         public static implicit operator FixedString64Bytes(string b) => new FixedString64Bytes(b);
 
         public bool IsEmpty => string.IsNullOrEmpty(m_Value);
-        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
-        public int Capacity => UTF8MaxLengthInBytes;
         public string Value => m_Value ?? "";
 
         public bool Equals(FixedString64Bytes other) => string.Equals(Value, other.Value, StringComparison.Ordinal);
@@ -66,8 +59,6 @@ namespace Unity.Collections
         public override bool Equals(object obj) => obj is FixedString64Bytes other && Equals(other);
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value;
-        public static bool operator ==(FixedString64Bytes a, FixedString64Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString64Bytes a, FixedString64Bytes b) => !a.Equals(b);
     }
 
     [Serializable]
@@ -83,9 +74,6 @@ namespace Unity.Collections
 
         public static implicit operator FixedString128Bytes(string b) => new FixedString128Bytes(b);
 
-        public bool IsEmpty => string.IsNullOrEmpty(m_Value);
-        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
-        public int Capacity => UTF8MaxLengthInBytes;
         public string Value => m_Value ?? "";
 
         public bool Equals(FixedString128Bytes other) => string.Equals(Value, other.Value, StringComparison.Ordinal);
@@ -93,8 +81,6 @@ namespace Unity.Collections
         public override bool Equals(object obj) => obj is FixedString128Bytes other && Equals(other);
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value;
-        public static bool operator ==(FixedString128Bytes a, FixedString128Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString128Bytes a, FixedString128Bytes b) => !a.Equals(b);
     }
 
     [Serializable]
@@ -110,9 +96,6 @@ namespace Unity.Collections
 
         public static implicit operator FixedString512Bytes(string b) => new FixedString512Bytes(b);
 
-        public bool IsEmpty => string.IsNullOrEmpty(m_Value);
-        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
-        public int Capacity => UTF8MaxLengthInBytes;
         public string Value => m_Value ?? "";
 
         public bool Equals(FixedString512Bytes other) => string.Equals(Value, other.Value, StringComparison.Ordinal);
@@ -120,8 +103,6 @@ namespace Unity.Collections
         public override bool Equals(object obj) => obj is FixedString512Bytes other && Equals(other);
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value;
-        public static bool operator ==(FixedString512Bytes a, FixedString512Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString512Bytes a, FixedString512Bytes b) => !a.Equals(b);
     }
 
     [Serializable]
@@ -135,11 +116,7 @@ namespace Unity.Collections
             m_Value = FixedStringRules.Check(source, UTF8MaxLengthInBytes, "FixedString4096Bytes");
         }
 
-        public static implicit operator FixedString4096Bytes(string b) => new FixedString4096Bytes(b);
-
         public bool IsEmpty => string.IsNullOrEmpty(m_Value);
-        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
-        public int Capacity => UTF8MaxLengthInBytes;
         public string Value => m_Value ?? "";
 
         public bool Equals(FixedString4096Bytes other) => string.Equals(Value, other.Value, StringComparison.Ordinal);
@@ -147,7 +124,5 @@ namespace Unity.Collections
         public override bool Equals(object obj) => obj is FixedString4096Bytes other && Equals(other);
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value;
-        public static bool operator ==(FixedString4096Bytes a, FixedString4096Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString4096Bytes a, FixedString4096Bytes b) => !a.Equals(b);
     }
 }

@@ -25,8 +25,6 @@ namespace UnityEngine
             if (m_InstanceID == 0) m_InstanceID = ++s_NextInstanceID;
         }
 
-        internal static void ResetInstanceIDs() { s_NextInstanceID = 0; }
-
         public string name
         {
             get => GetObjectName();
@@ -82,30 +80,13 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => World.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => World.DestroyNow(obj);
-
-        public static void DontDestroyOnLoad(Object target)
-        {
-        }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Instantiate(original, parent, worldPositionStays, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Instantiate(original, null, false, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, false, true, position, rotation);
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Instantiate(original, parent, instantiateInWorldSpace, false, default, default);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Instantiate(original, null, false, true, position, rotation);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => World.Find<T>(false, sortMode).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => World.Find<T>(findObjectsInactive == FindObjectsInactive.Include, sortMode).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => World.Find<T>(false, FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => World.Find<T>(findObjectsInactive == FindObjectsInactive.Include, FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => World.Find<T>(false, FindObjectsSortMode.None).FirstOrDefault();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => World.Find<T>(findObjectsInactive == FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault();
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => World.Find(type, false, sortMode).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) => World.Find(type, findObjectsInactive == FindObjectsInactive.Include, sortMode).ToArray();
     }
 }

@@ -82,13 +82,6 @@ namespace UnityEngine
             Array.Copy(colors, m_Pixels, m_Pixels.Length);
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, m_Width - 1);
-            y = Mathf.Clamp(y, 0, m_Height - 1);
-            return m_Pixels[y * m_Width + x];
-        }
-
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
@@ -96,7 +89,6 @@ namespace UnityEngine
         }
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         // Reads from RenderTexture.active; nothing is ever drawn, so the region becomes transparent black.
@@ -131,7 +123,6 @@ namespace UnityEngine
 
         public bool Create() => true;
         public void Release() { }
-        public bool IsCreated() => true;
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer, format);
@@ -184,19 +175,12 @@ namespace UnityEngine
             set => SetColor("_Color", value);
         }
 
-        public Texture mainTexture
-        {
-            get => GetTexture("_MainTex");
-            set => SetTexture("_MainTex", value);
-        }
-
         public bool HasProperty(string name) => true;
         public void SetColor(string name, Color value) => m_Colors[name] = value;
         public Color GetColor(string name) => m_Colors.TryGetValue(name, out var c) ? c : Color.white;
         public void SetFloat(string name, float value) => m_Floats[name] = value;
         public float GetFloat(string name) => m_Floats.TryGetValue(name, out var f) ? f : 0f;
         public void SetVector(string name, Vector4 value) => m_Vectors[name] = value;
-        public Vector4 GetVector(string name) => m_Vectors.TryGetValue(name, out var v) ? v : Vector4.zero;
         public void SetTexture(string name, Texture value) => m_Textures[name] = value;
         public Texture GetTexture(string name) => m_Textures.TryGetValue(name, out var t) ? t : null;
     }
@@ -204,14 +188,8 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<string, Color> m_Colors = new Dictionary<string, Color>();
-        private readonly Dictionary<string, float> m_Floats = new Dictionary<string, float>();
 
         public void SetColor(string name, Color value) => m_Colors[name] = value;
-        public Color GetColor(string name) => m_Colors.TryGetValue(name, out var c) ? c : Color.clear;
-        public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out var f) ? f : 0f;
-        public void Clear() { m_Colors.Clear(); m_Floats.Clear(); }
-        public bool isEmpty => m_Colors.Count == 0 && m_Floats.Count == 0;
     }
 
     public struct BoneWeight
@@ -248,7 +226,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
-        public int vertexCount => m_Vertices.Length;
 
         public int subMeshCount
         {
@@ -270,9 +247,7 @@ namespace UnityEngine
             }
         }
 
-        public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = value == null ? new Vector2[0] : (Vector2[])value.Clone(); }
-        public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = value == null ? new Color[0] : (Color[])value.Clone(); }
 
         public int[] triangles
         {
@@ -289,8 +264,6 @@ namespace UnityEngine
             }
         }
 
-        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
-
         public void Clear() => Clear(true);
 
         public void Clear(bool keepVertexLayout)
@@ -304,7 +277,6 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => m_Vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
         public void SetColors(List<Color> inColors) => m_Colors = inColors.ToArray();
 
         public void SetUVs(int channel, List<Vector2> uvs)
@@ -320,8 +292,6 @@ namespace UnityEngine
             m_SubMeshes[submesh] = triangles.ToArray();
             if (calculateBounds) RecalculateBounds();
         }
-
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(new List<int>(triangles), submesh, true);
 
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { }
@@ -363,9 +333,6 @@ namespace UnityEngine
             m_Normals = normals;
         }
 
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
-
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
         {
             var verts = new List<Vector3>();
@@ -406,12 +373,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
@@ -420,7 +381,6 @@ namespace UnityEngine
         [NonSerialized] private MaterialPropertyBlock m_Block;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => false;
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
 
@@ -440,12 +400,6 @@ namespace UnityEngine
             set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
-        public Material material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
-        }
-
         public Material[] materials
         {
             get => (Material[])m_Materials.Clone();
@@ -453,7 +407,6 @@ namespace UnityEngine
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => m_Block = properties;
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { }
 
         // World-space box of the mesh (MeshFilter's, or the skinned mesh), or a point at the transform.
         public Bounds bounds
@@ -484,7 +437,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
     }
 
     public sealed class LineRenderer : Renderer
@@ -563,7 +515,6 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public float time { get; set; }
         public WrapMode wrapMode { get; set; }
-        public string name { get; set; }
     }
 
     // Holds no clips: this[name] is null for every name, as for a missing clip.
@@ -574,7 +525,6 @@ namespace UnityEngine
         public AnimationState this[string name] => m_States.TryGetValue(name, out var s) ? s : null;
         public int GetClipCount() => m_States.Count;
         public bool CrossFade(string animation, float fadeLength) => m_States.ContainsKey(animation);
-        public bool Play(string animation) => m_States.ContainsKey(animation);
     }
 
     public static class Graphics

@@ -29,15 +29,12 @@ namespace UnityEngine
         public static double timeAsDouble => s_InFixedStep ? s_FixedTime : s_Time;
         public static float unscaledTime => (float)s_Time;
         public static double unscaledTimeAsDouble => s_Time;
-        public static float fixedTime => (float)s_FixedTime;
         public static double fixedTimeAsDouble => s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedTime;
         public static float deltaTime => s_InFixedStep ? s_FixedDeltaTime : s_DeltaTime;
         public static float unscaledDeltaTime => s_InFixedStep ? s_FixedDeltaTime : s_DeltaTime;
         public static float fixedDeltaTime { get => s_FixedDeltaTime; set => s_FixedDeltaTime = value > 0.0001f ? value : 0.0001f; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => s_FrameCount;
-        public static bool inFixedTimeStep => s_InFixedStep;
         public static float realtimeSinceStartup => (float)s_Real.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => s_Real.Elapsed.TotalSeconds;
     }

@@ -28,8 +28,6 @@ namespace UnityEngine.InputSystem
             set => s_Settings = value;
         }
 
-        public static IReadOnlyList<InputDevice> devices => s_Devices;
-
         public static T AddDevice<T>(string name = null) where T : InputDevice, new()
         {
             var device = new T();
@@ -99,9 +97,6 @@ namespace UnityEngine.InputSystem
 
         public static Keyboard Keyboard { get; private set; }
         public static Mouse Mouse { get; private set; }
-
-        // Where the window's mouse is, in IMGUI screen pixels.
-        public static Vector2 MousePosition => s_Position;
 
         // Creates the window's devices if this is a player and they do not exist yet.
         public static bool EnsureDevices()

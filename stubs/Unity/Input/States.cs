@@ -15,7 +15,6 @@ namespace UnityEngine.InputSystem.LowLevel
     {
         // Screen position in pixels, origin at the bottom left, y up.
         public Vector2 position;
-        public Vector2 delta;
         // Wheel movement in this state (positive y is away from the user).
         public Vector2 scroll;
         // One bit per MouseButton.

@@ -21,7 +21,6 @@ namespace Unity.Netcode
 
         public bool IsServer { get { NetworkManager manager = NetworkManager; return manager != null && manager.IsServer; } }
         public bool IsClient { get { NetworkManager manager = NetworkManager; return manager != null && manager.IsClient; } }
-        public bool IsHost { get { NetworkManager manager = NetworkManager; return manager != null && manager.IsHost; } }
         public bool IsOwner { get { NetworkObject obj = NetworkObject; return obj != null && obj.IsOwner; } }
         public bool IsSpawned { get { NetworkObject obj = NetworkObject; return obj != null && obj.IsSpawned; } }
         public ulong NetworkObjectId { get { NetworkObject obj = NetworkObject; return obj != null ? obj.NetworkObjectId : 0; } }

@@ -87,7 +87,6 @@ namespace Unity.Netcode
 
         // The loop's simulated clock.
         public NetworkTime ServerTime => new NetworkTime(Time.timeAsDouble);
-        public NetworkTime LocalTime => new NetworkTime(Time.timeAsDouble);
 
         void Awake()
         {

@@ -103,12 +103,6 @@ namespace Unity.Netcode
             observers.Add(clientId);
         }
 
-        public void NetworkHide(ulong clientId)
-        {
-            if (!IsSpawned) throw new InvalidOperationException("Object is not spawned.");
-            observers.Remove(clientId);
-        }
-
         public bool IsNetworkVisibleTo(ulong clientId) => observers.Contains(clientId);
 
         internal void AddObserverOnConnect(ulong clientId)

@@ -16,7 +16,6 @@ namespace Unity.Netcode
     public struct BufferSerializer<TReaderWriter> where TReaderWriter : IReaderWriter
     {
         public bool IsWriter => false;
-        public bool IsReader => false;
 
         public void SerializeValue<T>(ref T value) { }
         public void SerializeValue(ref string s, bool oneByteChars = false) { }

@@ -30,7 +30,6 @@ namespace UnityEngine
 
         public CharacterController controller { get; }
         public Collider collider { get; }
-        public GameObject gameObject => collider.gameObject;
         public Vector3 point { get; }
         public Vector3 normal { get; }
         // The direction of the pass that met the collider, and how far it travelled before touching.
