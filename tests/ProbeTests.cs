@@ -7,13 +7,6 @@ using Xunit;
 // time, each answered by a response snapshot that carries the command's id.
 public class ProbeTests
 {
-    // A profile whose appearance has a colour for each of the model's eight regions, as the catalog demands.
-    const string Profile = "{\"version\":4,\"name\":\"探针\",\"weaponId\":\"basic_sword\",\"armorId\":\"\",\"accessoryId\":\"\","
-        + "\"inventoryIds\":[\"basic_bow\",\"basic_hammer\",\"basic_spellbook\",\"basic_orb\",\"basic_leather_armor\",\"basic_plate_armor\","
-        + "\"basic_amulet\",\"basic_mana_crystal\",\"basic_lens\",\"basic_boots\"],"
-        + "\"attributes\":{\"strength\":2,\"agility\":2,\"perception\":2,\"intelligence\":2,\"constitution\":2,\"charisma\":2},"
-        + "\"appearance\":{\"model\":\"anime-girl\",\"colors\":[\"3B2A20\",\"4A7BD0\",\"F2F2F2\",\"2E3A59\",\"6B4A2B\",\"1E1E1E\",\"9BC53D\",\"3E8E41\"]}}";
-
     static string folder;
 
     [Fact]
@@ -21,10 +14,7 @@ public class ProbeTests
     {
         folder = Path.Combine(Path.GetTempPath(), "game-tests", "lobby-" + System.Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
-        string profile = Path.Combine(folder, "character.json");
-        File.WriteAllText(profile, Profile);
-        // The first -labscavs-character-profile on the command line is the one the game reads.
-        TestWorld.Start("-labscavs-character-profile", profile, "-labscavs-lobby-smoke", folder, "-labscavs-mode", "host");
+        TestWorld.Start("-labscavs-lobby-smoke", folder, "-labscavs-mode", "host");
         Assert.True(TestWorld.Until(() => File.Exists(Path.Combine(folder, "peer-ready.json")), 3000), "the probe never reported ready");
 
         JsonElement ready = Run(1, "{\"id\":1,\"action\":\"ready\",\"ready\":true,\"settle\":1.0}");
