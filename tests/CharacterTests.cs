@@ -107,7 +107,6 @@ public sealed class CharacterTests : IDisposable
         Assert.False(string.IsNullOrEmpty(saved.appearance.colors[1]));
 
         string file = ProfileFile;
-        ForgetProfile();
         TestWorld.Start("-labscavs-character-profile", file);
         Assert.NotNull(GuiScreen.Find("Label", "铁锤阿明"));
         Assert.NotNull(GuiScreen.Find("Label", Data.Item("basic_plate_armor").name));
