@@ -58,7 +58,10 @@ public static class Program
             EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.BeforeSplashScreen);
             EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.BeforeSceneLoad);
         }
-        Scene.Build();
+        // The player's own option "-scene graybox" stands in for a build whose first scene is the movement playground.
+        int scene = Array.IndexOf(args, "-scene");
+        if (scene >= 0 && scene + 1 < args.Length && args[scene + 1] == "graybox") Scene.Graybox();
+        else Scene.Build();
         if (game != null) EngineLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.AfterSceneLoad);
     }
 

@@ -67,6 +67,26 @@ public static class Scene
         }
     }
 
+    // The movement playground's scene: the graybox, its framed camera and a player that LocalPlayerInput drives.
+    public static void Graybox()
+    {
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        camera.orthographic = true;
+        PrototypeTuning movement = ScriptableObject.CreateInstance<PrototypeTuning>();
+        GrayboxLayout.Apply(Arena().transform, movement);
+        ArenaFraming.Apply(camera, Vector3.zero, movement);
+        var player = new GameObject("Player");
+        player.SetActive(false);
+        player.transform.position = movement.spawnPosition;
+        Transform visual = new GameObject("Visual").transform;
+        visual.SetParent(player.transform, false);
+        Shape(PrimitiveType.Capsule, "Graybox body", visual);
+        player.AddComponent<CharacterController>();
+        player.AddComponent<PlayerMotor>().Configure(movement, visual);
+        player.AddComponent<LocalPlayerInput>();
+        player.SetActive(true);
+    }
+
     // Parented before its components are added, so none of them wakes.
     static GameObject Template(string name, Transform parent, params Type[] components)
     {

@@ -1,6 +1,7 @@
 using LabScavs;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 public class SessionTests
@@ -32,6 +33,28 @@ public class SessionTests
         TrainingSession session = TestWorld.Start("-labscavs-mode", "client", "-labscavs-url", "ws://127.0.0.1:7777/");
         Assert.True(TestWorld.Until(() => session.Status.Contains("No server at 127.0.0.1:7777")), session.Status);
         Assert.False(NetworkManager.Singleton.IsListening);
+    }
+
+    [Fact]
+    public void ThePlaygroundMovesThePlayerResetsItOnRAndQuitsOnEscape()
+    {
+        TestWorld.Start("-scene", "graybox");
+        Assert.NotNull(GuiScreen.Find("Label", "3D movement playground"));
+        PlayerMotor motor = Object.FindFirstObjectByType<PlayerMotor>();
+        Vector3 spawn = motor.Tuning.spawnPosition;
+        TestWorld.Frames(10);
+        WindowInput.SetKey(Key.W, true);
+        TestWorld.Frames(30);
+        WindowInput.SetKey(Key.W, false);
+        Assert.True(motor.transform.position.z > spawn.z + 1f, motor.transform.position.ToString());
+        WindowInput.SetKey(Key.R, true);
+        TestWorld.Frames(1);
+        WindowInput.SetKey(Key.R, false);
+        Assert.Equal(spawn, motor.transform.position);
+        WindowInput.SetKey(Key.Escape, true);
+        TestWorld.Frames(1);
+        Assert.True(EngineLoop.QuitRequested);
+        Assert.Equal(0, EngineLoop.ExitCode);
     }
 }
 
