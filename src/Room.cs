@@ -89,7 +89,7 @@ public sealed class RoomMotionProbe : MonoBehaviour {
         RoomMember member = manager.LocalClient?.PlayerObject?.GetComponent<RoomMember>();
         // A server with no local player falls back to the first connected client's player.
         if (!member && manager.IsServer) foreach (NetworkClient client in manager.ConnectedClientsList) if (client.PlayerObject) { member = client.PlayerObject.GetComponent<RoomMember>(); break; }
-        if (!member?.Room || member.Room.Mode != GameMode.Arena || member.Room.DungeonStage != DungeonStage.Combat) return;
+        if (!member?.Room || member.Room.Mode != GameMode.Arena || member.Room.Phase != RoomPhase.Combat) return;
         double now = Time.realtimeSinceStartupAsDouble;
         // The first qualifying frame only sets the baseline, so the first sample's frameMs
         // measures from it.

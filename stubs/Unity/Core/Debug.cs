@@ -40,7 +40,12 @@ namespace UnityEngine
         internal static void ResetStatics() { s_Logger = new Logger(); }
 
         public static ILogger unityLogger => s_Logger;
+        // A development build is the stand-in's Debug configuration; a Release build is not one.
+#if DEBUG
         public static bool isDebugBuild => true;
+#else
+        public static bool isDebugBuild => false;
+#endif
 
         private static bool Passes(LogType type)
         {
