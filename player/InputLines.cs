@@ -14,9 +14,9 @@
 //   screen [KIND..]  prints the controls of the last drawn frame, one a line: Kind x y w h [flags] "text"
 //   wait N           runs N frames
 //   quit             ends the program
-//   peer ...         on a host or server, an in-process peer joins a room and makes its lobby choices
-//                    (player/PeerLines.cs: peer create|join NAME CODE [INVITE], team|color NAME N, ready NAME [on|off],
-//                    skip NAME, leave NAME)
+//   peer ...         on a host or server, an in-process peer joins a room, makes its lobby choices, moves and attacks
+//                    (player/PeerLines.cs: peer create|join NAME CODE [INVITE] [TICKET], team|color|difficulty NAME N,
+//                    mode NAME MODE, ready NAME [on|off], skip NAME, move NAME X Z FRAMES, fire NAME TARGET, leave NAME)
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -17,8 +17,8 @@ public static class RoomJoinData {
     /// </summary>
     public static bool ValidCode(string room) { return room != null && Regex.IsMatch(room, "^[A-Z0-9_-]{1,12}$"); }
     public static string Normalize(string room) { return (room ?? "").Trim().ToUpperInvariant(); }
-    public static byte[] Payload(string invite, bool create, string room, CharacterProfile profile = null) {
-        var request = new CharacterRequest { balance = CharacterBalance.Fingerprint, character = CharacterInstances.Session(profile ?? CharacterRules.NewProfile(CharacterBalance.Current)), ticket = AccountClient.Ticket };
+    public static byte[] Payload(string invite, bool create, string room, CharacterProfile profile = null, string ticket = null) {
+        var request = new CharacterRequest { balance = CharacterBalance.Fingerprint, character = CharacterInstances.Session(profile ?? CharacterRules.NewProfile(CharacterBalance.Current)), ticket = ticket ?? AccountClient.Ticket };
         string character = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonUtility.ToJson(request)));
         return Encoding.UTF8.GetBytes("LabScavs-playtest-1|" + (invite ?? "").Trim() + "|" + (create ? "create" : "join") + "|" + Normalize(room) + "|" + character);
     }
