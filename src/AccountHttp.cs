@@ -40,8 +40,10 @@ namespace LabScavs
             string token, string body = null)
         {
             // Running on the thread pool means Call can block on the result from Unity's main
-            // thread without the continuation needing that thread.
-            return Task.Run(() => SendCore(endpoint, route, token, body));
+            // thread without the continuation needing that thread. HttpClient ends a timeout as a
+            // canceled task; rethrown from a continuation, its exception faults the task instead.
+            return Task.Run(() => SendCore(endpoint, route, token, body))
+                .ContinueWith(task => task.GetAwaiter().GetResult(), TaskScheduler.Default);
         }
 
         private static async Task<string> SendCore(string endpoint,

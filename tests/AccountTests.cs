@@ -151,6 +151,31 @@ public class AccountTests : IClassFixture<AccountStandIn>
     }
 
     [Fact]
+    public void ATimedOutRequestKeepsTheSessionAndShowsTheConnectionFailure()
+    {
+        AccountClient client = StartOnline();
+        SignIn(client, "/api/auth/register", NewName(), Password);
+        // 登录账号's call against a service that takes the connection and never answers: the game's 3 s timeout ends it.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        string served = client.Settings.apiUrl;
+        try
+        {
+            client.Settings.apiUrl = "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port;
+            client.ReturnOnline();
+            Assert.True(Wait(() => !client.Busy), client.Notice);
+            Assert.Equal("无法连接账号服务，请稍后重试；账号资产保留。", client.Notice);
+        }
+        finally { silent.Stop(); }
+
+        // The stored session still signs in once the service answers.
+        client.Settings.apiUrl = served;
+        client.ReturnOnline();
+        Assert.True(Wait(() => client.LoggedIn), client.Notice);
+        client.Logout();
+    }
+
+    [Fact]
     public void TheShopBuysIntoTheWarehouseAndSellsFromIt()
     {
         AccountClient client = StartOnline();

@@ -345,30 +345,33 @@ public class DungeonTests
     }
 
     [Fact]
-    public void AnUnsettledEarlierRunIsRecoveredOrBlocksANewOne()
+    public void AnUnsettledEarlierRunIsSettledAtTheNextStartOrBlocksANewOne()
     {
         // A run left without settling (the program ended mid-run): the profile still names it.
         NetworkRoom room = Enter();
         string first = room.DungeonRun, profile = Path.Combine(TestWorld.Folder, "character.json");
-        string ledger = Path.Combine(TestWorld.Folder, "DungeonAuthority", first + ".json");
+        string ledgers = Path.Combine(TestWorld.Folder, "DungeonAuthority");
 
-        // With its ledger beside the profile, the next entry settles it as abandoned first, then starts anew.
-        room = Enter("-labscavs-character-profile", profile);
-        Assert.NotEqual(first, room.DungeonRun);
-        DungeonReceipt recovered = DungeonStore.Load(first, Path.GetDirectoryName(ledger)).receipts.Single();
+        // With its ledger beside the profile, the next start settles it as abandoned before the menu shows.
+        TestWorld.Start("-labscavs-character-profile", profile);
+        DungeonReceipt recovered = DungeonStore.Load(first, ledgers).receipts.Single();
         Assert.Equal(DungeonOutcome.Abandoned, recovered.outcome);
-        Assert.Contains(recovered.settlementId, SavedProfile(profile).appliedSettlements);
-        Assert.Equal(room.DungeonRun, SavedProfile(profile).dungeonRunId);
+        CharacterProfile saved = SavedProfile(profile);
+        Assert.True(string.IsNullOrEmpty(saved.dungeonRunId));
+        Assert.Contains(recovered.settlementId, saved.appliedSettlements);
+        Assert.Contains(saved.instances, i => i.definitionId == CharacterBalance.Current.initialWeaponId);
+        Assert.Null(GuiScreen.Find("Label", "徒手"));
 
-        // Without a ledger here, the earlier run blocks the new one and the profile keeps its entry.
-        string second = room.DungeonRun;
-        File.Delete(Path.Combine(Path.GetDirectoryName(profile), "DungeonAuthority", second + ".json"));
+        // Without its ledger, the next start says so, the profile keeps its entry and a new run stays blocked.
+        string second = Enter("-labscavs-character-profile", profile).DungeonRun;
+        File.Delete(Path.Combine(ledgers, second + ".json"));
         TrainingSession session = TestWorld.Start("-labscavs-character-profile", profile);
+        Assert.Equal("上一局由其他服务器记录；连接原服务器即可取回结算。", session.Status);
+        Assert.NotNull(GuiScreen.Find("Label", session.Status));
         TestWorld.Click("黑锅寨");
         TestWorld.Click("进入地下城");
         TestWorld.Frames(30);
         Assert.Null(Room);
-        Assert.Contains("上一局", session.Status);
         Assert.Equal(second, SavedProfile(profile).dungeonRunId);
     }
 }
