@@ -349,13 +349,52 @@ public class AccountTests : IClassFixture<AccountStandIn>
         return answer;
     }
 
-    // Registers a player and builds the game's join payload for a new room, holding a fresh battle ticket.
-    private byte[] JoinWithTicket(string name, string room)
+    [Fact]
+    public void AnArenaOfTwoTicketedPlayersIsStartedAndSettledThroughTheAccountService()
+    {
+        byte[] alice = JoinWithTicket(NewName(), "ARENA"), bob = JoinWithTicket(NewName(), "ARENA", false);
+        try
+        {
+            StartBattleServer();
+            RoomMember leader = Admit(alice), other = Admit(bob);
+            NetworkRoom room = leader.Room;
+            Assert.Same(room, other.Room);
+
+            NetworkManager.ActAs(leader.OwnerClientId, () => leader.ChooseMode(GameMode.Arena));
+            NetworkManager.ActAs(other.OwnerClientId, () => other.Choose(2, other.ColorIndex));
+            foreach (RoomMember member in new[] { leader, other }) NetworkManager.ActAs(member.OwnerClientId, () => member.SetReady(true));
+            Assert.True(Wait(() => room.Phase != RoomPhase.Lobby), room.StartError);
+            Assert.Equal(ArenaRewardState.Registered, room.ArenaRewardsState);
+            Assert.True(Wait(() =>
+            {
+                if (room.Phase == RoomPhase.SkillSelection)
+                    foreach (RoomMember member in new[] { leader, other })
+                        if (!member.SelectionComplete) NetworkManager.ActAs(member.OwnerClientId, member.SkipSkills);
+                if (room.Phase == RoomPhase.Combat) other.ApplyServerDamage(leader, new DamageResult(100000), room.Epoch, true);
+                return room.ArenaRewardsState == ArenaRewardState.Settled;
+            }, 60), room.Phase + " round " + room.Round + " wins " + room.Wins(1) + "-" + room.Wins(2) + " " + room.ArenaRewardsState);
+            Assert.Equal(1, room.ArenaFinalResult.winnerTeam);
+            Assert.Equal(new[] { 50, 20 }, room.ArenaRewards.players.Select(p => p.gold).ToArray());
+        }
+        finally { ClearServerSettings(); }
+    }
+
+    // Registers a player and builds the game's join payload for a new room (or to join one), holding a fresh battle ticket.
+    private byte[] JoinWithTicket(string name, string room, bool create = true)
     {
         AccountClient client = StartOnline();
         SignIn(client, "/api/auth/register", name, Password);
         Assert.True(client.PrepareAdmission(out string error), error);
-        return RoomJoinData.Payload("", true, room, CharacterStore.Current);
+        return RoomJoinData.Payload("", create, room, CharacterStore.Current);
+    }
+
+    // The server claims the payload's ticket before it admits the player to the room.
+    private static RoomMember Admit(byte[] payload)
+    {
+        NetworkManager server = NetworkManager.Singleton;
+        ulong id = server.ConnectPeer(payload);
+        Assert.True(Wait(() => server.ConnectedClientsIds.Contains(id)), server.PeerDisconnectReason(id));
+        return server.ConnectedClients[id].PlayerObject.GetComponent<RoomMember>();
     }
 
     private void StartBattleServer()
