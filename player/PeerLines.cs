@@ -163,7 +163,7 @@ public static class PeerLines
     {
         if (target.Equals("dummy", StringComparison.OrdinalIgnoreCase)) return member.Room.Dummy?.NetworkObject;
         if (target.Equals("host", StringComparison.OrdinalIgnoreCase))
-            return manager.IsHost && manager.ConnectedClients.TryGetValue(NetworkManager.ServerClientId, out NetworkClient host) ? host.PlayerObject : null;
+            return manager.IsHost ? manager.LocalClient?.PlayerObject : null;
         return Connected(manager, target, out _, out NetworkClient client) ? client.PlayerObject : null;
     }
 

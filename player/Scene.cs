@@ -12,8 +12,7 @@ public static class Scene
     public static void Build()
     {
         // RoomDirectory.Awake frames the arena with the main camera, so the camera exists first.
-        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-        camera.orthographic = true;
+        MainCamera();
 
         // One instance of each tuning, shared by the session, the room directory and the prefabs. Each
         // loads its file as it is created.
@@ -70,21 +69,32 @@ public static class Scene
     // The movement playground's scene: the graybox, its framed camera and a player that LocalPlayerInput drives.
     public static void Graybox()
     {
-        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-        camera.orthographic = true;
         PrototypeTuning movement = ScriptableObject.CreateInstance<PrototypeTuning>();
         GrayboxLayout.Apply(Arena().transform, movement);
-        ArenaFraming.Apply(camera, Vector3.zero, movement);
+        ArenaFraming.Apply(MainCamera(), Vector3.zero, movement);
         var player = new GameObject("Player");
         player.SetActive(false);
         player.transform.position = movement.spawnPosition;
+        player.AddComponent<CharacterController>();
+        player.AddComponent<PlayerMotor>().Configure(movement, Visual(player));
+        player.AddComponent<LocalPlayerInput>();
+        player.SetActive(true);
+    }
+
+    static Camera MainCamera()
+    {
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        camera.orthographic = true;
+        return camera;
+    }
+
+    // The player's visual root with the graybox body that PlayerMotor.Configure sizes.
+    static Transform Visual(GameObject player)
+    {
         Transform visual = new GameObject("Visual").transform;
         visual.SetParent(player.transform, false);
         Shape(PrimitiveType.Capsule, "Graybox body", visual);
-        player.AddComponent<CharacterController>();
-        player.AddComponent<PlayerMotor>().Configure(movement, visual);
-        player.AddComponent<LocalPlayerInput>();
-        player.SetActive(true);
+        return visual;
     }
 
     // Parented before its components are added, so none of them wakes.
@@ -113,9 +123,7 @@ public static class Scene
     {
         GameObject player = Template("Player", prefabs, typeof(NetworkObject), typeof(NetworkTransform), typeof(CharacterController),
             typeof(PlayerMotor), typeof(NetworkPlayer), typeof(RoomMember), typeof(NetworkSkills), typeof(NetworkControl));
-        Transform visual = new GameObject("Visual").transform;
-        visual.SetParent(player.transform, false);
-        Shape(PrimitiveType.Capsule, "Graybox body", visual);
+        Transform visual = Visual(player);
         GameObject sword = new GameObject("Sword");
         sword.transform.SetParent(visual, false);
         GameObject bow = new GameObject("Bow");

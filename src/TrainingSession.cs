@@ -97,9 +97,12 @@ namespace LabScavs
             try
             {
                 AccountSettings settings = AccountClient.ReadSettings();
-                // Offline, a run left unfinished is settled from its local ledger before the menu shows.
-                if (!settings.enabled && CharacterDataReady && !DungeonStore.RecoverLocal(out string error)) Status = error;
-                if (!settings.enabled) return;
+                if (!settings.enabled)
+                {
+                    // Offline, a run left unfinished is settled from its local ledger before the menu shows.
+                    if (CharacterDataReady && !DungeonStore.RecoverLocal(out string error)) Status = error;
+                    return;
+                }
                 client = gameObject.AddComponent<AccountClient>();
                 client.Initialize(settings);
             }
