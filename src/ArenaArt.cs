@@ -437,7 +437,7 @@ namespace LabScavs
                         {
                             var pedestalPosition = pos; pedestalPosition.y = .02f;
                             ArenaKitArt.Model("P01", transform, pedestalPosition, new Vector3(.6f, 2.1f, .75f), alongX ? 90 : 0);
-                            var lampPos = pos + new Vector3(alongX ? 0 : side * .48f, 1.35f, alongX ? -side * .48f : 0);
+                            var lampPos = pos + new Vector3(alongX ? 0 : -side * .48f, 1.35f, alongX ? -side * .48f : 0);
                             ArenaKitArt.Model("P02", transform, lampPos, new Vector3(.42f, .7f, .42f), 0);
                             var light = new GameObject("Arena lantern light").AddComponent<Light>(); light.transform.SetParent(transform, false); light.transform.localPosition = lampPos + Vector3.up * .3f;
                             var render = ArtTuning.Current.arenaRender;
