@@ -55,7 +55,7 @@ namespace LabScavs
             IsReadOnly = false; inspected = null;
             // The draft is a copy, so edits reach the stored profile only through Save.
             Draft = CharacterStore.Current.Copy(); message = CharacterStore.Notice;
-            appearancePreset = -1; IsOpen = true;
+            appearancePreset = -1; appearancePart = 0; IsOpen = true;
         }
 
         public void OpenReadOnly(RoomMember member)
