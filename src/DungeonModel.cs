@@ -182,10 +182,10 @@ namespace LabScavs
         }
         static Vector3[] Contour(DungeonLayout map)
         {
-            var edges = new Dictionary<Vector2Int, Vector2Int>();
+            var edges = new Dictionary<Vector2Int, Vector2Int>(); bool pinched = false;
             bool Floor(int x, int z) => x >= 0 && z >= 0 && x < map.columns && z < map.rows && map.cells[z * map.columns + x] != '#';
             // Edges are keyed by their start corner, so the walk has one successor per corner.
-            void Edge(int ax, int az, int bx, int bz) { edges.Add(new Vector2Int(ax, az), new Vector2Int(bx, bz)); }
+            void Edge(int ax, int az, int bx, int bz) { var a = new Vector2Int(ax, az); if (edges.ContainsKey(a)) pinched = true; else edges.Add(a, new Vector2Int(bx, bz)); }
             for (int z = 0; z < map.rows; z++) for (int x = 0; x < map.columns; x++) if (Floor(x, z))
                 {
                     if (!Floor(x, z - 1)) Edge(x, z, x + 1, z);
@@ -193,6 +193,7 @@ namespace LabScavs
                     if (!Floor(x, z + 1)) Edge(x + 1, z + 1, x, z + 1);
                     if (!Floor(x - 1, z)) Edge(x, z + 1, x, z);
                 }
+            if (pinched) return null;
             var result = new List<Vector3>(); var start = edges.Keys.OrderBy(p => p.y).ThenBy(p => p.x).First(); var cell = start;
             // The count guard stops the walk if it never returns to the start. Only the loop
             // through the lowest corner is traced.
