@@ -259,7 +259,7 @@ namespace LabScavs
                 line.startWidth = line.endWidth = visibleWidth;
                 var p0 = center + a * (inner + visibleWidth * .5f);
                 var p1 = center + b * (inner + visibleWidth * .5f);
-                p0.y = p1.y = 0.06f; line.SetPosition(0, p0); line.SetPosition(1, p1);
+                p0.y = p1.y = room.Origin.y + 0.06f; line.SetPosition(0, p0); line.SetPosition(1, p1);
             }
         }
 
