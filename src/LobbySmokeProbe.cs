@@ -332,7 +332,7 @@ namespace LabScavs
                 string path = Path.Combine(output, role + "-command.json"); Command command = null;
                 // An IOException here, such as the harness still writing or holding the file,
                 // leaves command null. The same file is read again on the next poll.
-                if (File.Exists(path)) { try { command = JsonUtility.FromJson<Command>(File.ReadAllText(path)); } catch (IOException) { } }
+                if (File.Exists(path)) { try { command = JsonUtility.FromJson<Command>(File.ReadAllText(path)); } catch (IOException) { } catch (ArgumentException) { } }
                 // Only ids greater than the last executed one run. Rewriting the file with the
                 // same id does nothing, and ids of 0 or below never run, because lastCommand
                 // starts at 0. The harness must increase the id for every command.
@@ -1087,8 +1087,8 @@ namespace LabScavs
                 dashRejected = p.GetComponent<NetworkPlayer>().RejectedDashes,
                 dashCooldown = p.GetComponent<NetworkPlayer>().DashCooldown, dashRemaining = p.GetComponent<NetworkPlayer>().DashCooldownRemaining,
                 deathRemaining = p.DeathRemaining, bodyVisible = p.GetComponent<NetworkPlayer>().BodyVisible,
-                bodyColliderEnabled = p.GetComponent<CharacterController>().enabled, ready = p.Ready, canAct = p.CanAct(p.Room.Epoch),
-                magicDefense = p.Stats.magicDefense, physicalReduction = p.Stats.physicalReduction, magicReduction = p.Stats.magicReduction,
+                bodyColliderEnabled = p.GetComponent<CharacterController>().enabled, ready = p.Ready, canAct = p.Room != null && p.CanAct(p.Room.Epoch),
+                magicDefense = p.Stats?.magicDefense ?? 0f, physicalReduction = p.Stats?.physicalReduction ?? 0f, magicReduction = p.Stats?.magicReduction ?? 0f,
                 equipmentIconsLoaded = Enumerable.Range(0, CharacterBalance.Current.slots.Length)
                     .Select(slot => CharacterRules.Equipped(p.Character, CharacterBalance.Current.slots[slot].id, CharacterBalance.Current))
                     .Where(item => item != null && item.id != "unarmed").All(item => item != null && EquipmentIcons.Icon(item) != null),
