@@ -282,7 +282,7 @@ namespace LabScavs
             action = preserveBoss; rallyAction = false; beats.Clear(); if (preserveBoss) actionEnd = bossRecoveryUntil.Value;
             // The label and telegraph are network state, so they are only written while spawned on
             // the server.
-            if (IsSpawned && IsServer) { actionLabel.Value = preserveBoss ? "收招" : null; ClearTelegraphRpc(); }
+            if (IsSpawned && IsServer) { actionLabel.Value = preserveBoss ? (FixedString64Bytes)"收招" : default; ClearTelegraphRpc(); }
         }
         void BeginAttack()
         {
