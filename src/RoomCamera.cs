@@ -476,6 +476,7 @@ public sealed class RoomDirectory : MonoBehaviour
     {
         activeClients.Remove(client);
         characters.Remove(client);
+        pendingDungeonReceipts.Remove(client);
         if (!membership.Remove(client, out string code) || !rooms.TryGetValue(code, out Entry entry)) return;
         entry.Reservations.Remove(client);
         entry.Room.DungeonLeaving(client);
