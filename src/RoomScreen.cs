@@ -351,10 +351,10 @@ public sealed class RoomScreen : MonoBehaviour
     }
     private void DrawMenu(string status,float width,float height)
     {
-        // The account address is applied once per online period; going offline re-arms it for the
-        // next login.
+        // The account address is applied once per online period; going offline puts the user's saved
+        // address and invite back and re-arms it for the next login.
         if(AccountClient.Online&&!accountAddressApplied){address=AccountClient.Instance.Settings.battleUrl;invite="";accountAddressApplied=true;}
-        if(!AccountClient.Online)accountAddressApplied=false;
+        if(!AccountClient.Online&&accountAddressApplied){address=savedAddress;invite=savedInvite;accountAddressApplied=false;}
         Rect menu=MenuBounds(width,height);
         float x=menu.x,y=menu.y;
         UiTheme.Emblem(new Rect(x+6,y+9,76,76),UiTheme.Gold);UiTheme.DrawText(new Rect(x+94,y+12,330,49),"迷域浪客",title);
@@ -448,6 +448,8 @@ public sealed class RoomScreen : MonoBehaviour
     private void SaveConnection(bool force=false)
     {
         if(TrainingSession.Argument("-labscavs-mode")=="server")return;
+        // While online the fields hold the account battle address, which is not the user's own.
+        if(!force&&AccountClient.Online){connectionSaveAt=-1f;return;}
         // Unchanged address and invite cancel any pending save; availability alone does not
         // trigger a write unless forced.
         if(!force&&address==savedAddress&&invite==savedInvite){connectionSaveAt=-1f;return;}

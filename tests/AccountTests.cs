@@ -176,6 +176,33 @@ public class AccountTests : IClassFixture<AccountStandIn>
     }
 
     [Fact]
+    public void JoiningARoomOnlineKeepsTheSavedConnectionForm()
+    {
+        string profile = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"), "character.json");
+        string path = Path.ChangeExtension(profile, "connection.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        Assert.True(new ConnectionPreferences { address = "wss://rooms.example.org:7777/", invite = "hunter2" }.Save(path));
+        AccountClient client = StartOnline(profile);
+        SignIn(client, "/api/auth/register", NewName(), Password);
+        TestWorld.Frames(1);
+
+        // Online the form holds the account's battle address; the user's own stays on disk.
+        TestWorld.Click("加入房间");
+        ConnectionPreferences saved = ConnectionPreferences.Load(path);
+        Assert.Equal(("wss://rooms.example.org:7777/", "hunter2"), (saved.address, saved.invite));
+        TestWorld.Click("取消连接");
+        Assert.True(TestWorld.Until(() => !NetworkManager.Singleton.IsListening, 5));
+
+        // Signed out and playing offline, the form holds the user's own values again.
+        client.Logout();
+        client.EnterOffline();
+        TestWorld.Frames(1);
+        TestWorld.Click("加入房间");
+        saved = ConnectionPreferences.Load(path);
+        Assert.Equal(("wss://rooms.example.org:7777/", "hunter2"), (saved.address, saved.invite));
+    }
+
+    [Fact]
     public void TheShopBuysIntoTheWarehouseAndSellsFromIt()
     {
         AccountClient client = StartOnline();
