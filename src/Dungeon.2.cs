@@ -365,7 +365,7 @@ namespace LabScavs
                 // Line width extends to both sides of the path, so the path sits at the band's mid
                 // radius.
                 var start = center + slotStart * (annularInner + band * 0.5f);
-                var end = center + slotEnd * (annularInner + band * 0.5f); start.y = end.y = 0.06f;
+                var end = center + slotEnd * (annularInner + band * 0.5f); start.y = end.y = room.Origin.y + 0.06f;
                 piece.SetPosition(0, start);
                 piece.SetPosition(1, end);
             }
