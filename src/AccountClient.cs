@@ -116,14 +116,14 @@ namespace LabScavs
         /// account must pass /api/account/sync before anything is persisted.
         /// </summary>
         private IEnumerator Request(string route, object body,
-            bool auth)
+            bool anonymous)
         {
             if (Busy) yield break;
             Busy = true;
             notice = "正在连接账号服务…";
-            // Login and register pass auth=true, so they go out without the stored token.
+            // Login and register pass anonymous=true, so they go out without the stored token.
             Task<string> task = AccountHttp.Send(Settings.apiUrl, route,
-                auth ? "" : token, body == null ? null : JsonUtility.ToJson(body));
+                anonymous ? "" : token, body == null ? null : JsonUtility.ToJson(body));
             while (!task.IsCompleted) yield return null;
             if (task.IsFaulted)
             {

@@ -23,13 +23,13 @@ namespace LabScavs
             if (settings == null || !settings.enabled || SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) { return 0; }
             // Arena width and depth in world units; the play area spans half of each either side
             // of the parent's origin.
-            float pitch = rules.columns * rules.cellSize, depth = rules.rows * rules.cellSize;
+            float width = rules.columns * rules.cellSize, depth = rules.rows * rules.cellSize;
             int built = 0;
             foreach (var placement in settings.placements)
             {
                 var source = Resources.Load<GameObject>(ResourceRoot + "Prefabs/" + placement.id);
                 if (source == null) { continue; }
-                Vector3 localPosition = new Vector3(placement.mapFraction.x * pitch, 0f, placement.mapFraction.z * depth) + placement.offset;
+                Vector3 localPosition = new Vector3(placement.mapFraction.x * width, 0f, placement.mapFraction.z * depth) + placement.offset;
                 Quaternion rotation = Quaternion.Euler(0f, placement.yaw, 0f);
                 Matrix4x4 orientation = Matrix4x4.Rotate(rotation);
                 // Half the footprint of the box after yaw. Example: size x 4, z 2 at yaw 90 gives
@@ -37,7 +37,7 @@ namespace LabScavs
                 Vector3 half = new Vector3(Mathf.Abs(orientation[0, 0]) * placement.size.x + Mathf.Abs(orientation[0, 2]) * placement.size.z, 0f, Mathf.Abs(orientation[2, 0]) * placement.size.x + Mathf.Abs(orientation[2, 2]) * placement.size.z) * .5f;
                 // Skipped when the footprint overlaps the play rectangle on both axes. Exactly
                 // touching an edge still counts as outside.
-                bool insideArena = Mathf.Abs(localPosition.x) - half.x < pitch * .5f && Mathf.Abs(localPosition.z) - half.z < depth * .5f;
+                bool insideArena = Mathf.Abs(localPosition.x) - half.x < width * .5f && Mathf.Abs(localPosition.z) - half.z < depth * .5f;
                 if (insideArena) { continue; }
                 var instance = UnityEngine.Object.Instantiate(source, parent, false);
                 instance.name = "Arena backdrop " + placement.id;

@@ -213,7 +213,7 @@ namespace LabScavs
             // the skill cooldown is multiplied by 0.8. The attack interval divides by 1 +
             // attackSpeed, so 1.0 s at 0.25 becomes 0.8 s, and negative speed is ignored. Health
             // is at least 1, mana is at least 0, and crit chance is clamped to 0..1.
-            float defense = data.conversionConstant;
+            float k = data.conversionConstant;
             return new DerivedStats
             {
                 strength = a.strength + total.strength, constitution = a.constitution + total.constitution, agility = a.agility + total.agility,
@@ -224,8 +224,8 @@ namespace LabScavs
                 criticalChance = Mathf.Clamp01(total.criticalChance + (a.perception + total.perception) * s.perceptionCriticalChance),
                 criticalDamage = total.criticalDamage,
                 moveSpeedMultiplier = total.moveSpeedMultiplier + (a.agility + total.agility) * s.agilityMoveSpeed,
-                skillCooldownMultiplier = total.skillCooldownMultiplier * defense / (defense + a.intelligence + total.intelligence),
-                dashCooldownMultiplier = total.dashCooldownMultiplier * defense / (defense + a.agility + total.agility),
+                skillCooldownMultiplier = total.skillCooldownMultiplier * k / (k + a.intelligence + total.intelligence),
+                dashCooldownMultiplier = total.dashCooldownMultiplier * k / (k + a.agility + total.agility),
                 attackRange = range,
                 attackInterval = interval / (1 + Mathf.Max(0, total.attackSpeed)),
                 attackSpeed = total.attackSpeed,
@@ -233,7 +233,7 @@ namespace LabScavs
                 physicalReduction = total.physicalReduction,
                 magicReduction = total.magicReduction,
                 resistance = total.resistance + (a.charisma + total.charisma) * s.charismaResistance,
-                threatMultiplier = total.threatMultiplier * defense / (defense + a.charisma + total.charisma)
+                threatMultiplier = total.threatMultiplier * k / (k + a.charisma + total.charisma)
             };
         }
         /// <summary>

@@ -154,13 +154,12 @@ namespace LabScavs
             // The body is a vertical segment of half-length height/2 - radius. dy is the origin's
             // height outside it.
             float half = Mathf.Max(0f, height * 0.5f - radius), dy = origin.y - Mathf.Clamp(origin.y, center.y - half, center.y + half);
-            // set is the squared slice radius at the origin's height.
-            float accepted = radius * HitRadiusMultiplier(body) + projectileRadius, set = accepted * accepted - dy * dy;
-            if (set < 0f) return false;
+            float accepted = radius * HitRadiusMultiplier(body) + projectileRadius, sliceRadiusSq = accepted * accepted - dy * dy;
+            if (sliceRadiusSq < 0f) return false;
             Vector3 offset = origin - center; offset.y = 0f; direction.y = 0f;
-            if (direction.sqrMagnitude <= Epsilon) return offset.sqrMagnitude <= set;
+            if (direction.sqrMagnitude <= Epsilon) return offset.sqrMagnitude <= sliceRadiusSq;
             direction.Normalize();
-            float c2 = offset.sqrMagnitude - set;
+            float c2 = offset.sqrMagnitude - sliceRadiusSq;
             // Overlapping at the start counts as a hit at distance 0.
             if (c2 <= 0f) return true;
             float b = Vector3.Dot(offset, direction), disc = b * b - c2;

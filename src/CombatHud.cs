@@ -284,16 +284,16 @@ namespace LabScavs
             var bindingGlyph = SkillInput.Label(binding);
             // The key badge is 28 wide (44 for LeftShift) at an 84-wide slot and scales with the
             // slot; at 126 wide it is 42 or 66.
-            var centerWidth = (binding == "LeftShift" ? 44 : 28) * rect.width / 84;
-            var centerX = rect.center.x - centerWidth / 2;
-            var centerY = rect.y + rect.height * 67 / 84;
+            var badgeWidth = (binding == "LeftShift" ? 44 : 28) * rect.width / 84;
+            var badgeX = rect.center.x - badgeWidth / 2;
+            var badgeY = rect.y + rect.height * 67 / 84;
             // The icon, frame and cooldown shade skip this area so the key badge stays readable.
-            var centerBounds = new Rect(centerX - 2, centerY - 2, centerWidth + 4, 25);
+            var badgeBounds = new Rect(badgeX - 2, badgeY - 2, badgeWidth + 4, 25);
             float cooldown = 0; bool blocked = false;
             if (action == 3)
             {
-                UiTheme.TextureOutside(rect, SkillUi.Icon(SkillCatalog.Current.Data.presentation.dashIcon), centerBounds);
-                SkillUi.DrawFrame(rect, centerBounds);
+                UiTheme.TextureOutside(rect, SkillUi.Icon(SkillCatalog.Current.Data.presentation.dashIcon), badgeBounds);
+                SkillUi.DrawFrame(rect, badgeBounds);
                 cooldown = player.DashCooldownRemaining;
                 help = $"{bindingGlyph} · 冲刺\n沿移动方向，静止时沿瞄准方向。\n当前冷却 {player.DashCooldown:0.##} 秒\n拖到其他格子交换键位。";
             }
@@ -301,7 +301,7 @@ namespace LabScavs
             {
                 var definition = SkillCatalog.Current.Find(skillIds[action]);
                 int level = self.SkillLevel(definition.id);
-                SkillUi.DrawIcon(rect, definition, false, level, centerBounds);
+                SkillUi.DrawIcon(rect, definition, false, level, badgeBounds);
                 UiTheme.DrawText(new Rect(rect.x + rect.width * .21f, rect.y + rect.height * .18f, 20, 20),
                     level.ToString(), key);
                 cooldown = skills.Remaining(definition.id);
@@ -310,15 +310,15 @@ namespace LabScavs
             }
             else
             {
-                SkillUi.DrawFrame(rect, centerBounds);
+                SkillUi.DrawFrame(rect, badgeBounds);
                 UiTheme.DrawText(new Rect(rect.x, rect.y + rect.height * .3f, rect.width, 28), "空槽", center);
                 help = "空主动槽\n准备或学习时按住 C，可从备用区拖入技能。\n拖到其他操作格可交换键位。";
             }
-            DrawCooldown(rect, cooldown, blocked, centerBounds);
-            UiTheme.Outline(centerBounds, UiTheme.Muted);
+            DrawCooldown(rect, cooldown, blocked, badgeBounds);
+            UiTheme.Outline(badgeBounds, UiTheme.Muted);
             if (binding == "MouseRight")
-                UiTheme.MouseRightIcon(new Rect(centerX + centerWidth * .5f - 8, centerY + 0, 16, 21));
-            else UiTheme.DrawText(new Rect(centerX, centerY + 0, centerWidth, 21), bindingGlyph, key);
+                UiTheme.MouseRightIcon(new Rect(badgeX + badgeWidth * .5f - 8, badgeY + 0, 16, 21));
+            else UiTheme.DrawText(new Rect(badgeX, badgeY + 0, badgeWidth, 21), bindingGlyph, key);
             return help;
         }
 
@@ -369,10 +369,10 @@ namespace LabScavs
             var rect = VitalsRect(width, height);
             var color = self.Room.Tuning.playerColors[self.ColorIndex];
             Plate(rect, color);
-            float x = rect.x + 16, margin = rect.width - 32;
-            UiTheme.DrawText(new Rect(x, rect.y + 7, margin * .5f, 22), self.Health > 0 ? "生命" : "已阵亡", small);
-            UiTheme.DrawText(new Rect(x + margin * .5f, rect.y + 7, margin * .5f, 22), self.Health + " / " + self.MaxHealth, center);
-            var healthBar = new Rect(x, rect.y + 28, margin, hud.healthBarHeight);
+            float x = rect.x + 16, barWidth = rect.width - 32;
+            UiTheme.DrawText(new Rect(x, rect.y + 7, barWidth * .5f, 22), self.Health > 0 ? "生命" : "已阵亡", small);
+            UiTheme.DrawText(new Rect(x + barWidth * .5f, rect.y + 7, barWidth * .5f, 22), self.Health + " / " + self.MaxHealth, center);
+            var healthBar = new Rect(x, rect.y + 28, barWidth, hud.healthBarHeight);
             Fill(healthBar, UiTheme.Ink);
             // A dead player shows no shield, even if a value remains.
             float shield = self.Health > 0 ? skills.Shield : 0;
@@ -383,12 +383,12 @@ namespace LabScavs
             // Guards the divisions when both maximum and current values are zero.
             if (displayMaximum > 0)
             {
-                float healthWidth = margin * Mathf.Clamp01(self.Health / displayMaximum);
-                float shieldWidth = margin * Mathf.Clamp01(shield / displayMaximum);
+                float healthWidth = barWidth * Mathf.Clamp01(self.Health / displayMaximum);
+                float shieldWidth = barWidth * Mathf.Clamp01(shield / displayMaximum);
                 Fill(new Rect(x, healthBar.y, healthWidth, healthBar.height), color);
                 Fill(new Rect(x + healthWidth, healthBar.y, shieldWidth, healthBar.height), UiTuning.Current.ShieldBarColor);
             }
-            Fill(new Rect(x, healthBar.y, margin, 1), new Color(1, 1, 1, .28f));
+            Fill(new Rect(x, healthBar.y, barWidth, 1), new Color(1, 1, 1, .28f));
             Hint(rect, "生命与护盾来自服务器；白色为护盾。");
             var resources = TimedStatusHud.DrawResourceStrip(ResourceStripRect(width, height), skills, pointer);
             if (!string.IsNullOrEmpty(resources)) hover = resources;

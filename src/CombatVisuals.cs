@@ -62,14 +62,14 @@ namespace LabScavs
 		{
 			if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
 			MeleeMaterial(tuning);
-			var visibility = new GameObject("Sword swing"); var line = visibility.AddComponent<LineRenderer>(); line.sharedMaterial = effectMaterial; line.startWidth = line.endWidth = tuning.swordArcWidth;
+			var swing = new GameObject("Sword swing"); var line = swing.AddComponent<LineRenderer>(); line.sharedMaterial = effectMaterial; line.startWidth = line.endWidth = tuning.swordArcWidth;
 			line.positionCount = tuning.swordArcPoints; line.alignment = LineAlignment.TransformZ;
 			// Faces the transform's Z axis up so TransformZ alignment lays the stroke flat on the
 			// ground.
-			visibility.transform.rotation = Quaternion.Euler(90, 0, 0);
+			swing.transform.rotation = Quaternion.Euler(90, 0, 0);
 			line.SetPositions(SwordBoundary(origin, direction, tuning, range > 0 ? range : tuning.swordRange, source, angle));
-			if (empowered) MageVisuals.Tint(visibility, "mage.magic-weapon");
-			Object.Destroy(visibility, tuning.swingVisualSeconds);
+			if (empowered) MageVisuals.Tint(swing, "mage.magic-weapon");
+			Object.Destroy(swing, tuning.swingVisualSeconds);
 		}
 	}
 }

@@ -167,10 +167,10 @@ namespace LabScavs
             {
                 // Only slots that still have an unused level-0 definition are offered, so one
                 // reward never repeats a definition.
-                var slot = equipment.slots.Where(s => equipment.items.Any(i => i.slot == s.id && i.level == 0 && !definitions.Contains(i.id))).ToArray();
-                string slotId = slot[rng.Index(slot.Length)].id;
-                var item = equipment.items.Where(i => i.slot == slotId && i.level == 0 && !definitions.Contains(i.id)).ToArray();
-                definitions.Add(item[rng.Index(item.Length)].id);
+                var openSlots = equipment.slots.Where(s => equipment.items.Any(i => i.slot == s.id && i.level == 0 && !definitions.Contains(i.id))).ToArray();
+                string slotId = openSlots[rng.Index(openSlots.Length)].id;
+                var candidates = equipment.items.Where(i => i.slot == slotId && i.level == 0 && !definitions.Contains(i.id)).ToArray();
+                definitions.Add(candidates[rng.Index(candidates.Length)].id);
             }
             var rewardInstances = definitions.Select((definition, n) =>
             {
@@ -421,7 +421,7 @@ namespace LabScavs
         public void AssertInvariant()
         {
             if (Data.items.Select(i => i.instanceId).Distinct().Count() != Data.items.Count) throw new InvalidOperationException("Duplicate instance.");
-            foreach (var item in Data.items) if (!EquipmentGenerator.Validate(item.Instance, equipment, out string receiptError)) throw new InvalidOperationException("Invalid dungeon equipment: " + receiptError);
+            foreach (var item in Data.items) if (!EquipmentGenerator.Validate(item.Instance, equipment, out string error)) throw new InvalidOperationException("Invalid dungeon equipment: " + error);
             foreach (var account in Data.accounts)
             {
                 var held = Held(account.playerId).ToArray(); var bag = held.Where(i => i.location == DungeonItemLocation.Bag).ToArray(); var worn = held.Where(i => i.location == DungeonItemLocation.Equipped).ToArray();

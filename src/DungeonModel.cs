@@ -47,11 +47,11 @@ namespace LabScavs
             float depthMeters = widthMeters * (fallback ? 1 : Mathf.Lerp(m.depthRatioMin, m.depthRatioMax, random.Value));
             int orientation = DungeonTerrain.Weighted(new DungeonRandom(seed, "map/orientation/" + node.id), m.orientationWeights);
             float spanX = orientation % 2 == 0 ? widthMeters : depthMeters;
-            float span = orientation % 2 == 0 ? depthMeters : widthMeters;
+            float spanZ = orientation % 2 == 0 ? depthMeters : widthMeters;
             // The padding adds wall cells on each side. For example, a 10 m span with 0.5 m cells
             // and 2 padding cells gives 20 + 4 = 24 columns.
             int columns = Mathf.CeilToInt(spanX / m.cellSize) + 2 * m.boundaryPaddingCells;
-            int rows = Mathf.CeilToInt(span / m.cellSize) + 2 * m.boundaryPaddingCells;
+            int rows = Mathf.CeilToInt(spanZ / m.cellSize) + 2 * m.boundaryPaddingCells;
             char[] cellsRaw = Enumerable.Repeat('#', columns * rows).ToArray();
             var contourRadius = Enumerable.Range(0, 8).Select(i => 1 - m.contourJitter * random.Value).ToArray();
             Vector2[] octagon = Enumerable.Range(0, 8).Select(i => new Vector2(Mathf.Cos(i * Mathf.PI / 4) * contourRadius[i], Mathf.Sin(i * Mathf.PI / 4) * contourRadius[i])).ToArray();
@@ -61,7 +61,7 @@ namespace LabScavs
             {
                 var position = layout.Position(column, row); float x = position.x, z = position.z;
                 // Rotates the cell into the shape's frame. Odd turns swap the axes, matching the
-                // spanX/span swap above.
+                // spanX/spanZ swap above.
                 if (orientation == 1) { x = position.z; z = -position.x; }
                 else if (orientation == 2) { x = -position.x; z = -position.z; }
                 else if (orientation == 3) { x = -position.z; z = position.x; }
@@ -213,9 +213,9 @@ namespace LabScavs
             foreach (var target in layout.spawns.Concat(layout.groups).Concat(layout.rallyPoints).Concat(new[] { layout.service, layout.exit })) if (!layout.Reachable(layout.entrance, target, .71f)) return false;
             error = "战场有不可达干地";
             var start = layout.Cell(layout.entrance); var seen = new HashSet<Vector2Int> { start }; var queue = new Queue<Vector2Int>(); queue.Enqueue(start);
-            var ds = new[] { Vector2Int.right, Vector2Int.up, Vector2Int.left, Vector2Int.down };
+            var directions = new[] { Vector2Int.right, Vector2Int.up, Vector2Int.left, Vector2Int.down };
             // Every dry cell must be reachable from the entrance by 4-neighbour steps.
-            while (queue.Count > 0) { var c = queue.Dequeue(); foreach (var d in ds) { var n = c + d; if (layout.Dry(n.x, n.y) && seen.Add(n)) queue.Enqueue(n); } }
+            while (queue.Count > 0) { var c = queue.Dequeue(); foreach (var d in directions) { var n = c + d; if (layout.Dry(n.x, n.y) && seen.Add(n)) queue.Enqueue(n); } }
             for (int z = 0; z < layout.rows; z++) for (int x = 0; x < layout.columns; x++) if (layout.Dry(x, z) && !seen.Contains(new Vector2Int(x, z))) return false;
             error = ""; return true;
         }

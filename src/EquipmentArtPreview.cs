@@ -88,8 +88,8 @@ namespace LabScavs {
                     UiTheme.DrawText(new Rect(x + 14, y + 10, 546, 34), titles[i], UiTheme.Label(17, true));
                     UiTheme.DrawText(new Rect(x + 126, y + 50, 420, 181), EquipmentGenerator.Details(item), UiTheme.Label(16));
                     // Lists every raw parameter, zeros included, beside the description.
-                    string names = string.Join(" · ", item.enchantments.SelectMany(e => e.parameters).Select(p => p.key + "=" + p.value));
-                    UiTheme.DrawText(new Rect(x + 14, y + 240, 542, 82), "测试快照（仍完整保留）\n" + names, UiTheme.Label(12));
+                    string parameterText = string.Join(" · ", item.enchantments.SelectMany(e => e.parameters).Select(p => p.key + "=" + p.value));
+                    UiTheme.DrawText(new Rect(x + 14, y + 240, 542, 82), "测试快照（仍完整保留）\n" + parameterText, UiTheme.Label(12));
                     if (!EquipmentGenerator.SamePayload(copy, item) || EquipmentGenerator.Value(item) != before) throw new System.InvalidOperationException("Description changed the snapshot or price.");
                 }
             } else if (page == 3) {

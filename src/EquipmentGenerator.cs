@@ -18,10 +18,10 @@ namespace LabScavs
       var legal = config.Enchantments.enchantments.Where(x => x.allowedEquipmentIds.Contains(definitionId)).ToArray();
       for (var i = 0; i < grade.ordinaryCount; i++)
       {
-        var oldPool = legal.Where(x => x.grade == "ordinary").ToArray();
+        var ordinaryPool = legal.Where(x => x.grade == "ordinary").ToArray();
         var present = new HashSet<string>(rolls.Select(x => x.id));
-        var existing = oldPool.Where(x => present.Contains(x.id)).ToArray();
-        var added = oldPool.Where(x => !present.Contains(x.id)).ToArray();
+        var existing = ordinaryPool.Where(x => present.Contains(x.id)).ToArray();
+        var added = ordinaryPool.Where(x => !present.Contains(x.id)).ToArray();
         // A side with no candidates gets weight 0, so the branch below can never land on an empty
         // array.
         var existingWeight = existing.Length == 0 ? 0 : config.Enchantments.existingPoolWeight;
@@ -119,7 +119,7 @@ namespace LabScavs
     { if(left==null||right==null) return left==right; var a=NormalizeLegacy(left); var b=NormalizeLegacy(right); if(a.instanceId!=b.instanceId||a.definitionId!=b.definitionId||a.schemaVersion!=b.schemaVersion||a.level!=b.level||a.priceBasis.baseValue!=b.priceBasis.baseValue||a.priceBasis.benefitDeviationPercent!=b.priceBasis.benefitDeviationPercent||a.priceBasis.priceDeviationPercent!=b.priceBasis.priceDeviationPercent||a.priceBasis.sellPercent!=b.priceBasis.sellPercent||a.enchantments.Length!=b.enchantments.Length) return false; for(var i=0;i<a.enchantments.Length;i++){ var x=a.enchantments[i]; var y=b.enchantments[i]; if(x.id!=y.id||x.parameters.Length!=y.parameters.Length) return false; for(var k=0;k<x.parameters.Length;k++){ var p=x.parameters[k]; var q=y.parameters[k]; if(p.key!=q.key||p.value!=q.value||p.mean!=q.mean) return false; } } return true; }
     public static string Name(EquipmentInstance item, CharacterBalanceData equipment = null) => Name(EquipmentGeneration.Current, item, equipment ?? CharacterBalance.Current);
     public static string Name(EquipmentGeneration config, EquipmentInstance item, CharacterBalanceData equipment)
-    { var semantic=equipment.Item(item.definitionId) ?? throw new ArgumentException("Unknown base equipment."); if(item.level==0) return semantic.name; var ordinary=item.enchantments.Select(x=>config.Enchantments.Find(x.id)).First(x=>x.grade=="ordinary"); var legendary=item.enchantments.Select(x=>config.Enchantments.Find(x.id)).FirstOrDefault(x=>x.grade=="legendary"); var template=legendary==null?config.Enchantments.ordinaryNameTemplate:config.Enchantments.legendaryNameTemplate; return template.Replace("{firstOrdinaryName}", ordinary.name).Replace("{legendaryName}", legendary?.name??"").Replace("{equipmentCategory}", semantic.name.StartsWith("普通",StringComparison.Ordinal)?semantic.name.Substring(2):semantic.name); }
+    { var baseItem=equipment.Item(item.definitionId) ?? throw new ArgumentException("Unknown base equipment."); if(item.level==0) return baseItem.name; var ordinary=item.enchantments.Select(x=>config.Enchantments.Find(x.id)).First(x=>x.grade=="ordinary"); var legendary=item.enchantments.Select(x=>config.Enchantments.Find(x.id)).FirstOrDefault(x=>x.grade=="legendary"); var template=legendary==null?config.Enchantments.ordinaryNameTemplate:config.Enchantments.legendaryNameTemplate; return template.Replace("{firstOrdinaryName}", ordinary.name).Replace("{legendaryName}", legendary?.name??"").Replace("{equipmentCategory}", baseItem.name.StartsWith("普通",StringComparison.Ordinal)?baseItem.name.Substring(2):baseItem.name); }
     public static string Details(EquipmentInstance item, CharacterBalanceData equipment = null) { var config=EquipmentGeneration.Current; equipment=equipment??CharacterBalance.Current; var lines=new List<string>{Name(config,item,equipment)+" · "+item.level+"级"}; lines.AddRange(CharacterUi.EquipmentLines(equipment.Item(item.definitionId),item,true)); return string.Join("\n",lines); }
     public static string[] EnchantmentDetails(EquipmentInstance item)
     {

@@ -68,11 +68,10 @@ namespace LabScavs {
             // While a move is active, input is resent every send interval. Once it expires, one
             // zero-movement input stops the player and moveUntil is cleared.
             if (moveUntil > 0 && Time.unscaledTime >= nextMove) {
-                // This local shadows the static field of the same name.
-                bool active = Time.unscaledTime < moveUntil;
-                owner.SubmitMovement(active ? movement : Vector2.zero, Vector2.up);
+                bool moving = Time.unscaledTime < moveUntil;
+                owner.SubmitMovement(moving ? movement : Vector2.zero, Vector2.up);
                 nextMove = Time.unscaledTime + owner.Tuning.inputSendInterval;
-                if (!active) moveUntil = 0;
+                if (!moving) moveUntil = 0;
             }
 
             string request = Path.Combine(folder, role + "-hit-command.json");

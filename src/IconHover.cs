@@ -228,10 +228,10 @@ namespace LabScavs
         System.Collections.IEnumerator Start()
         {
             yield return new WaitForSecondsRealtime(1f);
-            RoomScreen ready = FindFirstObjectByType<RoomScreen>();
-            if (ready != null)
+            RoomScreen screen = FindFirstObjectByType<RoomScreen>();
+            if (screen != null)
             {
-                role = ready.IsRoomHost ? "room_creator" : "room_member";
+                role = screen.IsRoomHost ? "room_creator" : "room_member";
                 yield return Send(new Request { action = "ready", negative = true });
                 yield return new WaitForSecondsRealtime(0.5f);
             }

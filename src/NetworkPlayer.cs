@@ -113,7 +113,7 @@ namespace LabScavs
             Vector3? verificationMouse = null)
         {
             Mouse mouseDevice = Mouse.current;
-            NetworkSkills skillsDevice = GetComponent<NetworkSkills>();
+            NetworkSkills skills = GetComponent<NetworkSkills>();
             // Verification input skips the focus, camera and pointer-over-UI checks but still
             // requires the physical left button to be held. Any pending or consuming skill, or any
             // action key pressed this frame, drops the preview.
@@ -124,9 +124,9 @@ namespace LabScavs
                         || !verificationMouse.HasValue
                         && (Camera.main == null
                             || RoomScreen.PointerOverControls(mouseDevice.position.ReadValue()))
-                        || skillsDevice?.ConsumesPrimaryInput == true
-                        || skillsDevice?.PendingSlot >= 0
-                        || skillsDevice?.StormActive == true
+                        || skills?.ConsumesPrimaryInput == true
+                        || skills?.PendingSlot >= 0
+                        || skills?.StormActive == true
                         || PrimaryActionPressed())
             {
                 CancelAttackPreview();
@@ -615,11 +615,11 @@ namespace LabScavs
                             ? 0f
                             : WeaponDefinition.arcDegrees);
                 }
-                var skillsArt = GetComponent<NetworkSkills>();
-                if (skillsArt != null
-                    && shownArtCasts != skillsArt.AcceptedCasts)
+                var skills = GetComponent<NetworkSkills>();
+                if (skills != null
+                    && shownArtCasts != skills.AcceptedCasts)
                 {
-                    shownArtCasts = skillsArt.AcceptedCasts;
+                    shownArtCasts = skills.AcceptedCasts;
                     characterArt.Cast();
                 }
                 if (member != null && shownArtHits != member.DamageEventCount)
@@ -627,9 +627,9 @@ namespace LabScavs
                     shownArtHits = member.DamageEventCount;
                     characterArt.Hit();
                 }
-                bool mageBusy = characterArt.AimFacingActive
-                                || skillsArt?.PendingSlot >= 0
-                                || skillsArt?.MageBusy == true;
+                bool acting = characterArt.AimFacingActive
+                                || skills?.PendingSlot >= 0
+                                || skills?.MageBusy == true;
                 // During a swing the model faces the server's swing direction instead of the local
                 // aim.
                 Vector3 intendedFacing = Time.time < swingUntil
@@ -637,7 +637,7 @@ namespace LabScavs
                     : visualFacing;
                 visualRoot.rotation = Quaternion.LookRotation(
                     CharacterMotion.Facing(
-                        artVelocity, intendedFacing, mageBusy, DashActive,
+                        artVelocity, intendedFacing, acting, DashActive,
                         ArtTuning.Current.moveThreshold));
                 characterArt.Presentation(artSpeed, DashActive,
                     member != null && member.Health <= 0,

@@ -39,9 +39,9 @@ namespace LabScavs
             // Squared distances avoid a square root. With radius 0.5 and footprint 1, a unit
             // centre closer than 1.5 horizontally (2.25 squared) blocks the point.
             return !CombatUnits.All(this).Any(o =>
-                CombatGeometry.TryPhysicalFootprint(o.GetComponent<Collider>(), out Vector3 center, out float footprint) &&
+                CombatGeometry.TryPhysicalFootprint(o.GetComponent<Collider>(), out Vector3 center, out float footprintRadius) &&
                 Vector3.ProjectOnPlane(center - point, Vector3.up).sqrMagnitude <
-                (request.radius + footprint) * (request.radius + footprint));
+                (request.radius + footprintRadius) * (request.radius + footprintRadius));
         }
 
         public event Action<NetworkRoom, int, Vector3, float, double> DungeonTarWarningChanged;

@@ -33,9 +33,9 @@ namespace LabScavs
             if (icon != null)
             {
                 // The icon is centred vertically in the button: a 50-high rect places it at y + 8.
-                var center = new Rect(rect.x + 7, rect.y + (rect.height - 34) / 2f, 34, 34);
-                GUI.DrawTexture(center, icon, ScaleMode.ScaleToFit, true);
-                DrawFrame(center);
+                var iconRect = new Rect(rect.x + 7, rect.y + (rect.height - 34) / 2f, 34, 34);
+                GUI.DrawTexture(iconRect, icon, ScaleMode.ScaleToFit, true);
+                DrawFrame(iconRect);
             }
             return clicked;
         }

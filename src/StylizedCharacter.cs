@@ -53,7 +53,7 @@ namespace LabScavs
             foreach (var transform in instance.GetComponentsInChildren<Transform>()) transform.gameObject.layer = layer;
             // Initialize must run before Apply, because Apply reads the material copies that
             // Initialize collects.
-            var value = instance.AddComponent<StylizedCharacter>(); value.ModelId = model.id; value.Initialize(); value.Apply(appearance); return value;
+            var character = instance.AddComponent<StylizedCharacter>(); character.ModelId = model.id; character.Initialize(); character.Apply(appearance); return character;
         }
         void Initialize()
         {
@@ -66,7 +66,7 @@ namespace LabScavs
             foreach (var transform in GetComponentsInChildren<Transform>())
                 if (transform.name == "hand_r" || transform.name == "Hand.R" || transform.name.EndsWith("RightHand") || transform.name == "RightHand") rightHand = transform;
             if (rightHand == null) foreach (var transform in GetComponentsInChildren<Transform>()) if (transform.name.ToLowerInvariant().Contains("hand")) if (transform.name.EndsWith(".R") || transform.name.ToLowerInvariant().Contains("right")) rightHand = transform;
-            var measured = GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "RightWeaponSocket"); if (measured != null) rightHand = measured;
+            var socket = GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "RightWeaponSocket"); if (socket != null) rightHand = socket;
             if (ArtTuning.Current.swordBinding != null) swordBinding = new SwordHandBinding(transform, ArtTuning.Current.swordBinding);
         }
         public void Apply(CharacterAppearance appearance)
