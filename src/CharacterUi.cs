@@ -78,8 +78,8 @@ namespace LabScavs
                 CharacterRules.Equip(after, candidate.definitionId, data); if (!equipped) return "";
             var a = CharacterRules.Calculate(before, data, null); var b = CharacterRules.Calculate(after, data, null);
             var changes = new List<string>();
-            string[] housekeepingLine = new[] { "力量", "敏捷", "感知", "智力", "体质", "魅力" };
-            for (int i = 0; i < 6; i++) Change(housekeepingLine[i], CharacterRules.Attribute(a, i), CharacterRules.Attribute(b, i));
+            string[] attributeLabels = new[] { "力量", "敏捷", "感知", "智力", "体质", "魅力" };
+            for (int i = 0; i < 6; i++) Change(attributeLabels[i], CharacterRules.Attribute(a, i), CharacterRules.Attribute(b, i));
             Change("最大生命", a.maxHealth, b.maxHealth); Change("攻击力", a.attack, b.attack);
             // Speed is shown as attacks per second, so an interval of 0.5 shows as 2.
             Change("攻击距离", a.attackRange, b.attackRange); Change("攻击速度", 1f / a.attackInterval, 1f / b.attackInterval);

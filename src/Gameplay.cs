@@ -63,9 +63,9 @@ public static GoblinData Load(string json){var d=JsonUtility.FromJson<GoblinData
  if(leap==null||!float.IsFinite(leap.cooldown)||leap.cooldown<=0||!float.IsFinite(leap.range)||leap.range<=0||!float.IsFinite(leap.windup)||leap.windup<=0||!float.IsFinite(leap.duration)||leap.duration<=0||!float.IsFinite(leap.radius)||leap.radius<=0||!float.IsFinite(leap.attackMultiplier)||leap.attackMultiplier<=0||!float.IsFinite(leap.knockback)||leap.knockback<=0||!float.IsFinite(leap.knockbackSpeed)||leap.knockbackSpeed<=0||!float.IsFinite(leap.arcHeight)||leap.arcHeight<=0||!float.IsFinite(leap.landingSearchStep)||leap.landingSearchStep<=0||leap.landingSearchRings<1||leap.landingSearchRings>32||!float.IsFinite(leap.pathSampleStep)||leap.pathSampleStep<=0||d.units.Any(u=>u.skills.Contains(leap.id)!=(u.id=="goblin_brute")))throw new InvalidDataException("Invalid brute leap slam.");
  // These checks run last because they reuse the leap slam's range and its shock-wave speed, which
  // must already be proven positive before leapWaveDuration divides by it.
- ValidatePhaseFour(d);ValidateChiefLeap(d);
+ ValidateEliteAndBossActions(d);ValidateChiefLeap(d);
  return d;}
-static void ValidatePhaseFour(GoblinData d){
+static void ValidateEliteAndBossActions(GoblinData d){
  // NaN, infinity and zero all fail this check.
  bool Positive(float[] values)=>values.All(v=>float.IsFinite(v)&&v>0);
  // Each combo or ritual is enabled only on the units named here, and the elder wave belongs only

@@ -19,14 +19,14 @@ namespace LabScavs
         public static bool VisibleFrom(RoomMember source, Vector3 origin, Unity.Netcode.NetworkObject target)
         {
             Collider body = target.GetComponent<Collider>();
-            Vector3 distance = target.transform.position - origin;
-            distance.y = 0f;
+            Vector3 offset = target.transform.position - origin;
+            offset.y = 0f;
             // A target directly above or below the origin counts as visible without any ray test.
-            if (distance.sqrMagnitude < .000001f)
+            if (offset.sqrMagnitude < .000001f)
             {
                 return true;
             }
-            return CombatGeometry.TrySectorContact(origin, distance, body, float.MaxValue, 360f, out Vector3 point)
+            return CombatGeometry.TrySectorContact(origin, offset, body, float.MaxValue, 360f, out Vector3 point)
                 && ClearLine(source, origin, point, body);
         }
         public static bool GroundPoint(RoomMember source, Vector3 point)

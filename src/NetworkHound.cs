@@ -183,10 +183,10 @@ namespace LabScavs
                 return;
             }
             NetworkRoom room = Room;
-            double epochTime = NetworkManager.ServerTime.Time;
+            double now = NetworkManager.ServerTime.Time;
             // The hound is removed when its owner or room is gone, its time is up, or combat
             // effects are off outside practice learning.
-            if (Owner == null || room == null || epochTime >= expires.Value ||
+            if (Owner == null || room == null || now >= expires.Value ||
                 (!RoomRules.CombatEffectsAllowed(room) && !room.PracticeLearning))
             {
                 NetworkObject.Despawn();
@@ -233,7 +233,7 @@ namespace LabScavs
                 MoveAroundObstacle(forward, CharacterBalance.Current.baseMoveSpeed *
                     Mathf.Max(0f, Stats.moveSpeedMultiplier) * control.MovementMultiplier * Time.deltaTime);
             }
-            if (target == null || !inReach || epochTime < nextAttack)
+            if (target == null || !inReach || now < nextAttack)
             {
                 return;
             }
@@ -263,11 +263,10 @@ namespace LabScavs
             }
             // The cooldown is set before damage is resolved, so a rejected hit still uses the
             // interval. For example, an interval of 1.2 with attackSpeed 0.2 gives 1.0 s.
-            nextAttack = epochTime + Skill.Number("attackInterval", rank.Value) / (1f + Stats.attackSpeed);
+            nextAttack = now + Skill.Number("attackInterval", rank.Value) / (1f + Stats.attackSpeed);
             AttackVisualRpc(origin, forward, room.Epoch);
-            DamageResult critical = DamageRules.Resolve(Stats, Stats.attack, UnityEngine.Random.value,
-                DamageSource.Attack, DamageKind.Physical, false, false);
-            DamageResult damage = critical.WithStatisticsId("hunter.bloodhound");
+            DamageResult damage = DamageRules.Resolve(Stats, Stats.attack, UnityEngine.Random.value,
+                DamageSource.Attack, DamageKind.Physical, false, false).WithStatisticsId("hunter.bloodhound");
             // ownerTriggers is false, so the owner's CanAct check and on-hit skill hooks are
             // skipped. The hound is passed as the threat actor.
             if (target.TryGetComponent(out RoomMember member))
@@ -500,8 +499,8 @@ namespace LabScavs
             damage = DamageRules.Mitigate(damage, Stats.armor, Stats.magicDefense, Stats.physicalReduction,
                 Stats.magicReduction, CharacterBalance.Current.defenseConversionConstant);
             // The recorded amount is the mitigated damage capped at remaining health.
-            int absorbedShield = Mathf.Min(Health, damage.Amount);
-            Room.RecordCombatHitServer(source, this, unmitigated, reduction, reduction, absorbedShield, absorbedShield);
+            int healthLost = Mathf.Min(Health, damage.Amount);
+            Room.RecordCombatHitServer(source, this, unmitigated, reduction, reduction, healthLost, healthLost);
             if (damage.Amount <= 0)
             {
                 return false;

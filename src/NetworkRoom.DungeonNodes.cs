@@ -202,8 +202,8 @@ namespace LabScavs
                 // units out. Candidate 0 is the center itself. salt rotates the spiral so
                 // different callers start in different directions.
                 var a = (i + salt) * 137.50777f;
-                var y = Mathf.Sqrt(i) * data.map.spawnSpacing;
-                point = center + Quaternion.Euler(0f, a, 0f) * Vector3.forward * y;
+                var distance = Mathf.Sqrt(i) * data.map.spawnSpacing;
+                point = center + Quaternion.Euler(0f, a, 0f) * Vector3.forward * distance;
                 // Height is always reset to spawnHeight, whatever the center's y.
                 point.y = data.map.spawnHeight;
                 if (!DungeonLayout.Clear(point - Origin, radius)) continue;
@@ -500,7 +500,7 @@ namespace LabScavs
                     // The resume phase and the epoch bump are taken only on the first failure in a
                     // row. A repeated failure would otherwise record DungeonService as the phase
                     // to resume.
-                    dungeonResumePhase = Phase;int old = epoch.Value;epoch.Value = old + 1;
+                    dungeonResumePhase = Phase;epoch.Value++;
                     foreach (var member in DungeonMembers) member.GetComponent<NetworkPlayer>().ServerStop();
                     foreach (var g in FindObjectsByType<NetworkGoblin>(FindObjectsSortMode.None))
                         if (g.IsSpawned && g.Room == this) g.InterruptServer();
@@ -515,7 +515,7 @@ namespace LabScavs
                 dungeonSavePending = false;
                 // A successful save after a pause restores the recorded phase and bumps epoch
                 // again, so one pause and resume cycle advances it by two.
-                phase.Value = dungeonResumePhase;int old = epoch.Value;epoch.Value = old + 1;
+                phase.Value = dungeonResumePhase;epoch.Value++;
                 dungeonNotice.Value = "进度已保存，可以继续。";
             }
             // Clients are synced only after a successful write; a failed save returns before this.

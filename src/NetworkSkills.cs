@@ -166,14 +166,14 @@ namespace LabScavs
                 if (!heal && !mana) continue;
                 if (!equipmentClocks.TryGetValue(index, out var clock))
                     equipmentClocks[index] = clock = new EquipmentPeriodicClock();
-                // refreshFull is true while the restored resource is below its maximum, and the
+                // belowMaximum is true while the restored resource is below its maximum, and the
                 // clock uses it to decide whether to fire.
-                bool refreshFull = heal
+                bool belowMaximum = heal
                     ? member.Health < member.MaxHealth
                     : Mana < MaxMana;
                 if (!clock.Tick(now,
                         EquipmentCombatRules.Parameter(enchantment, "interval"),
-                        refreshFull))
+                        belowMaximum))
                     continue;
                 if (heal)
                     member.ApplyServerHealing(member,
@@ -429,7 +429,7 @@ namespace LabScavs
                     var area = Instantiate(hunterAreaPrefab, point, Quaternion.identity);
                     area.GetComponent<NetworkHunterArea>().Initialize(member, rank,
                         skill.id == "hunter.bear-trap");
-                    SpawnHunter(area);
+                    SpawnInRoom(area);
                     return true;
                 case "hunter.bloodhound":
                     var aim = player.Aim;
@@ -443,7 +443,7 @@ namespace LabScavs
                         * Mathf.Max(0f, floatingOffset - skill.Number("bodyRadius", rank)),
                         Quaternion.LookRotation(aim));
                     dog.GetComponent<NetworkHound>().Initialize(member, rank);
-                    SpawnHunter(dog);
+                    SpawnInRoom(dog);
                     return true;
                 case "hunter.cloud-arrow":
                 case "hunter.heavy-bolt":
@@ -466,16 +466,16 @@ namespace LabScavs
                             ? skill.Number("width", rank) * 0.5f : player.Tuning.arrowRadius,
                         skill.targetMode == "指向性");
                     spear.GetComponent<NetworkArrow>().ConfigureHunter(skill.id, rank);
-                    SpawnHunter(spear);
+                    SpawnInRoom(spear);
                     return true;
                 default: return false;
             }
         }
-        void SpawnHunter(GameObject obj)
+        void SpawnInRoom(GameObject obj)
         {
-            var id = obj.GetComponent<NetworkObject>();
-            FindFirstObjectByType<RoomDirectory>().Scope(id, member.Room.Code);
-            id.Spawn();
+            var networkObject = obj.GetComponent<NetworkObject>();
+            FindFirstObjectByType<RoomDirectory>().Scope(networkObject, member.Room.Code);
+            networkObject.Spawn();
         }
         void HunterVisuals(bool active)
         {
@@ -526,13 +526,13 @@ namespace LabScavs
                     target.transform.position, out var direction)) return;
             var bolt = Instantiate(spearPrefab, transform.position + Vector3.up
                 * player.Tuning.attackHeight, Quaternion.LookRotation(direction));
-            var network = bolt.GetComponent<NetworkArrow>();
-            network.Launch(player.Tuning, direction, member, member.Epoch,
+            var arrow = bolt.GetComponent<NetworkArrow>();
+            arrow.Launch(player.Tuning, direction, member, member.Epoch,
                 new DamageResult(0f, DamageKind.Magic, false, DamageSource.Skill, false, 0f, skill.id),
                 Range(skill, rank), skill.Number("projectileSpeed", rank), target,
                 -1f, true, skill.Number("lifetime", rank));
-            network.ConfigureMage(skill.id, rank);
-            SpawnHunter(bolt);
+            arrow.ConfigureMage(skill.id, rank);
+            SpawnInRoom(bolt);
         }
         public void HitMageProjectile(string id, int rank, NetworkObject target, int epoch)
         {
@@ -1051,10 +1051,10 @@ namespace LabScavs
             if (!IsServer || !damage.IsAttack || damage.RawAmount <= 0f
                 || !member.CanAct(epoch)) return;
             ApplyEquipmentHitServer(victimBody);
-            int rage = member.SkillLevel("warrior.rage");
-            if (rage > 0 && this.rage.Value > 0f)
+            int rageRank = member.SkillLevel("warrior.rage");
+            if (rageRank > 0 && rage.Value > 0f)
                 rageEnd.Value = NetworkManager.ServerTime.Time
-                    + SkillCatalog.Current.Find("warrior.rage").Number("timeout", rage);
+                    + SkillCatalog.Current.Find("warrior.rage").Number("timeout", rageRank);
             ApplyBleeding(victimBody);
             int rank = member.SkillLevel("warrior.bloodthirst");
             if (rank <= 0 || healthLost <= 0) return;
@@ -1228,24 +1228,24 @@ namespace LabScavs
         }
         void PassiveVisuals()
         {
-            bool dungeon = member.Health > 0 && RoomRules.CombatEffectsAllowed(member.Room);
-            if (dungeon && Rage > 0f && rageRing == null)
+            bool active = member.Health > 0 && RoomRules.CombatEffectsAllowed(member.Room);
+            if (active && Rage > 0f && rageRing == null)
                 rageRing = SkillVisuals.Rage(transform);
-            if (rageRing != null) rageRing.SetActive(dungeon && Rage > 0f);
-            if (dungeon && RushActive && rushTrail == null)
+            if (rageRing != null) rageRing.SetActive(active && Rage > 0f);
+            if (active && RushActive && rushTrail == null)
                 rushTrail = SkillVisuals.Rush(transform);
             if (rushTrail != null)
-                rushTrail.emitting = dungeon && RushActive
+                rushTrail.emitting = active && RushActive
                     && (transform.position - lastVisualPosition).sqrMagnitude > 0.000001f;
-            if (dungeon && StormActive && stormRing == null)
+            if (active && StormActive && stormRing == null)
                 stormRing = SkillVisuals.StormRing(transform,
                     SkillCatalog.Current.Find("warrior.whirlwind-slash").Number("radius",
                         member.SkillLevel("warrior.whirlwind-slash")));
-            if (stormRing != null) stormRing.SetActive(dungeon && StormActive);
-            LastStandVisuals(dungeon);
-            HunterVisuals(dungeon);
-            MageStateVisuals(dungeon);
-            PriestStateVisuals(dungeon);
+            if (stormRing != null) stormRing.SetActive(active && StormActive);
+            LastStandVisuals(active);
+            HunterVisuals(active);
+            MageStateVisuals(active);
+            PriestStateVisuals(active);
             lastVisualPosition = transform.position;
         }
 
@@ -1408,17 +1408,17 @@ namespace LabScavs
             var shot = Instantiate(spearPrefab, transform.position
                 + Vector3.up * player.Tuning.attackHeight,
                 Quaternion.LookRotation(direction));
-            var network = shot.GetComponent<NetworkArrow>();
+            var arrow = shot.GetComponent<NetworkArrow>();
             float amount = PriestAmount(skill, rank,
                 skill.id == "priest.divine-smite" ? "damage" : "healing");
-            network.Launch(player.Tuning, direction.normalized, member,
+            arrow.Launch(player.Tuning, direction.normalized, member,
                 member.Epoch, new DamageResult(0f, DamageKind.Magic, false, DamageSource.Skill, false, 0f, null),
                 skill.Number("range", rank),
                 skill.Number("projectileSpeed", rank), target,
                 SkillCatalog.Current.Data.priest.projectileRadius, true,
                 skill.Number("lifetime", rank));
-            network.ConfigurePriest(skill.id, amount);
-            SpawnHunter(shot);
+            arrow.ConfigurePriest(skill.id, amount);
+            SpawnInRoom(shot);
         }
         bool CastPriest(SkillDefinition skill, int rank, Vector3 mouse,
             NetworkObject target)
@@ -1798,7 +1798,7 @@ namespace LabScavs
                     break;
                 case "warrior.shield-bash":
                     // Bash damage is derived from strength together with the current shield total.
-                    float stun = WarriorRules.BashAmount(skill, rank, member.Stats.strength, layers.Total(now));
+                    float bashDamage = WarriorRules.BashAmount(skill, rank, member.Stats.strength, layers.Total(now));
                     var victims = SkillTargets.Enemies(member).ToArray();
                     for (int i = 0; i < victims.Length; i++)
                     {
@@ -1806,7 +1806,7 @@ namespace LabScavs
                         if (!CombatGeometry.InSector(transform.position, direction,
                                 victim.GetComponent<Collider>(),
                                 skill.Number("radius", rank), skill.Number("angle", rank))) continue;
-                        var damage = new DamageResult(stun, DamageKind.Physical,
+                        var damage = new DamageResult(bashDamage, DamageKind.Physical,
                             false, DamageSource.Skill, false, 0f, skill.id);
                         SkillTargets.Damage(member, victim, damage, epoch);
                         victim.GetComponent<NetworkControl>()?.StunServer(skill.Number("stun", rank));

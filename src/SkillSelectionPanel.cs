@@ -9,7 +9,7 @@ namespace LabScavs
     public sealed class SkillSelectionPanel
     {
         GUIStyle title,text,muted,button,descriptionText,badgeText;
-        Vector2 professionsScroll,descriptionScroll;
+        Vector2 professionsScroll,candidateScroll;
         string focusSkill;
         public string[] VisibleSkillIds { get; private set; } = Array.Empty<string>();
         public string[] LockedSkillIds { get; private set; } = Array.Empty<string>();
@@ -22,7 +22,7 @@ namespace LabScavs
         readonly Dictionary<string,Vector2> cardScroll=new Dictionary<string,Vector2>();
         // 记录上一次的房间 Epoch 与 ChoiceRevision；一旦发生
         // 新的抽取（Epoch 推进）或玩家完成一次选择（ChoiceRevision 变化），就把
-        // descriptionScroll 归零，确保下一轮看到候选区的起始位置。
+        // candidateScroll 归零，确保下一轮看到候选区的起始位置。
         int lastEpoch=-1,lastRevision=-1;
         /// <summary>
         /// Prerequisites not found in the catalog are shown by raw id.
@@ -60,7 +60,7 @@ namespace LabScavs
         public void Draw(NetworkRoom room,RoomMember self,Action leave)
         {
             Styles();
-            if(lastEpoch!=room.Epoch||lastRevision!=self.ChoiceRevision){lastEpoch=room.Epoch;lastRevision=self.ChoiceRevision;descriptionScroll=Vector2.zero;}
+            if(lastEpoch!=room.Epoch||lastRevision!=self.ChoiceRevision){lastEpoch=room.Epoch;lastRevision=self.ChoiceRevision;candidateScroll=Vector2.zero;}
             // Uniform scale fits a virtual 1200x800 canvas. At 1920x1080 the scale is min(1.6,
             // 1.35) = 1.35, which leaves a horizontal margin of (1920-1620)/2 = 150 and none
             // vertically.
@@ -100,7 +100,7 @@ namespace LabScavs
                     // These numbers mirror the card layout below: rows are 395 apart and columns
                     // 278 or 288 apart. The +130 and +150 land inside the card. Change them
                     // together with the card layout.
-                    descriptionScroll.y=(idx/columns)*395;
+                    candidateScroll.y=(idx/columns)*395;
                     VerificationPointer=new Vector2(panel.x+((idx%columns)*(practice?278:288))+130,panel.y+150);
                 }
                 focusSkill=null;
@@ -119,7 +119,7 @@ namespace LabScavs
                 }
                 // Content height is rows × 395, with a minimum. For example, 7 practice skills in
                 // 4 columns make 2 rows, so 790.
-                descriptionScroll=GUI.BeginScrollView(panel,descriptionScroll,new Rect(0,0,practice?1113:865,Mathf.Max(edit?452:390,Mathf.Ceil(count/(float)columns)*395)));
+                candidateScroll=GUI.BeginScrollView(panel,candidateScroll,new Rect(0,0,practice?1113:865,Mathf.Max(edit?452:390,Mathf.Ceil(count/(float)columns)*395)));
                 if(practice&&count==0)UiTheme.DrawText(new Rect(20,32,1000,100),"当前没有可学习或升级的技能，请点击右下角「跳过」。",text);
                 for(int index=0;index<count;index++)
                 {
@@ -131,7 +131,7 @@ namespace LabScavs
                 // Card rects live in scroll-content space, so the pointer is shifted by the panel
                 // origin and the scroll offset. The panel.Contains check stops cards scrolled out
                 // of view from matching.
-                if(practice&&panel.Contains(pointer)&&cardRect.Contains(pointer-panel.position+descriptionScroll)) HoverText=d.name+"\n"+PrerequisiteText(d,catalog)+(locked?"\n尚未解锁；先学习以上前置。":"");
+                if(practice&&panel.Contains(pointer)&&cardRect.Contains(pointer-panel.position+candidateScroll)) HoverText=d.name+"\n"+PrerequisiteText(d,catalog)+(locked?"\n尚未解锁；先学习以上前置。":"");
                 var oldColor=GUI.color; if(locked)GUI.color=new Color(.86f,.86f,.86f,1);
                 if(locked)UiTheme.DrawText(new Rect(x+192,y+102,62,28),"未解锁",muted);
                 else if(upgrade){Fill(new Rect(x+194,y+102,60,28),UiTheme.Teal);UiTheme.DrawText(new Rect(x+194,y+102,60,28),"升级",badgeText);}
