@@ -265,8 +265,8 @@ namespace LabScavs
             Check(actor && actor.Ready, "Accepted character and its animation component are instantiated");
             var combatBefore = JsonUtility.ToJson(CharacterRules.Calculate(panel.Draft, CharacterBalance.Current));
             Check(panel.ApplyAppearancePreset(1), "Appearance preset control is available");
-            Check(CharacterAppearance.Ensure(panel.Draft).colors.Length == 8, "Preset covers eight cosmetic regions");
-            for (var part = 0; part < 8; part++)
+            Check(CharacterAppearance.Ensure(panel.Draft).colors.Length == CharacterAppearance.PartLabels.Length, "Preset covers eight cosmetic regions");
+            for (var part = 0; part < CharacterAppearance.PartLabels.Length; part++)
             {
                 panel.SelectAppearancePart(part);
                 var colors = CharacterAppearance.PresetColorsForPart(part);

@@ -172,9 +172,9 @@ namespace LabScavs
         {
             if (!IsOpen || Draft == null) return;
             // A read-only view closes itself once the inspected member despawns, loses its room,
-            // or the room's phase is 0.
+            // or the room is back in its lobby.
             if (IsReadOnly && (inspected == null || !inspected.IsSpawned
-                || inspected.Room == null || inspected.Room.Phase == 0))
+                || inspected.Room == null || inspected.Room.Phase == RoomPhase.Lobby))
             { Back(); return; }
             Styles();
             var data = CharacterBalance.Current;

@@ -38,7 +38,7 @@ namespace LabScavs
             Vector3 center = body.transform.TransformPoint(body.center);
             float radius = body.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
             float reach = Mathf.Max(radius, body.height * Mathf.Abs(scale.y) * .5f) + body.skinWidth + distance;
-            foreach (Collider other in Physics.OverlapSphere(center, reach, ~0, QueryTriggerInteraction.Ignore))
+            foreach (Collider other in Physics.OverlapSphere(center, reach, Physics.AllLayers, QueryTriggerInteraction.Ignore))
             {
                 if (other == body || !IsUnit(other) || ignored.Contains(other)) continue;
                 Physics.IgnoreCollision(body, other, true);

@@ -463,13 +463,13 @@ namespace LabScavs
             // Drag is allowed only for a living, focused player with the abandon prompt closed.
             dragVisual.Refresh(self.DungeonPack, self.Health > 0 && !abandonConfirm && Focused);
             bagRect = new Rect(width / 2 - 325, height / 2 - 205, 650, 410); modalRect = bagRect; GUI.Box(bagRect, GUIContent.none);
-            UiTheme.DrawText(new Rect(bagRect.x + 20, bagRect.y + 15, 610, 36), $"背包 · {self.DungeonPack.items.Count(i => i.index >= 0)}/12 · 金币 {self.DungeonPack.gold}", title);
+            UiTheme.DrawText(new Rect(bagRect.x + 20, bagRect.y + 15, 610, 36), $"背包 · {self.DungeonPack.items.Count(i => i.index >= 0)}/{DungeonRules.Current.backpackSlots} · 金币 {self.DungeonPack.gold}", title);
             UiTheme.DrawText(new Rect(bagRect.x + 20, bagRect.y + 52, 610, 50), self.Health <= 0 ? "阵亡：仅可查看背包" : "拖动交换物品；拖到左侧装备；在面板外松开鼠标丢弃。松开 B 取消拖动。", text);
             var ev = input ?? Event.current;
             var p = inputPoint ?? ev.mousePosition;
             // The bag grid is 4 columns by 3 rows. Slot 5 sits in column 1, row 1, offset (294,
             // 203) from the grid origin.
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < DungeonRules.Current.backpackSlots; i++)
             {
                 var r = new Rect(bagRect.x + 183 + i % 4 * 111, bagRect.y + 112 + i / 4 * 91, 101, 81);
                 var item = self.DungeonPack.items.FirstOrDefault(x => x.index == i);

@@ -15,9 +15,9 @@ namespace LabScavs
         static readonly PropertyInfo Busy = typeof(AccountClient).GetProperty("Busy");
         static readonly PropertyInfo Offline = typeof(AccountClient).GetProperty("UseOffline");
         static readonly PropertyInfo ShopSnapshot = typeof(AccountShopPanel).GetProperty("Snapshot");
-        static readonly FieldInfo Inventory = typeof(AccountShopPanel).GetField("inventory", BindingFlags.Instance | BindingFlags.NonPublic);
-        static readonly FieldInfo Scroll = typeof(AccountShopPanel).GetField("scroll", BindingFlags.Instance | BindingFlags.NonPublic);
-        static readonly FieldInfo Details = typeof(AccountShopPanel).GetField("details", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly FieldInfo Inventory = typeof(AccountShopPanel).GetField("inventory", Private);
+        static readonly FieldInfo Scroll = typeof(AccountShopPanel).GetField("scroll", Private);
+        static readonly FieldInfo Details = typeof(AccountShopPanel).GetField("details", Private);
         static readonly MethodInfo DrawContent = typeof(AccountShopPanel).GetMethod("DrawContent", BindingFlags.Instance | BindingFlags.NonPublic);
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
         string output;

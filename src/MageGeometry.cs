@@ -43,7 +43,7 @@ namespace LabScavs
             // Needs a non-target surface at or just below the point, with slope under 60°
             // (normal.y > 0.5). Layer 4 is Unity's built-in Water layer and is skipped.
             return Physics.RaycastAll(point + Vector3.up * height, Vector3.down, height + .1f,
-                ~(1 << 4), QueryTriggerInteraction.Ignore)
+                ~DashWaterTraversal.WaterMask, QueryTriggerInteraction.Ignore)
                 .Any(h => h.normal.y > .5f && !CombatTargets.IsTarget(h.collider) && h.point.y <= point.y + .01f);
         }
 
@@ -65,7 +65,7 @@ namespace LabScavs
             // The search stays on the walkable surface under the body's own feet. Without one it
             // fails and leaves result at requested.
             Collider support = Physics.RaycastAll(body.transform.position + Vector3.up * body.radius,
-                Vector3.down, body.height, ~(1 << 4), QueryTriggerInteraction.Ignore)
+                Vector3.down, body.height, ~DashWaterTraversal.WaterMask, QueryTriggerInteraction.Ignore)
                 .Where(h => h.collider != body && !CombatTargets.IsTarget(h.collider) && h.normal.y > .5f
                     && h.point.y <= body.transform.position.y + body.skinWidth)
                 .OrderBy(h => h.distance).FirstOrDefault().collider;

@@ -171,7 +171,7 @@ namespace LabScavs
             if (statisticsChunks.Count != count) return;
             // Chunks are joined in index order, whatever order they arrived in.
             var snapshot = JsonUtility.FromJson<CombatStatisticsSnapshot>(string.Concat(Enumerable.Range(0, count).Select(i => statisticsChunks[i])));
-            if (snapshot == null || snapshot.players.Length > 8) return;
+            if (snapshot == null || snapshot.players.Length > CombatStatisticsRecorder.MaximumPlayers) return;
             clientStatistics = snapshot;
             statisticsChunks.Clear();
             PublishCombatStatistics(snapshot);

@@ -403,7 +403,7 @@ namespace LabScavs
                 return distance <= Range(skill, rank)
                     && MageGeometry.GroundPoint(member, position)
                     && !Physics.Raycast(position + Vector3.up * player.Tuning.attackHeight,
-                        Vector3.down, player.Tuning.attackHeight + 0.1f, 1 << 4,
+                        Vector3.down, player.Tuning.attackHeight + 0.1f, DashWaterTraversal.WaterMask,
                         QueryTriggerInteraction.Collide);
             if (MageSkills.Ground(skill.id))
                 return distance <= Range(skill, rank)

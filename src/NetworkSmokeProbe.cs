@@ -104,7 +104,7 @@ namespace LabScavs
         void OnDisconnected(ulong id)
         {
             // Client id 0 is the host's own connection, so only another client leaving counts.
-            if (id != 0) { remoteDisconnected = true; }
+            if (id != NetworkManager.ServerClientId) { remoteDisconnected = true; }
         }
 
         void Update()
@@ -115,7 +115,7 @@ namespace LabScavs
             healthSeen.Add(dummy.Health);
             foreach (var remote in Object.FindObjectsByType<NetworkPlayer>(FindObjectsSortMode.None))
             {
-                if (!remote.IsSpawned || remote.OwnerClientId == 0) { continue; }
+                if (!remote.IsSpawned || remote.OwnerClientId == NetworkManager.ServerClientId) { continue; }
                 // The first position seen becomes the baseline; moving more than 1 unit from it
                 // counts as movement.
                 if (!sawRemote) { remoteStart = remote.transform.position; sawRemote = true; }

@@ -145,7 +145,7 @@ namespace LabScavs
                 // The earlier mask is saved so CancelDash restores it exactly, leaving Water
                 // excluded only for this dash.
                 previousExcludedLayers = controller.excludeLayers;
-                controller.excludeLayers = previousExcludedLayers.value | (1 << 4);
+                controller.excludeLayers = previousExcludedLayers.value | DashWaterTraversal.WaterMask;
             }
             // e.g. 6 units over 0.3 s gives 20 units per second.
             dashSpeed = distance / duration;

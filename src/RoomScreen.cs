@@ -477,7 +477,7 @@ public sealed class RoomScreen : MonoBehaviour
     {
         // Margins of at least 16 and 15 keep the lobby on screen when the design area is smaller
         // than 840×635.
-        float x=Mathf.Max(16f,(width-840f)/2f),y=Mathf.Max(15f,(height-635f)/2f);UiTheme.Panel(new Rect(x-24,y-18,888,656),false,UiTheme.Gold);UiTheme.DrawText(new Rect(x,y,840,42),GameModes.Name(room.Mode)+"  /  "+room.Code+"  /  "+room.Members.Length+" / 8 人",title);
+        float x=Mathf.Max(16f,(width-840f)/2f),y=Mathf.Max(15f,(height-635f)/2f);UiTheme.Panel(new Rect(x-24,y-18,888,656),false,UiTheme.Gold);UiTheme.DrawText(new Rect(x,y,840,42),GameModes.Name(room.Mode)+"  /  "+room.Code+"  /  "+room.Members.Length+" / "+directory.Tuning.maxPlayers+" 人",title);
         GUI.enabled=self.IsLeader;
         if(UiTheme.DrawButton(new Rect(x,y+42,164,32),(room.Mode==GameMode.TrainingGround?"✓ ":"")+"训练场",button))self.ChooseMode(GameMode.TrainingGround);
         if(UiTheme.DrawButton(new Rect(x+180,y+42,164,32),(room.Mode==GameMode.Arena?"✓ ":"")+"竞技场",button))self.ChooseMode(GameMode.Arena);

@@ -53,9 +53,9 @@ namespace LabScavs
                 for (int i=0;i<6;i++) {
                     var kind=(BlessingKind)i; float magnitude=control.BlessingValue(kind);
                     // Six blessing kinds are read by index, so blessingStatusIcons needs at least
-                    // six entries. Kind 4 is shown as a percentage, so 0.25 becomes "25%". The
+                    // six entries. Haste is shown as a percentage, so 0.25 becomes "25%". The
                     // others show the raw magnitude, such as "1.5".
-                    if (magnitude>0) Add("blessing-"+i,SkillCatalog.Current.Data.priest.blessingStatusIcons[i],control.BlessingRemaining(kind),false,i==4?(magnitude*100).ToString("0.##")+"%":magnitude.ToString("0.##"));
+                    if (magnitude>0) Add("blessing-"+i,SkillCatalog.Current.Data.priest.blessingStatusIcons[i],control.BlessingRemaining(kind),false,kind==BlessingKind.Haste?(magnitude*100).ToString("0.##")+"%":magnitude.ToString("0.##"));
                 }
                 if (control.TauntTarget) Add("taunt",presentation.tauntStatusIcon,control.TauntRemaining,true);
                 Add("stun",presentation.stunStatusIcon,control.StunRemaining,true);
