@@ -49,29 +49,27 @@ namespace LabScavs
                             // The rock row sits (cellSize - bankWidth) / 2 toward the dry side.
                             // For example, cellSize 2 and bankWidth .4 give .8 from the centre.
                             var shore = center + new Vector3(d.x, 0.04f, d.y) * (rules.cellSize - kit.bankWidth) * 0.5f;
-                            var shoreRender = ArtTuning.Current.arenaRender;
                             var along = new Vector3(d.y, 0f, -d.x);
-                            for (int u = 0; u < shoreRender.shorePiecesPerEdge; u++)
+                            for (int u = 0; u < render.shorePiecesPerEdge; u++)
                             {
                                 // Pieces sit at the centres of equal slots along the edge. With 4
                                 // pieces the offsets are -.375, -.125, .125 and .375 of cellSize.
-                                var p = shore + along * rules.cellSize * ((u + .5f) / shoreRender.shorePiecesPerEdge - .5f);
-                                p.y = -shoreRender.shoreRockSink;
+                                var p = shore + along * rules.cellSize * ((u + .5f) / render.shorePiecesPerEdge - .5f);
+                                p.y = -render.shoreRockSink;
                                 // Pieces are .94 of the slot width, leaving small gaps. Height
                                 // ranges from .85 to 1.14 of bankHeight.
-                                var r = ArenaKitArt.Model("A07", transform, p, new Vector3(rules.cellSize / shoreRender.shorePiecesPerEdge * .94f, kit.bankHeight * (.85f + (Hash(index + u + 23) % 30) / 100f), kit.bankWidth * .92f), yaw);
+                                var r = ArenaKitArt.Model("A07", transform, p, new Vector3(rules.cellSize / render.shorePiecesPerEdge * .94f, kit.bankHeight * (.85f + (Hash(index + u + 23) % 30) / 100f), kit.bankWidth * .92f), yaw);
                                 if (r) r.name = "Arena shore rock";
                             }
                             Slope(index, d);
                         }
-                        var r2 = ArtTuning.Current.arenaRender;
-                        for (int rock = 0; rock < r2.submergedRocksPerCell; rock++)
+                        for (int rock = 0; rock < render.submergedRocksPerCell; rock++)
                         {
                             // Offsets stay within about ±.225 cellSize of the cell centre.
                             var p = center + new Vector3(((Hash(index * 7 + rock + 811) % 100) / 100f - .5f) * rules.cellSize * .45f, kit.bedLevel, ((Hash(index * 11 + rock + 337) % 100) / 100f - .5f) * rules.cellSize * .45f);
                             // The size factor ranges from .7 to 1.29.
-                            float s = r2.submergedRockSize * (.7f + (Hash(index + rock + 947) % 60) / 100f);
-                            var r = ArenaKitArt.Model("A07", transform, p, new Vector3(s, r2.submergedRockHeight, s * .8f), Hash(index + rock + 555) % 360);
+                            float s = render.submergedRockSize * (.7f + (Hash(index + rock + 947) % 60) / 100f);
+                            var r = ArenaKitArt.Model("A07", transform, p, new Vector3(s, render.submergedRockHeight, s * .8f), Hash(index + rock + 555) % 360);
                             if (r) r.name = "Arena submerged rock";
                         }
                         // About one water cell in four gets a lily, lifted .008 above the water to
@@ -217,8 +215,7 @@ namespace LabScavs
                 foreach (var cor in corners) { var q = c + cor; q.y = y; vertices.Add(q); uv.Add(new Vector2(q.x / textureSize, q.z / textureSize)); }
                 triangles.AddRange(new[] { start, start + 1, start + 2, start, start + 2, start + 3 });
             }
-            var name = wet ? "Water cells" : "Dry cells";
-            var mesh = new Mesh(); mesh.name = name; mesh.SetVertices(vertices); mesh.SetUVs(0, uv); mesh.SetTriangles(triangles, 0);
+            var mesh = new Mesh(); mesh.name = wet ? "Water cells" : "Dry cells"; mesh.SetVertices(vertices); mesh.SetUVs(0, uv); mesh.SetTriangles(triangles, 0);
             mesh.RecalculateNormals(); mesh.RecalculateBounds(); return mesh;
         }
 

@@ -21,7 +21,7 @@ public static class CharacterBalance {
         string text = File.ReadAllText(FilePath); var data = ParseConfiguration(text);
         // SkillCatalog.Current is read only so that it loads before the equipment check; its value
         // is discarded.
-        var equipment = SkillCatalog.Current; _ = equipment; var generation = EquipmentGeneration.Current;
+        _ = SkillCatalog.Current; var generation = EquipmentGeneration.Current;
         // The fingerprint is stored only after validation has passed.
         generation.ValidateEquipment(data); fingerprint = TuningJson.Fingerprint(text, null); return current = data;
     }

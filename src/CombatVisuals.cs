@@ -22,8 +22,7 @@ namespace LabScavs
 				// Spreads the points evenly from -halfAngle to +halfAngle.
 				var turn = Mathf.Lerp(-halfAngle, halfAngle, i / (float)(points.Length - 1));
 				var d = Quaternion.AngleAxis(turn, Vector3.up) * direction;
-				var r = radius;
-				points[i] = CharacterMotion.EffectOrigin(origin, tuning.attackHeight) + d * r;
+				points[i] = CharacterMotion.EffectOrigin(origin, tuning.attackHeight) + d * radius;
 			}
 			return points;
 		}

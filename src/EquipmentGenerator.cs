@@ -31,7 +31,7 @@ namespace LabScavs
         // keeps the sum from overflowing int. Unit is below 1, so an empty added side (weight 0)
         // always picks existing, and an empty existing side never does. With weights 1 and 3, a
         // draw below 0.25 picks existing.
-        var branch = Unit(nextUnit) * ((long)existingWeight + (long)addedWeight) < existingWeight ? existing : added;
+        var branch = Unit(nextUnit) * ((long)existingWeight + addedWeight) < existingWeight ? existing : added;
         var choice = branch[Index(nextUnit, branch.Length)];
         rolls.Add(Roll(config, choice, nextUnit));
       }

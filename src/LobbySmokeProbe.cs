@@ -1169,7 +1169,7 @@ namespace LabScavs
                 previewWeaponVisualId = GameObject.Find("Accepted character setup preview")?.GetComponentInChildren<StylizedCharacter>()?.WeaponVisualId ?? "",
                 previewWeaponAnchored = GameObject.Find("Accepted character setup preview")?.GetComponentInChildren<StylizedCharacter>()?.WeaponAnchored ?? false,
                 inspectedWeapon = setup.IsReadOnly ? setup.Draft.weaponId : "", inspectedStats = setup.IsReadOnly ? setup.DisplayedStats : null,
-                connected = manager.IsConnectedClient, passed = error == "", self = manager.LocalClientId, leader = (ulong)(room != null ? room.Leader : 0), peers = peers,
+                connected = manager.IsConnectedClient, passed = error == "", self = manager.LocalClientId, leader = room != null ? room.Leader : 0, peers = peers,
                 projectilePositions = FindObjectsByType<NetworkArrow>(FindObjectsSortMode.None).Where(a => a.IsSpawned).Select(a => a.transform.position).ToArray(),
                 projectileLongshots = FindObjectsByType<NetworkArrow>(FindObjectsSortMode.None).Where(a => a.IsSpawned).Select(a => a.LongshotProjectile).ToArray(),
                 projectileArcHeights = FindObjectsByType<NetworkArrow>(FindObjectsSortMode.None).Where(a => a.IsSpawned).Select(a => a.ArcVisualHeight).ToArray(),

@@ -74,7 +74,7 @@ namespace LabScavs
                 // moved under itself. World positions are kept, so only the holder's later lift
                 // moves them.
                 Transform[] existing=transform.Cast<Transform>().ToArray();
-                GameObject movingVisual=new GameObject("Longshot parabolic visual");arcVisual=movingVisual.transform;arcVisual.SetParent(transform,false);
+                arcVisual=new GameObject("Longshot parabolic visual").transform;arcVisual.SetParent(transform,false);
                 foreach(Transform child in existing)child.SetParent(arcVisual,true);
             }
             float[] projectileColor=magicVisual.Value?CharacterBalance.Current.magicProjectileColor:null;

@@ -564,8 +564,6 @@ namespace LabScavs
                     return null;
 
                 RoomMember sourceMember = source.GetComponent<RoomMember>();
-                RoomMember self = GetComponent<RoomMember>();
-                TrainingDummy dummy = GetComponent<TrainingDummy>();
                 NetworkRoom room = CombatUnits.Room(this);
 
                 return
@@ -654,8 +652,6 @@ namespace LabScavs
             if (!IsSpawned)
                 return;
 
-            RoomMember self = GetComponent<RoomMember>();
-            TrainingDummy dummy = GetComponent<TrainingDummy>();
             bool alive = CombatUnits.Health(this) > 0;
             // While dead on the server, everything is reset every frame.
             if (IsServer && !alive)

@@ -843,7 +843,7 @@ namespace LabScavs
             if (routeLength > .001f)
                 foreach (var hit in Physics.CapsuleCastAll(
                     from + Vector3.up * body.radius, from + Vector3.up * (body.height - body.radius),
-                    body.radius, route / routeLength, routeLength, (int)Tuning.combatMask,
+                    body.radius, route / routeLength, routeLength, Tuning.combatMask,
                     QueryTriggerInteraction.Ignore))
                 {
                     // The chief's own controller, its child visuals and any combat unit are
@@ -1598,7 +1598,7 @@ namespace LabScavs
             // Static colliders block only if their top is above the point, so the floor beneath
             // does not.
             return !Physics.OverlapCapsule(point + Vector3.up * Definition.BodyRadius, point + Vector3.up *
-                (Definition.BodyHeight - Definition.BodyRadius), Definition.BodyRadius, (int)Tuning.combatMask,
+                (Definition.BodyHeight - Definition.BodyRadius), Definition.BodyRadius, Tuning.combatMask,
                 QueryTriggerInteraction.Ignore).Any(o => o != body && CombatTargets.IsTarget(o) == false &&
                 o.bounds.max.y > point.y + .001f);
         }

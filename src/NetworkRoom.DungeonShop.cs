@@ -60,7 +60,7 @@ namespace LabScavs
             var tuning = peer.GetComponent<NetworkPlayer>().Tuning;
             foreach (RaycastHit hit in Physics.RaycastAll(peer.transform.position +
                 Vector3.up * tuning.attackHeight, horizontal.normalized, distance,
-                (int)tuning.combatMask, QueryTriggerInteraction.Ignore))
+                tuning.combatMask, QueryTriggerInteraction.Ignore))
             {
                 // Combat targets never block, and when service is set this room's service targets
                 // do not block either.

@@ -100,7 +100,7 @@ public GameMode Mode => mode.Value;
             round.Value = 0;
             winner.Value = 0;
             npcHasTeam.Value = false;
-            int start = ++epoch.Value;
+            epoch.Value++;
             ClearLearningRequests();
             foreach (var item in members) item.ServerClearSkills();
             for (int i = 0; i < members.Length; i++)

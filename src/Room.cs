@@ -23,8 +23,7 @@ public static class RoomJoinData {
         return Encoding.UTF8.GetBytes("LabScavs-playtest-1|" + (invite ?? "").Trim() + "|" + (create ? "create" : "join") + "|" + Normalize(room) + "|" + character);
     }
     public static bool Parse(byte[] payload, string invite, out bool create, out string room, out string error) {
-        CharacterProfile ignored;
-        return Parse(payload, invite, out create, out room, out ignored, out error);
+        return Parse(payload, invite, out create, out room, out CharacterProfile _, out error);
     }
     /// <summary>
     /// Unlike Parse, this applies no size or field-count check; any failure just yields false.
