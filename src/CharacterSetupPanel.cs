@@ -280,8 +280,8 @@ namespace LabScavs
             DisplayedStats = stats;
             // The baseline is drawn alongside each value so StatColor can mark gains and losses
             // against it.
-            var equipmentOnlyStats = CharacterUi.BaseOnlyStats(previewProfile, data);
-            BaselineStats = equipmentOnlyStats;
+            var baseOnlyStats = CharacterUi.BaseOnlyStats(previewProfile, data);
+            BaselineStats = baseOnlyStats;
             UiTheme.DrawText(new Rect(468, 91, 310, 28), "基础属性", section);
             UiTheme.DrawText(new Rect(468, 120, 310, 25), IsReadOnly ? "本局角色 · 仅查看"
                 : $"可分配：{data.attributePoints - Draft.attributes.Total} / {data.attributePoints}", text);
@@ -294,7 +294,7 @@ namespace LabScavs
                     VisibleHelp = AttributeHelp(index, data);
                 Rect total = new Rect(656, y, 39, 31);
                 float currentAttribute = CharacterRules.Attribute(stats, index);
-                float baselineAttribute = CharacterRules.Attribute(equipmentOnlyStats, index);
+                float baselineAttribute = CharacterRules.Attribute(baseOnlyStats, index);
                 if (total.Contains(pointerPoint))
                 {
                     float bonus = currentAttribute - baselineAttribute;
@@ -331,42 +331,42 @@ namespace LabScavs
             // Read-only shows live health against the maximum; edit mode shows only the maximum.
             Row(0, IsReadOnly ? "生命" : "最大生命", IsReadOnly
                 ? $"{inspected.Health} / {stats.maxHealth}"
-                : stats.maxHealth.ToString(), stats.maxHealth, equipmentOnlyStats.maxHealth);
-            Row(1, "攻击力", stats.attack.ToString("0.##"), stats.attack, equipmentOnlyStats.attack);
+                : stats.maxHealth.ToString(), stats.maxHealth, baseOnlyStats.maxHealth);
+            Row(1, "攻击力", stats.attack.ToString("0.##"), stats.attack, baseOnlyStats.attack);
             Row(2, "攻击距离", stats.attackRange.ToString("0.##"),
-                stats.attackRange, equipmentOnlyStats.attackRange);
+                stats.attackRange, baseOnlyStats.attackRange);
             // Attack speed is shown as the reciprocal of the interval. For example, an interval of
             // 0.5 s reads as 2 hits per second.
             Row(3, "攻击速度", (1f / stats.attackInterval).ToString("0.##") + " 次/秒",
-                1f / stats.attackInterval, 1f / equipmentOnlyStats.attackInterval);
+                1f / stats.attackInterval, 1f / baseOnlyStats.attackInterval);
             Row(4, "暴击率", (stats.criticalChance * 100).ToString("0.##") + "%",
-                stats.criticalChance, equipmentOnlyStats.criticalChance);
+                stats.criticalChance, baseOnlyStats.criticalChance);
             Row(5, "暴击伤害", (stats.criticalDamage * 100).ToString("0.##") + "%",
-                stats.criticalDamage, equipmentOnlyStats.criticalDamage);
+                stats.criticalDamage, baseOnlyStats.criticalDamage);
             Row(6, "移动速度", (stats.moveSpeedMultiplier * 100).ToString("0.##") + "%",
-                stats.moveSpeedMultiplier, equipmentOnlyStats.moveSpeedMultiplier);
+                stats.moveSpeedMultiplier, baseOnlyStats.moveSpeedMultiplier);
             // For cooldowns and threat a lower value is better, so the comparison colour is
             // inverted.
             Row(7, "技能冷却", (stats.skillCooldownMultiplier * 100).ToString("0.##") + "%",
-                stats.skillCooldownMultiplier, equipmentOnlyStats.skillCooldownMultiplier, true);
+                stats.skillCooldownMultiplier, baseOnlyStats.skillCooldownMultiplier, true);
             // Shown in seconds as base cooldown × multiplier. For example, a base of 2 with a
             // multiplier of 0.8 reads 1.6 s.
             Row(8, "冲刺冷却", (data.dash.baseCooldown * stats.dashCooldownMultiplier).ToString("0.##") + " 秒",
-                stats.dashCooldownMultiplier, equipmentOnlyStats.dashCooldownMultiplier, true);
-            Row(9, "护甲", stats.armor.ToString("0.##"), stats.armor, equipmentOnlyStats.armor);
+                stats.dashCooldownMultiplier, baseOnlyStats.dashCooldownMultiplier, true);
+            Row(9, "护甲", stats.armor.ToString("0.##"), stats.armor, baseOnlyStats.armor);
             Row(10, "魔抗", stats.magicDefense.ToString("0.##"),
-                stats.magicDefense, equipmentOnlyStats.magicDefense);
+                stats.magicDefense, baseOnlyStats.magicDefense);
             Row(11, "物理减伤", stats.physicalReduction.ToString("0.##"),
-                stats.physicalReduction, equipmentOnlyStats.physicalReduction);
+                stats.physicalReduction, baseOnlyStats.physicalReduction);
             Row(12, "魔法减伤", stats.magicReduction.ToString("0.##"),
-                stats.magicReduction, equipmentOnlyStats.magicReduction);
+                stats.magicReduction, baseOnlyStats.magicReduction);
             Row(13, "抗性", stats.resistance.ToString("0.##"),
-                stats.resistance, equipmentOnlyStats.resistance);
+                stats.resistance, baseOnlyStats.resistance);
             Row(14, "仇恨系数", (stats.threatMultiplier * 100).ToString("0.##") + "%",
-                stats.threatMultiplier, equipmentOnlyStats.threatMultiplier, true);
+                stats.threatMultiplier, baseOnlyStats.threatMultiplier, true);
             Row(15, IsReadOnly ? "法术力" : "最大法术力", IsReadOnly
                 ? inspected.GetComponent<NetworkSkills>().Mana.ToString() + " / " + stats.maxMana.ToString()
-                : stats.maxMana.ToString(), stats.maxMana, equipmentOnlyStats.maxMana);
+                : stats.maxMana.ToString(), stats.maxMana, baseOnlyStats.maxMana);
             var resistanceRow = StatRowRect(13);
             if (StatRowRect(9).Contains(pointerPoint))
                 VisibleHelp = CharacterUi.DefenseHelp(false, stats.armor, data);

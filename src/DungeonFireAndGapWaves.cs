@@ -93,7 +93,7 @@ namespace LabScavs
             { Clear(); return; }
             // This is the previous advance time, and it is NaN when no zone was added since the
             // last Clear. The staleness check below uses it.
-            double interval = previousAdvance;
+            double lastAdvance = previousAdvance;
             previousAdvance = now;
             HashSet<ulong> firedThisAdvance = new HashSet<ulong>();
             // The loop runs over an ordered snapshot because apply may remove zones while it runs.
@@ -104,7 +104,7 @@ namespace LabScavs
                 // A stale server epoch or an observation take that spans several periods
                 // cannot prove uninterrupted residency; neither repairs old opportunities.
                 if (area.Source.Epoch != epoch || (now > area.Until + Epsilon && (area.NextTick > area.Until + Epsilon
-                || double.IsNaN(interval) || now - interval > area.Settings.TickSeconds + Epsilon)))
+                || double.IsNaN(lastAdvance) || now - lastAdvance > area.Settings.TickSeconds + Epsilon)))
                 { areas.Remove(area); continue; }
                 if (now + Epsilon < area.NextTick) { continue; }
                 double cadence = area.Settings.TickSeconds;
@@ -178,11 +178,11 @@ namespace LabScavs
             // With no members or no tuning, the edge keeps whatever shape it last had.
             if (tuning == null) { return; }
             // Wall rays are cast at attack height above the room origin.
-            var options = new Vector3(center.x, room.Origin.y + tuning.attackHeight, center.z);
+            var rayOrigin = new Vector3(center.x, room.Origin.y + tuning.attackHeight, center.z);
             for (int vertex = 0; vertex < edge.positionCount; vertex++)
             {
                 var outward = Vector3.ProjectOnPlane(perimeter[vertex] - center, Vector3.up).normalized;
-                float limit = SkillTargets.WallDistance(options, outward, radius, tuning);
+                float limit = SkillTargets.WallDistance(rayOrigin, outward, radius, tuning);
                 var position = center + outward * limit;
                 // Each vertex keeps its original height, and only its horizontal reach is clipped.
                 position.y = perimeter[vertex].y;
@@ -239,9 +239,9 @@ namespace LabScavs
             // The swept band runs from the previous front minus the thickness out to the current
             // front, capped at the ring radius. With previous 3, front 4, thickness 0.5 and radius
             // 10, the band is [2.5, 4].
-            float annularOuter = Mathf.Max(0f, previousFront - settings.Ring.Thickness);
-            float annularInner = Mathf.Min(settings.Ring.Radius, front);
-            if (annularOuter > annularInner) { return false; }
+            float bandInner = Mathf.Max(0f, previousFront - settings.Ring.Thickness);
+            float bandOuter = Mathf.Min(settings.Ring.Radius, front);
+            if (bandInner > bandOuter) { return false; }
 
             var offset = Vector3.ProjectOnPlane(targetCenter - origin, Vector3.up);
             float centerDistance = offset.magnitude;
@@ -251,15 +251,15 @@ namespace LabScavs
             // target inside the cone, or sitting on the origin, is tested against both gap edge
             // rays instead.
             if (centerDistance > Epsilon
-            && Vector3.Angle(gap, offset) >= settings.GapDegrees * 0.5f) { nearestOffset = offset / centerDistance * Mathf.Clamp(centerDistance, annularOuter, annularInner); }
+            && Vector3.Angle(gap, offset) >= settings.GapDegrees * 0.5f) { nearestOffset = offset / centerDistance * Mathf.Clamp(centerDistance, bandInner, bandOuter); }
             else
             {
                 var right = Quaternion.Euler(0f, settings.GapDegrees * 0.5f, 0f) * gap;
                 var left = Quaternion.Euler(0f, -settings.GapDegrees * 0.5f, 0f) * gap;
                 // The target is projected onto each edge ray and clamped into the band, so a
                 // corridor can only be crossed at its edges.
-                var rightPoint = right * Mathf.Clamp(Vector3.Dot(offset, right), annularOuter, annularInner);
-                var leftPoint = left * Mathf.Clamp(Vector3.Dot(offset, left), annularOuter, annularInner);
+                var rightPoint = right * Mathf.Clamp(Vector3.Dot(offset, right), bandInner, bandOuter);
+                var leftPoint = left * Mathf.Clamp(Vector3.Dot(offset, left), bandInner, bandOuter);
                 // Both boundary rays use the same annular clamp.
                 nearestOffset = (offset - rightPoint).sqrMagnitude <= (offset - leftPoint).sqrMagnitude ? rightPoint : leftPoint;
             }
@@ -339,7 +339,7 @@ namespace LabScavs
             float outer = launched ? FrontRadius : settings.Ring.Radius;
             float inner = launched ? Mathf.Min(settings.Ring.Thickness, outer) : DungeonRules.Current.presentation.telegraphWidth;
             float annularInner = Mathf.Max(0f, outer - inner);
-            var options = new Vector3(center.x, room.Origin.y + tuning.attackHeight, center.z);
+            var rayOrigin = new Vector3(center.x, room.Origin.y + tuning.attackHeight, center.z);
             for (int i = 0; i < pieces.Count; i++)
             {
                 float sweep = 360f - settings.GapDegrees;
@@ -348,9 +348,9 @@ namespace LabScavs
                 var slotStart = Quaternion.Euler(0f, settings.GapDegrees * 0.5f + sweep * i / pieces.Count, 0f) * gap;
                 var slotEnd = Quaternion.Euler(0f, settings.GapDegrees * 0.5f + sweep * (i + 1) / pieces.Count, 0f) * gap;
                 var midpoint = (slotStart + slotEnd).normalized;
-                float startLimit = SkillTargets.WallDistance(options, slotStart, outer, tuning);
-                float endLimit = SkillTargets.WallDistance(options, slotEnd, outer, tuning);
-                float midpointLimit = SkillTargets.WallDistance(options, midpoint, outer, tuning);
+                float startLimit = SkillTargets.WallDistance(rayOrigin, slotStart, outer, tuning);
+                float endLimit = SkillTargets.WallDistance(rayOrigin, slotEnd, outer, tuning);
+                float midpointLimit = SkillTargets.WallDistance(rayOrigin, midpoint, outer, tuning);
                 var piece = pieces[i];
                 // A slice is hidden when a wall at its start, middle or end stops short of the
                 // band's inner radius, or when the band has no width.

@@ -87,7 +87,7 @@ public sealed class DungeonKitArt : MonoBehaviour
         GameObject Place(string id, int x, int z, float yaw = 0f) => Model(id, staging.transform, map.Position(x, z), scale, yaw);
         // A wall cell touching any non-wall cell among its eight neighbours.
         bool Adjacent(int x, int z) => Cell(x, z) == '#' && Enumerable.Range(-1, 3).Any(dx => Enumerable.Range(-1, 3).Any(dz => (dx != 0 || dz != 0) && Cell(x + dx, z + dz) != '#'));
-        var walkable = new List<Vector2Int>();
+        var boundaryWalls = new List<Vector2Int>();
         // Each pass reseeds from the map seed, so the scenery repeats for the same map.
         var rng = new System.Random(map.seed ^ 6614403);
         for (int z = 0; z < map.rows; z++) for (int x = 0; x < map.columns; x++)
@@ -121,7 +121,7 @@ public sealed class DungeonKitArt : MonoBehaviour
                 else if (mask == 0) Place("supplies-2u", x, z);
                 else Place("wall-straight-2u", x, z, open[0] || open[2] ? 90 : 0);
                 // Lanterns are picked from these boundary wall cells.
-                walkable.Add(new Vector2Int(x, z));
+                boundaryWalls.Add(new Vector2Int(x, z));
             }
             else if (rng.NextDouble() < cfg.vegetationChance && new[] { new Vector2Int(0, 2), new Vector2Int(2, 0), new Vector2Int(0, -2), new Vector2Int(-2, 0) }.Any(d => Cell(x + d.x, z + d.y) != '#'))
             {
@@ -139,14 +139,14 @@ public sealed class DungeonKitArt : MonoBehaviour
             // Keep every decorative prop inside its source tile.
             var itemBounds = new Bounds();
             // The first corner seeds the box; a default Bounds would also contain the origin.
-            bool initialized = true;
+            bool firstCorner = true;
             foreach (var renderer in decoration.GetComponentsInChildren<Renderer>())
             {
                 var b = renderer.bounds;
                 for (int corner = 0; corner < 8; corner++)
                 {
                     Vector3 p = staging.transform.InverseTransformPoint(b.center + Vector3.Scale(b.extents, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1)));
-                    if (initialized) { itemBounds = new Bounds(p, Vector3.zero); initialized = false; } else itemBounds.Encapsulate(p);
+                    if (firstCorner) { itemBounds = new Bounds(p, Vector3.zero); firstCorner = false; } else itemBounds.Encapsulate(p);
                 }
             }
             // With cellSize 2 and margin 0.1 the limit is 0.9, so props wider than 1.8 are
@@ -191,7 +191,7 @@ public sealed class DungeonKitArt : MonoBehaviour
             }
         }
         // Sorting by angle around the map centre spreads evenly spaced picks around the map.
-        var lit = walkable.OrderBy(p => Mathf.Atan2(p.y - map.rows * .5f, p.x - map.columns * .5f)).ToArray();
+        var lit = boundaryWalls.OrderBy(p => Mathf.Atan2(p.y - map.rows * .5f, p.x - map.columns * .5f)).ToArray();
         for (int i = 0; i < cfg.lanternCount && i < lit.Length; i++)
         {
             // With 40 cells and 4 lanterns this picks indices 0, 10, 20 and 30.

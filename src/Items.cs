@@ -108,12 +108,12 @@ namespace LabScavs
                 // The color is assigned only after the mask has passed every check above.
                 mask.Color = tint;
             }
-            var grade = EquipmentGeneration.Current.Generation;
+            var generation = EquipmentGeneration.Current.Generation;
             // Levels must be exactly 0 through maximumEquipmentLevel with no gaps or repeats; a
             // maximum of 4 requires levels 0, 1, 2, 3 and 4. Null entries map to -1 so they can
             // never match.
             if (art.levels == null ||
-                !System.Linq.Enumerable.SequenceEqual(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Select(art.levels, x => x == null ? -1 : x.level), x => x), System.Linq.Enumerable.Range(0, grade.maximumEquipmentLevel + 1)) ||
+                !System.Linq.Enumerable.SequenceEqual(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Select(art.levels, x => x == null ? -1 : x.level), x => x), System.Linq.Enumerable.Range(0, generation.maximumEquipmentLevel + 1)) ||
                 art.backgrounds == null || art.backgrounds.Length != 5 ||
                 System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(art.backgrounds, x => x == null ? null : x.id))) != art.backgrounds.Length ||
                 art.foregrounds == null ||
@@ -125,7 +125,7 @@ namespace LabScavs
                 if (!System.Linq.Enumerable.Contains(new[] { "plain", "good", "fine" }, entry.tier) ||
                     !System.Linq.Enumerable.Contains(new[] { "silver", "gold", "prismatic" }, entry.frame) ||
                     !System.Linq.Enumerable.Any(art.backgrounds, x => x.id == entry.background) ||
-                    entry.legendaryOverlay != (grade.Grade(entry.level).legendaryCount > 0))
+                    entry.legendaryOverlay != (generation.Grade(entry.level).legendaryCount > 0))
                     throw new System.IO.InvalidDataException("Invalid equipment level layers.");
             // Every item needs one foreground per tier, so 10 items require exactly 30 entries
             // keyed as "id/tier".

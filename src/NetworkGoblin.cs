@@ -314,7 +314,7 @@ namespace LabScavs
                 // Ritual and scout summons skip the distance and sight gate. Every other skill
                 // needs the target visible and within [minRange, range].
                 if (id != "npc_goblin_ritual" && id != "npc_goblin_call_scouts" && (d < s.minRange || d > s.range || !Visible(target, s.range))) continue;
-                var facing = Aim(); var d2 = Definition;
+                var facing = Aim(); var unit = Definition;
                 if (id == "npc_goblin_pursuit")
                 {
                     // Pursuit is skipped when the target cannot be reached on the layout.
@@ -325,7 +325,7 @@ namespace LabScavs
                     At(s.windup, () => pursuitUntil.Value = Now + s.duration);
                     return true;
                 }
-                if ((id == "npc_goblin_sweep" || id == "npc_goblin_cleave") && d2.bossCombo?.enabled == true && id == "npc_goblin_cleave")
+                if ((id == "npc_goblin_sweep" || id == "npc_goblin_cleave") && unit.bossCombo?.enabled == true && id == "npc_goblin_cleave")
                 {
                     if (BeginBossSequence(s)) return true;
                     continue;
@@ -334,20 +334,20 @@ namespace LabScavs
                 {
                     // A unit's sweepHits overrides the skill's hit count, and sweepGap then spaces
                     // the hits. Otherwise all hits land together at windup.
-                    int count = d2.sweepHits > 0 ? d2.sweepHits : s.hits;
+                    int count = unit.sweepHits > 0 ? unit.sweepHits : s.hits;
                     // Action length is windup, the gaps between hits, and recovery. A 0.5 s
                     // windup, 2 hits 0.4 s apart and 0.6 s recovery give 1.5 s.
-                    float sweepGap = d2.sweepHits > 0 ? d2.sweepGap : 0, recovery = s.windup + sweepGap * (count - 1) + (d2.skillRecovery > 0 ? d2.skillRecovery : s.recovery);
+                    float sweepGap = unit.sweepHits > 0 ? unit.sweepGap : 0, total = s.windup + sweepGap * (count - 1) + (unit.skillRecovery > 0 ? unit.skillRecovery : s.recovery);
                     // The danger claim is made before cooldown is spent, so a refused claim leaves
                     // the skill ready.
-                    if (!ReserveDanger(s, recovery)) continue;
-                    Spend(s); Begin(s.windup, recovery, facing, s.range, s.angle, s.name);
+                    if (!ReserveDanger(s, total)) continue;
+                    Spend(s); Begin(s.windup, total, facing, s.range, s.angle, s.name);
                     if (s.separateSweepCues) { BeginSweepStages(s, facing, count, sweepGap); return true; }
                     for (int i = 0; i < count; i++)
                     {
                         // Hit i is turned i times sweepTurn from the locked facing. The direction
                         // is captured per iteration.
-                        Vector3 direction = Quaternion.Euler(0, i * d2.sweepTurn, 0) * facing;
+                        Vector3 direction = Quaternion.Euler(0, i * unit.sweepTurn, 0) * facing;
                         At(s.windup + i * sweepGap, () => Strike(direction, s.range, s.angle,
                             new(Stats.attack * s.attackMultiplier, source: DamageSource.Skill), s.knockback, s.knockbackSpeed, s.hitCue));
                     }
@@ -355,7 +355,7 @@ namespace LabScavs
                     // arc until sweepGap later.
                     if (count > 1) At(s.windup, () =>
                     {
-                        Vector3 reverse = Quaternion.Euler(0, d2.sweepTurn, 0) * facing;
+                        Vector3 reverse = Quaternion.Euler(0, unit.sweepTurn, 0) * facing;
                         transform.rotation = Quaternion.LookRotation(reverse);
                         TelegraphRpc(transform.position, reverse, s.range, s.angle, Now + sweepGap, s.name + " · 回扫", Room.Epoch);
                     });
@@ -368,9 +368,9 @@ namespace LabScavs
                     if (s.reaimEachShot) { if (BeginStagedVolley(s)) return true; continue; }
                     // With a 0.6 s windup, 3 hits 0.3 s apart and 0.5 s recovery, the action runs
                     // 1.7 s.
-                    float recovery = s.windup + (s.hits - 1) * s.interval + s.recovery;
-                    if (!ReserveDanger(s, recovery)) continue;
-                    Spend(s); Begin(s.windup, recovery, facing, s.range, 0, s.name);
+                    float total = s.windup + (s.hits - 1) * s.interval + s.recovery;
+                    if (!ReserveDanger(s, total)) continue;
+                    Spend(s); Begin(s.windup, total, facing, s.range, 0, s.name);
                     // All shots fly along the facing locked at cast start.
                     for (int i = 0; i < s.hits; i++) At(s.windup + i * s.interval, () =>
                         Room.LaunchGoblinMissile(this, facing, Vector3.zero, s.range, s.projectileSpeed,
@@ -391,11 +391,11 @@ namespace LabScavs
                     NetworkObject locked = target;
                     Vector3 first = locked.transform.position;
                     if (!LegalTar(first, s)) continue;
-                    int count = d2.tarShots > 0 ? d2.tarShots : s.hits;
+                    int count = unit.tarShots > 0 ? unit.tarShots : s.hits;
                     // Action time allows one tarLockGap between shots.
-                    float recovery = s.windup + (count - 1) * d2.tarLockGap + s.recovery;
-                    if (!ReserveDanger(s, recovery)) continue;
-                    Spend(s); Begin(s.windup, recovery, facing, 0, 0, s.name);
+                    float total = s.windup + (count - 1) * unit.tarLockGap + s.recovery;
+                    if (!ReserveDanger(s, total)) continue;
+                    Spend(s); Begin(s.windup, total, facing, 0, 0, s.name);
                     // The first warning shows from cast start, timed to the estimated impact.
                     int firstWarning = TarWarning(first, s);
                     At(s.windup, () =>
@@ -405,7 +405,7 @@ namespace LabScavs
                     // The second position is taken tarLockGap after cast start and thrown one
                     // windup after that.
                     if (count > 1)
-                        At(d2.tarLockGap, () =>
+                        At(unit.tarLockGap, () =>
                         {
                             // The second cue lives only as long as the original target.
                             if (locked == null || CombatUnits.Health(locked) <= 0 || !Visible(locked, s.range)) return;
@@ -429,7 +429,7 @@ namespace LabScavs
                     // A positive unit healing overrides the skill's healing, and every healed ally
                     // gets a pulse cue.
                     for (int i = 1; i <= s.hits; i++) At(s.windup + i * s.interval, () =>
-                    { foreach (var g in Allies.Where(g => g != this && Visible(g.NetworkObject, s.range)).ToArray()) { g.Heal(d2.healing > 0 ? d2.healing : s.healing); RitualPulseRpc(g.NetworkObjectId);} });
+                    { foreach (var g in Allies.Where(g => g != this && Visible(g.NetworkObject, s.range)).ToArray()) { g.Heal(unit.healing > 0 ? unit.healing : s.healing); RitualPulseRpc(g.NetworkObjectId);} });
                     return true;
                 }
                 if (id == "npc_goblin_call_scouts")
@@ -728,9 +728,9 @@ namespace LabScavs
             if (control.Stunned || control.Rooted || control.BeingKnockedBack) return RejectChiefLeap("control");
             if (!Ready(skill.id)) return RejectChiefLeap("cooldown");
             if (!ChiefLeapTargetLegal(target)) return RejectChiefLeap("target invalid");
-            float range = CombatGeometry.DistanceToBody(transform.position, target.GetComponent<Collider>());
-            if (range < skill.minRange) return RejectChiefLeap("below minimum range");
-            if (range > skill.range) return RejectChiefLeap("beyond maximum range");
+            float distance = CombatGeometry.DistanceToBody(transform.position, target.GetComponent<Collider>());
+            if (distance < skill.minRange) return RejectChiefLeap("below minimum range");
+            if (distance > skill.range) return RejectChiefLeap("beyond maximum range");
             if (!ChiefLeapDepartureLegal(transform.position)) return RejectChiefLeap("current point: physical body/terrain collision");
             // The chief is moved down by one frame step, at least a fixed step, before the landing
             // search, which measures from transform.position.
@@ -1209,12 +1209,12 @@ namespace LabScavs
                 foreach (var other in others)
                     if (CombatGeometry.TryPhysicalFootprint(other, out Vector3 center, out float radius))
                 {
-                    float now = Vector3.ProjectOnPlane(transform.position - center, Vector3.up).sqrMagnitude;
+                    float before = Vector3.ProjectOnPlane(transform.position - center, Vector3.up).sqrMagnitude;
                     float after = Vector3.ProjectOnPlane(destination - center, Vector3.up).sqrMagnitude;
                     float spacing = Definition.BodyRadius + radius + DungeonRules.Current.ai.coordination.bodySpacing;
                     // A step is refused only if it ends inside spacing and also closer than
                     // before, so moving apart from an overlap is allowed.
-                    if (after < spacing * spacing && after < now - .000001f) return false;
+                    if (after < spacing * spacing && after < before - .000001f) return false;
                 }
                 return true;
             }
@@ -1355,10 +1355,10 @@ namespace LabScavs
             float firstEnd = fire.windup + (Definition.tarShots - 1) * Definition.tarLockGap + fire.recovery;
             // The full action runs through the tar shots and, if the volley follows, its delay,
             // windup, gaps and recovery.
-            float recovery = firstEnd + (followup ? cfg.volleyDelay + volley.windup + (volley.hits - 1) * volley.interval + volley.recovery : 0);
-            if (!ReserveDanger(fire, recovery)) return false;
+            float total = firstEnd + (followup ? cfg.volleyDelay + volley.windup + (volley.hits - 1) * volley.interval + volley.recovery : 0);
+            if (!ReserveDanger(fire, total)) return false;
             Spend(fire); Vector3 first = original.transform.position;
-            Begin(fire.windup, recovery, Aim(), 0, 0, fire.name + " · 两路");
+            Begin(fire.windup, total, Aim(), 0, 0, fire.name + " · 两路");
             LockComboTarget(original);
             int firstWarning = TarWarning(first, fire);
             PublishCombo("TarPriest", "FirstJarLocked", original, Now + fire.windup, first);
@@ -1739,14 +1739,14 @@ namespace LabScavs
                             new Vector3(.16f, kind == WeaponKind.Dagger ? .45f : .8f, .1f))
                         : WeaponVisuals.Create(hand, kind);
                     if (weapon != null) {
-                        Vector3 bone = hand.lossyScale;
+                        Vector3 boneScale = hand.lossyScale;
                         // This divides out the hand bone's world scale, guarded against zero, then
                         // scales by body height over definition height, so weapon size does not
                         // depend on the rig.
                         weapon.transform.localScale = Vector3.Scale(weapon.transform.localScale,
-                            new Vector3(1f / Mathf.Max(.001f, Mathf.Abs(bone.x)),
-                                1f / Mathf.Max(.001f, Mathf.Abs(bone.y)),
-                                1f / Mathf.Max(.001f, Mathf.Abs(bone.z)))) *
+                            new Vector3(1f / Mathf.Max(.001f, Mathf.Abs(boneScale.x)),
+                                1f / Mathf.Max(.001f, Mathf.Abs(boneScale.y)),
+                                1f / Mathf.Max(.001f, Mathf.Abs(boneScale.z)))) *
                             (Definition.BodyHeight / Definition.height);
                         weapon.transform.localPosition = Vector3.zero;
                         weapon.transform.localRotation = Quaternion.Euler(ArtTuning.Current.swordGripRotation);
@@ -1758,7 +1758,7 @@ namespace LabScavs
         void RefreshModelMotion()
         {
             if (modelAnimator == null || !IsSpawned) return;
-            var k = DungeonArtTuning.Current;
+            var art = DungeonArtTuning.Current;
             float rawSpeed = Vector3.ProjectOnPlane(transform.position - previousModelPosition,
                 Vector3.up).magnitude / Mathf.Max(Time.deltaTime, .001f);
             previousModelPosition = transform.position;
@@ -1775,19 +1775,19 @@ namespace LabScavs
                 ? (Definition.role == "Archer" ? "AttackBow" :
                     Definition.role == "Shaman" || Definition.role == "Doctor" ? "Cast" : "AttackSlash")
                 : !string.IsNullOrEmpty(actionLabel.Value.ToString()) ? "Cast"
-                : modelMotionSpeed > k.moveThreshold ? "Run" : "Idle";
+                : modelMotionSpeed > art.moveThreshold ? "Run" : "Idle";
             // A new non-empty label restarts the clip even when the state name is unchanged.
             bool restart = actionLabel.Value.ToString() != previousModelAction && !string.IsNullOrEmpty(actionLabel.Value.ToString());
             if (motion != modelState || restart)
             {
-                modelAnimator.CrossFadeInFixedTime(motion, k.motionBlendSeconds);
+                modelAnimator.CrossFadeInFixedTime(motion, art.motionBlendSeconds);
                 modelState = motion;
             }
             previousModelAction = actionLabel.Value.ToString();
             // Animation freezes while paused. While running, playback follows speed relative to
             // runReferenceSpeed, clamped to 0.5–2.
             modelAnimator.speed = paused ? 0 : motion == "Run"
-                ? Mathf.Clamp(modelMotionSpeed / k.runReferenceSpeed, .5f, 2) : 1;
+                ? Mathf.Clamp(modelMotionSpeed / art.runReferenceSpeed, .5f, 2) : 1;
         }
         public float HudBarWidth => DungeonRules.Current.presentation.healthBarWidth * (Definition.elite || Definition.role == "Chief" ? 1 : DungeonRules.Current.presentation.ordinaryHealthBarScale);
         public string HudCaption => Definition.name + (DungeonRules.Current.presentation.showRewardMarker && carriesReward.Value ? " ◆战利品" : "")
@@ -1892,9 +1892,9 @@ namespace LabScavs
         {
             NetworkObject original = target;
             if (!TryLockVolley(original, skill, skill.windup, out NpcLockedAimStage first)) return false;
-            float recovery = skill.windup + (skill.hits - 1) * skill.interval + skill.recovery;
-            if (!ReserveDanger(skill, recovery)) return false;
-            Spend(skill); Begin(skill.windup, recovery, first.Direction, 0, 0, skill.name, false);
+            float total = skill.windup + (skill.hits - 1) * skill.interval + skill.recovery;
+            if (!ReserveDanger(skill, total)) return false;
+            Spend(skill); Begin(skill.windup, total, first.Direction, 0, 0, skill.name, false);
             LockVolleyStage(original, skill, first, 1);
             return true;
         }
@@ -1940,9 +1940,9 @@ namespace LabScavs
         {
             // This uses the combo target if given, else the current target; the id is captured
             // once.
-            ulong original = (comboTarget ?? target).NetworkObjectId;
+            ulong originalId = (comboTarget ?? target).NetworkObjectId;
             Vector3 origin = transform.position; double locked = Now;
-            PublishSegment(skill, 1, count, original, origin, first, locked, Now + skill.windup);
+            PublishSegment(skill, 1, count, originalId, origin, first, locked, Now + skill.windup);
             At(skill.windup, () =>
             {
                 if (requireOriginal && !OriginalSegmentTargetAlive(comboTarget)) { CancelAction(); return; }
@@ -1950,7 +1950,7 @@ namespace LabScavs
                 Strike(first, skill.range, skill.angle,
                     new(Stats.attack * skill.attackMultiplier, source: DamageSource.Skill),
                     skill.knockback, skill.knockbackSpeed, skill.hitCue);
-                PublishSegment(skill, 1, count, original, origin, first, locked, Now, true);
+                PublishSegment(skill, 1, count, originalId, origin, first, locked, Now, true);
                 if (count <= 1) return;
                 // Second cue: its warning begins only after the first pulse.
                 Vector3 reverse = Quaternion.Euler(0, Definition.sweepTurn, 0) * first;
@@ -1962,14 +1962,14 @@ namespace LabScavs
                     Definition.skillRecovery > 0 ? Definition.skillRecovery : skill.recovery);
                 TelegraphRpc(transform.position, reverse, skill.range, skill.angle, Now + gap,
                     skill.name + " · 2/" + count, Room.Epoch);
-                PublishSegment(skill, 2, count, original, transform.position, reverse,
+                PublishSegment(skill, 2, count, originalId, transform.position, reverse,
                     secondLocked, Now + gap);
                 At(gap, () =>
                 { if (requireOriginal && !OriginalSegmentTargetAlive(comboTarget)) { CancelAction(); return; }
                     Strike(reverse, skill.range, skill.angle,
                         new(Stats.attack * skill.attackMultiplier, source: DamageSource.Skill),
                         skill.knockback, skill.knockbackSpeed, skill.hitCue);
-                    PublishSegment(skill, 2, count, original, transform.position, reverse,
+                    PublishSegment(skill, 2, count, originalId, transform.position, reverse,
                         secondLocked, Now, true); });
             });
         }
@@ -2006,7 +2006,7 @@ namespace LabScavs
         /// </summary>
         double Now => NetworkManager.ServerTime.Time;
         NetworkRoom initialRoom; GoblinDefinition initialDefinition; int initialGroup, initialWave;
-        float initialHealth;
+        float initialHealthMultiplier;
         ulong initialChief;
         ulong initialSummoner;
 
@@ -2014,7 +2014,7 @@ namespace LabScavs
         {
             // Values are only stored here. OnNetworkSpawn writes them to network variables on the
             // server, so Initialize must run before spawn.
-            initialRoom = room; initialDefinition = unit; initialGroup = groupId; initialHealth = healthMultiplier;
+            initialRoom = room; initialDefinition = unit; initialGroup = groupId; initialHealthMultiplier = healthMultiplier;
             initialChief = chief; initialWave = summonedWave; initialSummoner = summoner;
         }
 
@@ -2045,7 +2045,7 @@ namespace LabScavs
             Recalculate();
             // Max health rounds stats times the multiplier and is at least 1, so 120 × 1.5 gives
             // 180.
-            if (IsServer) { maximum.Value = Mathf.Max(1, Mathf.RoundToInt(stats.maxHealth * initialHealth)); health.Value = MaxHealth; }
+            if (IsServer) { maximum.Value = Mathf.Max(1, Mathf.RoundToInt(stats.maxHealth * initialHealthMultiplier)); health.Value = MaxHealth; }
             BuildVisual();
         }
 

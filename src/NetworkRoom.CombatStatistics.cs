@@ -80,19 +80,19 @@ namespace LabScavs
             int magicLost = absorbed.MagicLost(lost);
             // Clamped at zero, so absorption larger than mitigation never records negative
             // prevention.
-            double equipment = Math.Max(0f, mitigated.Primary.RawAmount - absorbed.Primary.RawAmount);
-            double armor = Math.Max(0f, mitigated.Magic.RawAmount - absorbed.Magic.RawAmount);
+            double primaryAbsorbed = Math.Max(0f, mitigated.Primary.RawAmount - absorbed.Primary.RawAmount);
+            double magicAbsorbed = Math.Max(0f, mitigated.Magic.RawAmount - absorbed.Magic.RawAmount);
             int normalMagic = absorbed.MagicLost(normalLoss);
             double normalActual = Math.Max(0, normalLoss - normalMagic - (lost - magicLost));
             double magicPrevented = Math.Max(0, normalMagic - magicLost);
             combatStatistics.Hit(StatisticsOwner(actor), StatisticsOwner(victim),
                 incoming.StatisticsId, incoming.Kind, lost - magicLost, magicLost,
                 mitigated.StatisticsIntent, mitigated.DefensePrevented, mitigated.FlatPrevented,
-                equipment + armor, 0, mitigated.ImmunePrevented, Math.Max(0, normalLoss - lost),
+                primaryAbsorbed + magicAbsorbed, 0, mitigated.ImmunePrevented, Math.Max(0, normalLoss - lost),
                 victim != null && victim.GetComponent<NetworkHound>() != null,
-                mitigated.PhysicalPrevented + (incoming.Kind == DamageKind.Physical ? equipment + normalActual : 0),
-                mitigated.MagicPrevented + armor + magicPrevented
-                    + (incoming.Kind == DamageKind.Magic ? equipment + normalActual : 0));
+                mitigated.PhysicalPrevented + (incoming.Kind == DamageKind.Physical ? primaryAbsorbed + normalActual : 0),
+                mitigated.MagicPrevented + magicAbsorbed + magicPrevented
+                    + (incoming.Kind == DamageKind.Magic ? primaryAbsorbed + normalActual : 0));
         }
 
         public void RecordCombatAvoidedServer(Component actor, Component victim, DamageResult incoming,

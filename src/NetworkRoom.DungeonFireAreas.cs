@@ -384,44 +384,44 @@ namespace LabScavs
             { RemoveDungeonGapWaveServer(wave.Id); continue; }
             // This is the front radius, capped at Ring.Radius. For example, Speed 6 after 0.5 s
             // gives 3.
-            float elapsed = Mathf.Min(wave.Settings.Ring.Radius,
+            float frontRadius = Mathf.Min(wave.Settings.Ring.Radius,
                 (float)(now - wave.Started) * wave.Settings.Ring.Speed);
             var center = wave.Center; center.y = Origin.y + tuning.attackHeight;
-            foreach (var id in CombatUnits.All(this).ToArray())
+            foreach (var unit in CombatUnits.All(this).ToArray())
             {
                 // Each unit is hit at most once per wave.
-                if (wave.hits.Contains(id.NetworkObjectId) ||
-                    CombatUnits.Health(id) <= 0) continue;
-                bool sourceUnit = id.GetComponent<RoomMember>() ||
-                    id.GetComponent<NetworkHound>();
-                if (!sourceUnit) continue;
-                if (wave.SourceTeam.HasValue && CombatUnits.Team(id) == wave.SourceTeam)
+                if (wave.hits.Contains(unit.NetworkObjectId) ||
+                    CombatUnits.Health(unit) <= 0) continue;
+                bool memberOrHound = unit.GetComponent<RoomMember>() ||
+                    unit.GetComponent<NetworkHound>();
+                if (!memberOrHound) continue;
+                if (wave.SourceTeam.HasValue && CombatUnits.Team(unit) == wave.SourceTeam)
                     continue;
-                if (id.TryGetComponent<RoomMember>(out var member) && member.DungeonExited)
+                if (unit.TryGetComponent<RoomMember>(out var member) && member.DungeonExited)
                     continue;
-                var body = id.GetComponent<Collider>();
+                var body = unit.GetComponent<Collider>();
                 // The contact test sweeps the band between the previous front and the new radius,
                 // so a fast ring cannot step past a unit between ticks. Units inside the gap are
                 // excluded by the settings.
                 if (!DungeonGapWaveGeometry.TrySweptContact(center, body,
-                        wave.Front, elapsed, wave.GapDirection,
+                        wave.Front, frontRadius, wave.GapDirection,
                         wave.Settings, out var hit) ||
                     !CombatGeometry.ClearPath(center, hit, body, tuning)) continue;
-                wave.hits.Add(id.NetworkObjectId);
-                GoblinCombat.Damage(this, sourceObject, id, wave.Damage, wave.Epoch);
+                wave.hits.Add(unit.NetworkObjectId);
+                GoblinCombat.Damage(this, sourceObject, unit, wave.Damage, wave.Epoch);
                 if (DungeonGapWaveContact != null)
                     foreach (var observer in DungeonGapWaveContact.GetInvocationList())
                     {
                         try { ((Action<NetworkRoom, DungeonGapWaveState, ulong>)observer)(
-                                this, wave, id.NetworkObjectId); }
+                                this, wave, unit.NetworkObjectId); }
                         catch (Exception) { Debug.LogWarning("Gap wave observer failed."); }
                     }
             }
             // Front advances only after every unit is tested, so all units in this tick share the
             // same swept band.
-            wave.Front = elapsed;
+            wave.Front = frontRadius;
             // The wave ends once its front reaches the full radius.
-            if (elapsed >= wave.Settings.Ring.Radius) RemoveDungeonGapWaveServer(wave.Id);
+            if (frontRadius >= wave.Settings.Ring.Radius) RemoveDungeonGapWaveServer(wave.Id);
             }
         }
         /// <summary>
