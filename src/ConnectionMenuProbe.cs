@@ -101,7 +101,7 @@ namespace LabScavs
 				if (p == null || p.schemaVersion != 1) return new ConnectionPreferences();
 				// Loaded values go through the same paste filter as typed ones, with limits of 512
 				// and 64.
-				p.address = RoomScreen.PasteConnectionValue(p.address, 512); p.invite = RoomScreen.PasteConnectionValue(p.invite, 64);
+				p.address = RoomScreen.PasteConnectionValue(p.address, 512); p.invite = RoomScreen.PasteConnectionValue(p.invite, PlaytestConnection.MaxCodeLength);
 				// Only "stopped" survives. Any other status becomes "unknown".
 				p.availability = p.availability == "stopped" ? "stopped" : "unknown";
 				return p;
@@ -112,7 +112,7 @@ namespace LabScavs
 			// Always returns a new object, so the saved instance is never modified.
 			var p = new ConnectionPreferences { address = saved.address, invite = saved.invite, availability = saved.availability };
 			if (!string.IsNullOrWhiteSpace(url)) p.address = RoomScreen.PasteConnectionValue(url, 512);
-			if (!string.IsNullOrWhiteSpace(code)) p.invite = RoomScreen.PasteConnectionValue(code, 64);
+			if (!string.IsNullOrWhiteSpace(code)) p.invite = RoomScreen.PasteConnectionValue(code, PlaytestConnection.MaxCodeLength);
 			// The status applies only when a url or code was supplied. Otherwise the saved
 			// availability stays.
 			if (!string.IsNullOrWhiteSpace(url) || !string.IsNullOrWhiteSpace(code)) p.availability = status == "stopped" ? "stopped" : "unknown";

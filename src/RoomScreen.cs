@@ -408,8 +408,8 @@ public sealed class RoomScreen : MonoBehaviour
         {
         UiTheme.DrawText(new Rect(x+486,y+321,644,26),"服务器地址  /  HTTPS · WSS",small);GUI.SetNextControlName("server-address");address=GUI.TextField(MenuAddressRect(width,height),address,512,field);
         if(UiTheme.DrawButton(new Rect(x+1034,y+354,96,38),"粘贴",button))address=PasteConnectionValue(GUIUtility.systemCopyBuffer,512);
-        UiTheme.DrawText(new Rect(x+486,y+407,644,26),"服务器邀请码",small);GUI.SetNextControlName("server-invite");invite=GUI.PasswordField(new Rect(x+486,y+440,536,38),invite,'*',64,field);
-        if(UiTheme.DrawButton(new Rect(x+1034,y+440,96,38),"粘贴",button))invite=PasteConnectionValue(GUIUtility.systemCopyBuffer,64);
+        UiTheme.DrawText(new Rect(x+486,y+407,644,26),"服务器邀请码",small);GUI.SetNextControlName("server-invite");invite=GUI.PasswordField(new Rect(x+486,y+440,536,38),invite,'*',PlaytestConnection.MaxCodeLength,field);
+        if(UiTheme.DrawButton(new Rect(x+1034,y+440,96,38),"粘贴",button))invite=PasteConnectionValue(GUIUtility.systemCopyBuffer,PlaytestConnection.MaxCodeLength);
         }
         if(address!=oldAddress||invite!=oldInvite)ConnectionEdited();
         UiTheme.DrawText(new Rect(x+486,y+493,644,26),"房间码  /  1–12 位字母、数字、_ 或 -",small);
