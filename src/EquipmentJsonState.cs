@@ -13,7 +13,7 @@ namespace LabScavs
         public void NetworkSerialize<T>(BufferSerializer<T> serializer) where T : IReaderWriter
         {
             // false writes each char whole, so characters beyond one byte are kept.
-            if (json == null) json = "";
+            if (serializer.IsWriter && json == null) json = "";
             serializer.SerializeValue(ref json, false);
         }
         public bool Equals(EquipmentJsonState other)
