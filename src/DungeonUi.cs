@@ -84,9 +84,9 @@ namespace LabScavs
         void Update()
         {
             var room = Room;
-            // Outside a running dungeon, bag, drag and modal state are reset so a stale modalRect
-            // or held flag cannot keep BlocksCombat true.
-            if (room == null || room.Mode != GameMode.Dungeon || room.Phase == RoomPhase.Lobby) { held = false; ClearDrag(); modalRect = default; return; }
+            // Outside a running dungeon, bag, drag, route map, abandon prompt and modal state are
+            // reset so a stale modalRect or open flag cannot keep BlocksCombat true.
+            if (room == null || room.Mode != GameMode.Dungeon || room.Phase == RoomPhase.Lobby) { held = mapOpen = abandonConfirm = false; ClearDrag(); modalRect = default; return; }
             var keyboard = Keyboard.current;
             var self = Self;
             bool scripted = DungeonProbe.Enabled && verificationHeld.HasValue;

@@ -345,6 +345,24 @@ public class DungeonTests
     }
 
     [Fact]
+    public void LeavingWithTheRouteMapOrAbandonPromptOpenLeavesCombatUnblocked()
+    {
+        foreach ((string overlay, string shown) in new[] { ("路线与奖励", "关闭路线"), ("放弃本局", "确认放弃") })
+        {
+            Enter();
+            SkipLearning();
+            Assert.True(TestWorld.Until(() => GuiScreen.Find("Button", overlay) != null, 600));
+            TestWorld.Click(overlay);
+            Assert.NotNull(GuiScreen.Find("Button", shown));
+            TestWorld.Click("离开游戏");
+            Assert.True(TestWorld.Until(() => GuiScreen.Find("Button", "训练场") != null, 300));
+            TestWorld.Click("训练场");
+            Assert.True(TestWorld.Until(() => Room?.Mode == GameMode.TrainingGround && Room.Phase != RoomPhase.Lobby, 300));
+            Assert.False(DungeonUi.BlocksCombat);
+        }
+    }
+
+    [Fact]
     public void AnUnsettledEarlierRunIsSettledAtTheNextStartOrBlocksANewOne()
     {
         // A run left without settling (the program ended mid-run): the profile still names it.
